@@ -1,0 +1,76 @@
+using System;
+using System.Collections;
+
+namespace CALBEREL.Atlas.UserPresence
+{
+    /// <summary>
+    /// Orders appointments: endless ones, ending at DateTime.MaxValue, always sort after bounded
+    /// ones; within each group a later start comes first, then a later end for bounded ones, then
+    /// ascending priority, then ascending modification time.
+    /// </summary>
+    internal class SortAppointments : IComparer
+    {
+        public int Compare(object x, object y)
+        {
+            int inDexDifference;
+            AUPAppointment ax = (AUPAppointment)x;
+            AUPAppointment ay = (AUPAppointment)y;
+
+            /*
+             * switch, because of endless appointments. Without this sorting algorithm
+             * will produce invalid results with endless vs. NON-endless appointments.
+             */
+            if (ax.ValidityPeriod.EndTime == DateTime.MaxValue &&
+                ay.ValidityPeriod.EndTime == DateTime.MaxValue)
+            {
+                inDexDifference = ax.ValidityPeriod.StartTime.CompareTo(ay.ValidityPeriod.StartTime);
+
+                if (inDexDifference != 0)
+                {
+                    // Negated so the later start sorts first.
+                    return -inDexDifference;
+                }
+
+                inDexDifference = ax.Priority.CompareTo(ay.Priority);
+
+                if (inDexDifference != 0)
+                {
+                    return inDexDifference;
+                }
+
+                return ax.ModificationDateUTC.CompareTo(ay.ModificationDateUTC);
+            }
+            if (ax.ValidityPeriod.EndTime == DateTime.MaxValue)
+            {
+                return 1;
+            }
+            if (ay.ValidityPeriod.EndTime == DateTime.MaxValue)
+            {
+                return -1;
+            }
+            
+            inDexDifference = ax.ValidityPeriod.StartTime.CompareTo(ay.ValidityPeriod.StartTime);
+
+            if (inDexDifference != 0)
+            {
+                return -inDexDifference;
+            }
+
+            inDexDifference = ax.ValidityPeriod.EndTime.CompareTo(ay.ValidityPeriod.EndTime);
+
+            if (inDexDifference != 0)
+            {
+                return -inDexDifference;
+            }
+
+            inDexDifference = ax.Priority.CompareTo(ay.Priority);
+
+            if (inDexDifference != 0)
+            {
+                return inDexDifference;
+            }
+
+            return ax.ModificationDateUTC.CompareTo(ay.ModificationDateUTC);
+        }
+    }
+}

@@ -15,14 +15,11 @@ namespace CALBEREL.Atlas.Log
         Event,
         Warning,
         Error,
-        LOGEVENTTYPE_APPLICATION = Event,
-        LOGEVENTTYPE_WARNING = Warning,
     }
 
     public enum ATLogLevel
     {
         Debug,
-        LEVELMASK_DEBUG = Debug,
         Max,
         FATAL,
     }

@@ -962,8 +962,7 @@ namespace CALBEREL.Atlas.UserPresence
           command.Parameters.Add(new SqlParameter("@p_Owner", SqlDbType.NChar, 36, "ownerGuid"));
           command.Parameters.Add(new SqlParameter("@p_CreationDate", SqlDbType.DateTime, 8, "creationDateUTC"));
           command.Parameters.Add(new SqlParameter("@p_ModifDate", SqlDbType.DateTime, 8, "modificationDateUTC"));
-          // The originName parameter here is 25 characters long, against 50 in the insert.
-          command.Parameters.Add(new SqlParameter("@p_OriginName", SqlDbType.NVarChar, 25, "originName"));
+          command.Parameters.Add(new SqlParameter("@p_OriginName", SqlDbType.NVarChar, 50, "originName"));
           command.Parameters.Add(new SqlParameter("@p_OriginItemID", SqlDbType.NVarChar, 4000, "originItemID"));
           command.Parameters.Add(new SqlParameter("@p_OriginModifTime", SqlDbType.DateTime, 8, "originModificationTimeUTC"));
           command.Parameters.Add(new SqlParameter("@p_InfoAlle", SqlDbType.NVarChar, 255, "infoTextAll"));

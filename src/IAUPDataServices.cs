@@ -1,4 +1,3 @@
-using CALBEREL.Atlas.UUMS;
 using System;
 using System.Collections.Specialized;
 

@@ -43,7 +43,7 @@ namespace CALBEREL.Atlas.UserPresence
 			Active                   = a_appointment.Active;
 			StatusGuid               = a_appointment.StatusGuid;
 			PatternName              = a_appointment.PatternName;
-			CreationUser             = a_appointment.CreationUser;
+			base.CreationUser        = a_appointment.CreationUser;
 			OwnerGuid                = a_appointment.OwnerGuid;
 			CreationDateUTC          = a_appointment.CreationDateUTC;
 			ModificationDateUTC      = a_appointment.ModificationDateUTC;
@@ -209,7 +209,7 @@ namespace CALBEREL.Atlas.UserPresence
 		{
 			AppointmentPatternGuid = a_pattern.AppointmentPatternGuid;
 			Name                   = a_pattern.Name;
-			CreationUser           = a_pattern.CreationUser;
+			base.CreationUser      = a_pattern.CreationUser;
 			OwnerGuid              = a_pattern.OwnerGuid;  
 			StatusGuid             = a_pattern.StatusGuid;
 			Confidentiality        = a_pattern.Confidentiality;

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Entity;
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Security;
-using CALBEREL.Atlas.ServiceManagement;
-using CALBEREL.Atlas.Setting;
 using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.User.ATUserServices;
 

@@ -1,9 +1,7 @@
 using System;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Entity;
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Security;
-using CALBEREL.Atlas.ServiceManagement;
 
 
 namespace CALBEREL.Atlas.UserPresence

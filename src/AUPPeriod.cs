@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace CALBEREL.Atlas.UserPresence
 {
@@ -49,5 +50,43 @@ namespace CALBEREL.Atlas.UserPresence
 		public override bool Equals(object a_obj) => a_obj is AUPPeriod other && StartTime == other.StartTime && EndTime == other.EndTime;
 		public override int GetHashCode() => HashCode.Combine(StartTime, EndTime);
 		public override string ToString() => $"{StartTime:u} - {EndTime:u}";
+	}
+
+	/// <summary>Texts for showing a validity period to a user.</summary>
+	public static class AUPPeriodHelper
+	{
+		/// <summary>
+		/// The period in the language, in local time: "From ..." or "Until ..." where one end is
+		/// open, "Today from ... to ...", a whole day, or start and end; empty for a period without
+		/// start and end.
+		/// </summary>
+		public static string GetValidityPeriodDisplayTime(AUPPeriod a_period, string a_language)
+		{
+			CultureInfo culture = CultureInfo.GetCultureInfo(a_language ?? string.Empty);
+			DateTime today = DateTime.Today;
+			bool openStart = a_period.StartTime == DateTime.MinValue;
+			if (openStart && a_period.IsUnlimited)
+				return string.Empty;
+
+			DateTime start = a_period.StartTime.ToLocalTime();
+			DateTime end = a_period.EndTime.ToLocalTime();
+			string Time(DateTime a_time) => a_time.ToString("t", culture);
+			string Date(DateTime a_time) => a_time.ToString("d", culture);
+			string Day(DateTime a_time) => culture.DateTimeFormat.GetDayName(a_time.DayOfWeek);
+
+			if (openStart)
+				return end.Date == today
+					? ResX.Ids_AUPPeriodHelper_EndTime_TodayObj(Time(end)).GetLocalValue(a_language)
+					: ResX.Ids_AUPPeriodHelper_EndTime_NotTodayObj(Day(end), Date(end), Time(end)).GetLocalValue(a_language);
+			if (a_period.IsUnlimited)
+				return start.Date == today
+					? ResX.Ids_AUPPeriodHelper_StartTime_TodayObj(Time(start)).GetLocalValue(a_language)
+					: ResX.Ids_AUPPeriodHelper_StartTime_NotTodayObj(Day(start), Date(start), Time(start)).GetLocalValue(a_language);
+			if (start.TimeOfDay == TimeSpan.Zero && end == start.AddDays(1))
+				return ResX.Ids_AUPPeriodHelper_DisplayTime_AllDayLongObj(Date(start)).GetLocalValue(a_language);
+			if (start.Date == today && end.Date == today)
+				return ResX.Ids_AUPPeriodHelper_DisplayTime_TodayObj(Time(start), Time(end)).GetLocalValue(a_language);
+			return ResX.Ids_AUPPeriodHelper_DisplayTimeObj(Date(start), Time(start), Date(end), Time(end)).GetLocalValue(a_language);
+		}
 	}
 }

@@ -1,6 +1,7 @@
 // Stand-in for the host platform's data services (CALBEREL.Atlas.Data): SQL Server cannot run here, so every
 // named database is the one SQLite file that the host is set up with (DatabaseFile), reached through the
-// System.Data.SqlClient stand-in. Version numbers are kept in a table of the same file.
+// System.Data.SqlClient stand-in. Version numbers are kept in a table of the same file. The server's language is a
+// host setting.
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -12,6 +13,11 @@ namespace CALBEREL.Atlas.Data
     {
         /// <summary>Host setting: path of the database file.</summary>
         public static string DatabaseFile { get; set; }
+
+        /// <summary>Host setting: the server's internal language (a culture name).</summary>
+        public static string ServerLanguage { get; set; } = "en";
+
+        public static ATServerInfo GetServerInfo() => new ATServerInfo(ServerLanguage);
 
         /// <summary>A new connection to the database on each call.</summary>
         public static ATDataConnection GetDBConnection(string a_name)
@@ -81,6 +87,17 @@ namespace CALBEREL.Atlas.Data
             /// <summary>Closes the connection; it may be opened again.</summary>
             public void Dispose() => m_connection.Close();
         }
+    }
+
+    /// <summary>What the host knows of its database server.</summary>
+    public class ATServerInfo
+    {
+        public ATServerInfo(string a_serverInternalLanguage)
+        {
+            ServerInternalLanguage = a_serverInternalLanguage;
+        }
+
+        public string ServerInternalLanguage { get; }
     }
 
     public class ATDataTableCreationException : Exception

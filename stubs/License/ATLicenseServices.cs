@@ -1,0 +1,53 @@
+// Stand-in for the host platform's licence services (CALBEREL.Atlas.License). No licence server can be had here,
+// and this stand-in ALWAYS REFUSES: no licence is ever requested from a server that grants it, so every feature
+// client stays in the state enumNotRequested, whatever the feature, user, key, setting, date or token.
+namespace CALBEREL.Atlas.License
+{
+    public enum ATFeature
+    {
+        enumUserPresence,
+    }
+
+    /// <summary>A request for a feature's licence for a user.</summary>
+    public class ATLicenseFeatureRequest
+    {
+        public ATLicenseFeatureRequest(ATFeature a_feature, ATGuid a_userGuid)
+        {
+            Feature = a_feature;
+            UserGuid = a_userGuid;
+        }
+
+        public ATFeature Feature { get; }
+        public ATGuid UserGuid { get; }
+    }
+
+    /// <summary>The client side of one licence.</summary>
+    public class ATSingleLicenseClient
+    {
+        public enum enumLicenseState
+        {
+            /// <summary>No licence was requested from a licence server: the client holds none.</summary>
+            enumNotRequested,
+        }
+
+        /// <summary>Always enumNotRequested: the stand-in holds no licence.</summary>
+        public enumLicenseState LicenseState => enumLicenseState.enumNotRequested;
+    }
+
+    /// <summary>The client of a feature's licence for one user.</summary>
+    public class ATLicenseFeatureClient : ATSingleLicenseClient
+    {
+        internal ATLicenseFeatureClient(ATLicenseFeatureRequest a_request)
+        {
+            Request = a_request;
+        }
+
+        public ATLicenseFeatureRequest Request { get; }
+    }
+
+    public static class ATLicenseServices
+    {
+        /// <summary>A client for the requested feature; it never holds the licence.</summary>
+        public static ATLicenseFeatureClient CreateFeatureClient(ATLicenseFeatureRequest a_request) => new ATLicenseFeatureClient(a_request);
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for System.Runtime.Remoting.RemotingException of the .NET Framework, which net10.0 lacks: the error of
+// a call to a remote object that could not be made.
+namespace System.Runtime.Remoting
+{
+    public class RemotingException : SystemException
+    {
+        public RemotingException() { }
+        public RemotingException(string a_message) : base(a_message) { }
+        public RemotingException(string a_message, Exception a_inner) : base(a_message, a_inner) { }
+    }
+}

@@ -240,7 +240,7 @@ namespace CALBEREL.Atlas.UserPresence
             if (Service.MayCreateAppointmentPattern)
                 accessRights |= AUPAccessRights.MayCreateAppointmentPattern;
 
-            if (Service.MayDeleteAppointment)
+            if (Service.MayDeleteAppointmentPattern)
                 accessRights |= AUPAccessRights.MayDeleteAppointmentPattern;
 
             if (Service.MaySetAppointmentData("CompanyStatusText"))
@@ -265,7 +265,7 @@ namespace CALBEREL.Atlas.UserPresence
                 accessRights |= AUPAccessRights.MayShowUserLocation;
 
             var appDataAccessRights = new Dictionary<string, List<string>>();
-            var agentProvider = AUPAgentProvider.Invalid;
+            var agentProvider = AUPAgentProvider.None;
 
             // Per data key, the caps list is passed to the client as returned, except for one
             // marker below.

@@ -205,7 +205,7 @@ namespace CALBEREL.Atlas.UserPresence
 						// enumeration.
 						foreach(AUPUserPresenceTemplateSerial template in m_templates.Values.ToList())
 						{
-							template.GetUserConfig(ref configValue, ref configMask);
+							template.GetUserConfig(out configValue, out configMask);
 							if(configValue.GroupWareOutlook365AppId == graphApp.AppId)
 							{
 								if(configValue.GroupWareOutlook365AppName  != graphApp.Displayname ||
@@ -504,7 +504,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 					AUPUserConfig cfg = default(AUPUserConfig);
 					AUPUserConfigData cfgMask = AUPUserConfigData.None;
-					a_template.GetUserConfig(ref cfg, ref cfgMask);
+					a_template.GetUserConfig(out cfg, out cfgMask);
 					var patternsForCache = new AUPAppointmentPatternCollection();
 					foreach(AUPAppointmentPattern _pattern in a_template.AdminPatterns)
 					{
@@ -833,7 +833,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 					AUPUserConfig config = default(AUPUserConfig);
 					AUPUserConfigData mask = AUPUserConfigData.None;
-					serial.GetUserConfig(ref config, ref mask);
+					serial.GetUserConfig(out config, out mask);
 
 					AUPAppointmentPatternCollection newAdminPatterns = new AUPAppointmentPatternCollection();
 					foreach(AUPAppointmentPattern genericPattern in serial.AdminPatterns)
@@ -1363,7 +1363,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 			AUPUserConfig cfg = default(AUPUserConfig);
 			AUPUserConfigData cfgMask = AUPUserConfigData.None;
-			a_serial.GetUserConfig(ref cfg, ref cfgMask);
+			a_serial.GetUserConfig(out cfg, out cfgMask);
 
 			SetUnitValue(template, "UserConfigDataMask", Convert.ToString((int)cfgMask));
 			SetUnitValue(template, "UserConfigReadonlyMask", Convert.ToString((int)cfg.ReadonlyMask));
@@ -1635,7 +1635,7 @@ namespace CALBEREL.Atlas.UserPresence
 				foreach(AUPAppointmentStatus status in IntUserPresenceServices.Instance.AppointmentStatusList)
 				{
 					// don't add the "Free" status to a user status list; it's only used for the end of event behaviour
-					if((status.Flags & AUPAppointmentStatusFlags.FreeStatus) == 0)
+					if((status.Flags & AUPStatusFlags.FreeStatus) == 0)
 					{
 						list.Add(status.Clone(a_readonly));
 					}

@@ -1,6 +1,5 @@
 using System;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Client;
 using CALBEREL.Atlas.Directory;
 using CALBEREL.Atlas.Security;
 

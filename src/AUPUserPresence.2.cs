@@ -6,18 +6,9 @@ using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.AccessControl.Rights;
-using CALBEREL.Atlas.Conference;
 using CALBEREL.Atlas.Connection;
-using CALBEREL.Atlas.Localization;
-using CALBEREL.Atlas.Logging;
-using CALBEREL.Atlas.ObjectAccess;
 using CALBEREL.Atlas.Resource;
-using CALBEREL.Atlas.Security.X509.Helper;
-using CALBEREL.Atlas.Session;
 using CALBEREL.Atlas.Telephony.Conference;
-using CALBEREL.Atlas.Telephony.Status;
-using CALBEREL.Atlas.UserPresence.ServiceAccess;
 
 namespace CALBEREL.Atlas.UserPresence
 {
@@ -153,19 +144,12 @@ namespace CALBEREL.Atlas.UserPresence
                                     // appointment with starttime in future and FirstTimeActive == false -> set FirstTimeActive to true
                                     appointment.SetFirstTimeActive(true);
                                 }
-                                if (!a_doIgnoreSkipAppointmentsWithoutPatterns)
-                                {
-                                    // This assigns the parameter itself, and it is never reset.
-                                    // Once one appointment with OriginName "Skype" is seen, every
-                                    // later appointment in the same list also bypasses
-                                    // SkipAppointmentsWithoutPatterns.
-                                    a_doIgnoreSkipAppointmentsWithoutPatterns = appointment.OriginName == "Skype";
-                                }
+                                bool ignoreSkip = a_doIgnoreSkipAppointmentsWithoutPatterns || appointment.OriginName == "Skype";
 
                                 // With SkipAppointmentsWithoutPatterns set, appointments without a
                                 // PatternName are neither stored nor saved, unless the bypass flag
                                 // is set. Their conference data is still collected below.
-                                if (!SkipAppointmentsWithoutPatterns || !string.IsNullOrEmpty(appointment.PatternName) || a_doIgnoreSkipAppointmentsWithoutPatterns)
+                                if (!SkipAppointmentsWithoutPatterns || !string.IsNullOrEmpty(appointment.PatternName) || ignoreSkip)
                                 {
                                     if (m_appointments.Contains(appointment.AppointmentGuid))
                                     {
@@ -818,7 +802,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 				AccessCheck("AppointmentPattern.RightModify", true);
 
-				AccessCheck("AppointmentPattern.RightRead", true);
+				AccessCheck("AppointmentPattern.RightCreate", true);
 
 			    HasValidLicense();
 
@@ -846,7 +830,7 @@ namespace CALBEREL.Atlas.UserPresence
 							{
 								if (value[i].Name == value[j].Name && i != j)
 								{
-									throw new ArgumentException(CALBEREL.Atlas.Localization.ResX.Ids_AUPAppointmentPatternNameExistException(value[i].Name));
+									throw new ArgumentException(ResX.Ids_AUPAppointmentPatternNameExistException(value[i].Name));
 								}
 							}
 						}
@@ -954,7 +938,7 @@ namespace CALBEREL.Atlas.UserPresence
 					{
 						if (a_pattern.Name == pattern.Name)
 						{
-							throw new ArgumentException(CALBEREL.Atlas.Localization.ResX.Ids_AUPAppointmentPatternNameExistException(a_pattern.Name));
+							throw new ArgumentException(ResX.Ids_AUPAppointmentPatternNameExistException(a_pattern.Name));
 						}
 					}
 
@@ -1024,7 +1008,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 					if (a_pattern.Name == pattern.Name && a_pattern.AppointmentPatternGuid != pattern.AppointmentPatternGuid)
 					{
-						throw new ArgumentException(CALBEREL.Atlas.Localization.ResX.Ids_AUPAppointmentPatternNameExistException(a_pattern.Name));
+						throw new ArgumentException(ResX.Ids_AUPAppointmentPatternNameExistException(a_pattern.Name));
 					}
 				}
 

@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-using CALBEREL.Atlas.ATws;
 using CALBEREL.Atlas.Resource;
-using CALBEREL.Atlas.Error;
-using CALBEREL.Atlas.UMSClt;
 
-using CALBEREL.Communication.Intern.UserPresence.Resource;
 
-using CALBEREL.HIX.WinCore.License;
 
 
 namespace CALBEREL.Atlas.UserPresence
@@ -35,8 +30,7 @@ namespace CALBEREL.Atlas.UserPresence
     #endregion [doc]
     private bool MergeAdminPatterns(AUPAppointmentPatternCollection a_adminPatterns, AUPTemplateResetFlags a_resetFlags)
     {
-      // The result starts as true, so callers receive true even when nothing changed.
-      bool isModified = true;
+      bool isModified = false;
       try
       {
         lock (m_patternsLock)

@@ -2,8 +2,6 @@ namespace CALBEREL.Atlas.UserPresence
 {
     using CALBEREL.Atlas.ClientConfig;
     using CALBEREL.Atlas.Directory;
-    using CALBEREL.Atlas.Directory.Query;
-    using CALBEREL.Atlas.Report;
     using CALBEREL.Atlas.Resource;
     using System;
     using System.Collections.Generic;
@@ -46,7 +44,7 @@ namespace CALBEREL.Atlas.UserPresence
                             readonlyMask |= AUPUserConfigData.AgentData;
 
                         if (!IntUserPresenceServices.Instance.AwayFeaturesEnabled)
-                            readonlyMask |= AUPUserConfigData.Away;
+                            readonlyMask |= AUPUserConfigData.AwayData;
 
                         AUPUserConfig uconfig = new AUPUserConfig(this.m_directoryObject.Version, readonlyMask);
                         if (IntUserPresenceServices.Instance.AgentFeaturesEnabled)
@@ -181,7 +179,7 @@ namespace CALBEREL.Atlas.UserPresence
                                     // With agent features switched off the flag is forced to
                                     // false, except for users on AUPVersion1 whose value is stored
                                     // as sent.
-                                    if (IntUserPresenceServices.Instance.AgentFeaturesEnabled || version == AUPVersion.AUPVersion1)
+                                    if (IntUserPresenceServices.Instance.AgentFeaturesEnabled || version == AUPVersion.Version1)
                                         m_directoryObject.AgentEnabled = value.AgentEnabled;
                                     else
                                         m_directoryObject.AgentEnabled = false;
@@ -207,9 +205,9 @@ namespace CALBEREL.Atlas.UserPresence
                                     this.m_userName, this.m_directoryObject.AwayAutoEnabled, this.m_directoryObject.AwayAutoMinutes, value.AwayAutoEnabled, value.AwayAutoMinutes, awayDefPat.ToString(), value.AwayDefaultPattern.ToString()
                                 }));
                                
-                                if ((readonlyMask & AUPUserConfigData.Away) == 0)
+                                if ((readonlyMask & AUPUserConfigData.AwayData) == 0)
                                 {
-                                    if (IntUserPresenceServices.Instance.AwayFeaturesEnabled || version == AUPVersion.AUPVersion1)
+                                    if (IntUserPresenceServices.Instance.AwayFeaturesEnabled || version == AUPVersion.Version1)
                                         m_directoryObject.AwayAutoEnabled = value.AwayAutoEnabled;
                                     else
                                         m_directoryObject.AwayAutoEnabled = false;
@@ -246,7 +244,7 @@ namespace CALBEREL.Atlas.UserPresence
                                     this.m_userName, this.m_directoryObject.SignedOnAutoEnabled, value.SignedOnAutoEnabled, sonDefPat.ToString(), value.SignedOnDefaultPattern.ToString()
                                 }));
                                
-                                if ((readonlyMask & AUPUserConfigData.SignedOn) == 0)
+                                if ((readonlyMask & AUPUserConfigData.SignedOnData) == 0)
                                 {
                                     m_directoryObject.SignedOnAutoEnabled = value.SignedOnAutoEnabled;
                                     if (!value.SignedOnDefaultPattern.IsEmptyGuid)
@@ -275,7 +273,7 @@ namespace CALBEREL.Atlas.UserPresence
                                     this.m_userName, this.m_directoryObject.SignedOffAutoEnabled, value.SignedOffAutoEnabled, sofDefPat.ToString(), value.SignedOffDefaultPattern.ToString()
                                 }));
                                
-                                if ((readonlyMask & AUPUserConfigData.SignedOff) == 0)
+                                if ((readonlyMask & AUPUserConfigData.SignedOffData) == 0)
                                 {
                                     m_directoryObject.SignedOffAutoEnabled = value.SignedOffAutoEnabled;
                                     if (!value.SignedOffDefaultPattern.IsEmptyGuid)
@@ -314,7 +312,7 @@ namespace CALBEREL.Atlas.UserPresence
                                 // GroupWare settings stay writable while no default pattern has
                                 // been stored yet, even when the group is marked read-only, so a
                                 // first-time setup is not refused.
-                                if ((this.m_directoryObject.GroupWareDefaultPattern.IsEmptyGuid || ((readonlyMask & AUPUserConfigData.GroupWare) == 0)))
+                                if ((this.m_directoryObject.GroupWareDefaultPattern.IsEmptyGuid || ((readonlyMask & AUPUserConfigData.GroupWareData) == 0)))
                                 {
                                     m_directoryObject.GroupWareAutoEnabled = value.GroupWareAutoEnabled;
                                     m_directoryObject.GroupWareSyncDays = value.GroupWareSyncDays;
@@ -340,10 +338,12 @@ namespace CALBEREL.Atlas.UserPresence
                                     throw new AUPAccessDeniedException(ResX.Ids_AUPUserConfigModifyDeniedExceptionObj(this.m_userName));
                                 }
                             }
-                            // The Outlook 365 connection values are copied only when the local
-                            // sync type changes; edits to the app id, secret, tenant or redirect
-                            // URL with an unchanged type are not saved.
-                            if (this.m_directoryObject.GroupWareLocalSyncType != value.GroupWareLocalSyncType)
+                            if (this.m_directoryObject.GroupWareLocalSyncType != value.GroupWareLocalSyncType ||
+                                this.m_directoryObject.GroupWareOutlook365AppId != value.GroupWareOutlook365AppId ||
+                                this.m_directoryObject.GroupWareOutlook365AppName != value.GroupWareOutlook365AppName ||
+                                this.m_directoryObject.GroupWareOutlook365ClientSecret != value.GroupWareOutlook365ClientSecret ||
+                                this.m_directoryObject.GroupWareOutlook365Tenant != value.GroupWareOutlook365Tenant ||
+                                this.m_directoryObject.GroupWareOutlook365RedirectUrl != value.GroupWareOutlook365RedirectUrl)
                             {
                                 m_directoryObject.GroupWareLocalSyncType = value.GroupWareLocalSyncType;
                                 m_directoryObject.GroupWareOutlook365AppId = value.GroupWareOutlook365AppId;
@@ -361,7 +361,7 @@ namespace CALBEREL.Atlas.UserPresence
                                 {
                                     this.m_userName, m_directoryObject.SkypeForBusinessSyncType.ToString(), m_directoryObject.SkypeForBusinessPresenceSyncMethodByServer.ToString(), m_directoryObject.SkypeForBusinessPresenceSyncOneWay.ToString(), value.SkypeForBusinessSyncType.ToString(), value.SkypeForBusinessPresenceSyncMethodByServer.ToString(), value.SkypeForBusinessPresenceSyncOneWay.ToString()
                                 }));
-                                if ((readonlyMask & AUPUserConfigData.SkypeForBusiness) == 0)
+                                if ((readonlyMask & AUPUserConfigData.SkypeForBusinessData) == 0)
                                 {
                                     m_directoryObject.SkypeForBusinessSyncType = value.SkypeForBusinessSyncType;
                                     m_directoryObject.SkypeForBusinessPresenceSyncMethodByServer = value.SkypeForBusinessPresenceSyncMethodByServer;
@@ -377,7 +377,7 @@ namespace CALBEREL.Atlas.UserPresence
                             if (this.m_directoryObject.MsTeamsSyncType != value.MsTeamsSyncType ||
                                 this.m_directoryObject.MsTeamsRememberAccount != value.MsTeamsRememberAccount)
                             {
-                                if ((readonlyMask & AUPUserConfigData.MsTeams) == 0)
+                                if ((readonlyMask & AUPUserConfigData.MsTeamsData) == 0)
                                 {
                                     m_directoryObject.MsTeamsSyncType = value.MsTeamsSyncType;
                                     m_directoryObject.MsTeamsRememberAccount = value.MsTeamsRememberAccount;
@@ -391,7 +391,7 @@ namespace CALBEREL.Atlas.UserPresence
                             // Microphone sync values are assigned on every pass without comparing
                             // first, so a read-only mask for this group refuses every set, even
                             // one that changes nothing.
-                            if ((readonlyMask & AUPUserConfigData.MicrophoneUsageSync) == 0)
+                            if ((readonlyMask & AUPUserConfigData.MicrophoneUsageSyncData) == 0)
                             {
                                 m_directoryObject.MicrophoneUsageSyncEnabled = value.MicrophoneUsageSyncEnabled;
                                 m_directoryObject.MicrophoneUsageSyncWhitelist = value.MicrophoneUsageSyncWhitelist;

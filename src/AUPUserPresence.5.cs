@@ -7,12 +7,9 @@ using System.Linq;
 using System.Text;
 
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Administration;
 using CALBEREL.Atlas.Configuration;
-using CALBEREL.Atlas.Notification;
 using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.Security;
-using CALBEREL.Atlas.Tracing;
 using CALBEREL.Atlas.License;
 
 namespace CALBEREL.Atlas.UserPresence
@@ -606,7 +603,7 @@ namespace CALBEREL.Atlas.UserPresence
 						{
 							// Conference setup data is never carried over from the previous
 							// appointment.
-							case (AUPSetupConference.IdentifierConst):
+							case (AUPConference.IdentifierConst):
 								continue;
 
 							// Company status text from the previous appointment always overwrites

@@ -1,24 +1,7 @@
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Client;
-using CALBEREL.Atlas.Client.Duty;
-using CALBEREL.Atlas.Client.Duty.Data;
-using CALBEREL.Atlas.Client.Duty.Data.Enum;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.PersistenceManager.DataHandling.DataReader;
 using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.Security;
-using CALBEREL.Atlas.UMS.ClientPresence;
-using CALBEREL.Atlas.UMS.ClientPresence.Duty.IPCC;
-using CALBEREL.Atlas.UMS.Presence;
-using CALBEREL.Atlas.UMS.Presence.Duty;
-using CALBEREL.Atlas.UserPresence.AgentState;
-using CALBEREL.Atlas.UserPresence.CallForwarding;
-using CALBEREL.Atlas.UserPresence.DoNotDisturb;
-using CALBEREL.Atlas.UserPresence.IntDTMDevice;
-using CALBEREL.Atlas.UserPresence.ProactiveHistory;
-using CALBEREL.Atlas.UserPresence.SetupConference;
-using CALBEREL.Atlas.UserPresence.TeamStatus;
-using CALBEREL.Changepoint.XPPalExt;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,8 +9,6 @@ using System.Data;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using TelephonyServer;
-using UMSCltAdm = CALBEREL.Atlas.UMS.Presence.VolatileProperties.UMSCltAdm;
 
 
 namespace CALBEREL.Atlas.UserPresence
@@ -399,7 +380,7 @@ namespace CALBEREL.Atlas.UserPresence
                 Hashtable appointmentInfo = new Hashtable();
                 // Only public appointments count as not confidential; every other confidentiality
                 // level limits what the viewer may see.
-                bool isNotConfidential = (a_appointment.Confidentiality == AUPAppointmentConfidentiality.Public);
+                bool isNotConfidential = (a_appointment.Confidentiality == AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PUBLIC);
 
                 // Set the appointment infos...
                 AUPAppointmentStatus statusToUse = null;

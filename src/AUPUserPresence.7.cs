@@ -36,7 +36,7 @@ namespace CALBEREL.Atlas.UserPresence
 					UserPresence.DBServices.DeleteDataStateFromDB(m_userGuid);
 
 					// Create new app for user presence
-					AUPAppointmentStatus appStatus = IntUserPresenceServices.Instance.FindStatus(AUPStatusFlags.SignedOff);
+					AUPAppointmentStatus appStatus = IntUserPresenceServices.Instance.FindStatus(AUPStatusFlags.IsStdSignedOff);
 					IntAppointment app = new IntAppointment();
 					app.StatusGuid = appStatus.StatusGuid;
 					app.SetPatternName(appStatus.GetName(IntUserPresenceServices.Instance.DefaultLanguage));
@@ -212,15 +212,15 @@ namespace CALBEREL.Atlas.UserPresence
 						// Each section below is copied from the template when forced, when the
 						// section is read-only and the template resets admin config, or when the
 						// template marks it changed.
-						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.Agent) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.Agent) > 0)
+						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.AgentData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.AgentData) > 0)
 						{
-							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting Agent settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.Agent: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.Agent: {4}\r\nCurrent AgentEnabled: {5}\r\nNew AgentEnabled: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.Agent), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.Agent), m_directoryObject.AgentEnabled, currentConfig.AgentEnabled));
+							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting Agent settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.Agent: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.Agent: {4}\r\nCurrent AgentEnabled: {5}\r\nNew AgentEnabled: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.AgentData), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.AgentData), m_directoryObject.AgentEnabled, currentConfig.AgentEnabled));
 							m_directoryObject.AgentEnabled = currentConfig.AgentEnabled;
 						}
 
-						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.Away) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.Away) > 0)
+						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.AwayData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.AwayData) > 0)
 						{
-							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting Away settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.Away: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.Away: {4}\r\nCurrent AwayAutoEnabled: {5}\r\nCurrent AwayAutoMinutes: {6}\r\nNew AwayAutoEnabled: {7}\r\nNew AwayAutoMinutes: {8}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.Away), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.Away), m_directoryObject.AwayAutoEnabled, m_directoryObject.AwayAutoMinutes, currentConfig.AwayAutoEnabled, currentConfig.AwayAutoMinutes));
+							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting Away settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.Away: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.Away: {4}\r\nCurrent AwayAutoEnabled: {5}\r\nCurrent AwayAutoMinutes: {6}\r\nNew AwayAutoEnabled: {7}\r\nNew AwayAutoMinutes: {8}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.AwayData), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.AwayData), m_directoryObject.AwayAutoEnabled, m_directoryObject.AwayAutoMinutes, currentConfig.AwayAutoEnabled, currentConfig.AwayAutoMinutes));
 							m_directoryObject.AwayAutoEnabled = currentConfig.AwayAutoEnabled;
 							m_directoryObject.AwayAutoMinutes = currentConfig.AwayAutoMinutes;
 							m_directoryObject.AwayFlags = currentConfig.AwayFlags;
@@ -236,9 +236,9 @@ namespace CALBEREL.Atlas.UserPresence
                             SetDefaultAdminPattern(IntUserPresenceServices.Instance.StdAwayStatusGuid, currentConfig.AwayDefaultPattern);
                         }
 
-						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.SignedOn) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.SignedOn) > 0)
+						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.SignedOnData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.SignedOnData) > 0)
 						{
-							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting SignedOn settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.SignedOn: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.SignedOn: {4}\r\nCurrent SignedOnAutoEnabled: {5}\r\nNew SignedOnAutoEnabled: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.SignedOn), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.SignedOn), m_directoryObject.SignedOnAutoEnabled, currentConfig.SignedOnAutoEnabled));
+							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting SignedOn settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.SignedOn: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.SignedOn: {4}\r\nCurrent SignedOnAutoEnabled: {5}\r\nNew SignedOnAutoEnabled: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.SignedOnData), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.SignedOnData), m_directoryObject.SignedOnAutoEnabled, currentConfig.SignedOnAutoEnabled));
 							m_directoryObject.SignedOnAutoEnabled = currentConfig.SignedOnAutoEnabled;
 
 							SetDefaultAdminPattern(IntUserPresenceServices.Instance.StdSignedOnStatusGuid, currentConfig.SignedOnDefaultPattern);
@@ -250,9 +250,9 @@ namespace CALBEREL.Atlas.UserPresence
                             SetDefaultAdminPattern(IntUserPresenceServices.Instance.StdSignedOnStatusGuid, currentConfig.SignedOnDefaultPattern);
                         }
 
-						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.SignedOff) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.SignedOff) > 0)
+						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.SignedOffData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.SignedOffData) > 0)
 						{
-							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting SignedOff settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.SignedOff: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.SignedOff: {4}\r\nCurrent SignedOffAutoEnabled: {5}\r\nNew SignedOffAutoEnabled: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.SignedOff), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.SignedOff), m_directoryObject.SignedOffAutoEnabled, currentConfig.SignedOffAutoEnabled));
+							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting SignedOff settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.SignedOff: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.SignedOff: {4}\r\nCurrent SignedOffAutoEnabled: {5}\r\nNew SignedOffAutoEnabled: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.SignedOffData), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.SignedOffData), m_directoryObject.SignedOffAutoEnabled, currentConfig.SignedOffAutoEnabled));
 							m_directoryObject.SignedOffAutoEnabled = currentConfig.SignedOffAutoEnabled;
 
 							SetDefaultAdminPattern(IntUserPresenceServices.Instance.StdSignedOffStatusGuid, currentConfig.SignedOffDefaultPattern);
@@ -265,9 +265,9 @@ namespace CALBEREL.Atlas.UserPresence
                         }
 
 
-						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.GroupWare) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.GroupWare) > 0)
+						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.GroupWareData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.GroupWareData) > 0)
 						{
-							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting GroupWare settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.GroupWare: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.GroupWare: {4}\r\nCurrent GroupWareAutoEnabled: {5}\r\nCurrent GroupWareSyncDays: {6}\r\nCurrent GroupWareAutoEnabled: {7}\r\nNew GroupWareAutoEnabled: {8}\r\nNew GroupWareSyncDays: {9}\r\nNew GroupWareAutoEnabled: {10}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.GroupWare), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.GroupWare), m_directoryObject.GroupWareAutoEnabled, m_directoryObject.GroupWareSyncDays, m_directoryObject.GroupWareDefaultPattern.ToString(), currentConfig.GroupWareAutoEnabled, currentConfig.GroupWareSyncDays, currentConfig.GroupWareDefaultPattern.ToString()));
+							Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting GroupWare settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.GroupWare: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.GroupWare: {4}\r\nCurrent GroupWareAutoEnabled: {5}\r\nCurrent GroupWareSyncDays: {6}\r\nCurrent GroupWareAutoEnabled: {7}\r\nNew GroupWareAutoEnabled: {8}\r\nNew GroupWareSyncDays: {9}\r\nNew GroupWareAutoEnabled: {10}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.GroupWareData), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.GroupWareData), m_directoryObject.GroupWareAutoEnabled, m_directoryObject.GroupWareSyncDays, m_directoryObject.GroupWareDefaultPattern.ToString(), currentConfig.GroupWareAutoEnabled, currentConfig.GroupWareSyncDays, currentConfig.GroupWareDefaultPattern.ToString()));
 
 							m_directoryObject.GroupWareAutoEnabled = currentConfig.GroupWareAutoEnabled;
 							m_directoryObject.GroupWareSyncDays = currentConfig.GroupWareSyncDays;
@@ -343,9 +343,9 @@ namespace CALBEREL.Atlas.UserPresence
 							ret = true;
 						}
 
-						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.SkypeForBusiness) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.SkypeForBusiness) > 0)
+						if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.SkypeForBusinessData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.SkypeForBusinessData) > 0)
 						{
-        					Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting SkypeForBusinessSyncType settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.SkypeForBusiness: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.SkypeForBusiness: {4}\r\nCurrent SkypeForBusinessSyncType: {5}\r\nNew SkypeForBusinessSyncType: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.SkypeForBusiness), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.SkypeForBusiness), m_directoryObject.SkypeForBusinessSyncType, currentConfig.SkypeForBusinessSyncType));
+        					Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Setting SkypeForBusinessSyncType settings for {0}\r\nForceChange: {1}\r\nConfigTemplateData.SkypeForBusiness: {2}\r\nResetAdminConfig: {3}\r\nReadonlyMask.SkypeForBusiness: {4}\r\nCurrent SkypeForBusinessSyncType: {5}\r\nNew SkypeForBusinessSyncType: {6}", m_userName, a_forceChange, (changedFlags & AUPUserConfigData.SkypeForBusinessData), (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig), (currentConfig.ReadonlyMask & AUPUserConfigData.SkypeForBusinessData), m_directoryObject.SkypeForBusinessSyncType, currentConfig.SkypeForBusinessSyncType));
 							m_directoryObject.SkypeForBusinessSyncType = currentConfig.SkypeForBusinessSyncType;
 						}
 
@@ -361,7 +361,7 @@ namespace CALBEREL.Atlas.UserPresence
 							m_directoryObject.SkypeForBusinessPresenceSyncOneWay = currentConfig.SkypeForBusinessPresenceSyncOneWay;
 						}
 
-                        if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.MsTeams) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.MsTeams) > 0)
+                        if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.MsTeamsData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.AdminConfig) > 0) || (changedFlags & AUPUserConfigData.MsTeamsData) > 0)
                         {
                             m_directoryObject.MsTeamsSyncType = currentConfig.MsTeamsSyncType;
                             m_directoryObject.MsTeamsRememberAccount = currentConfig.MsTeamsRememberAccount;
@@ -369,7 +369,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 
                         // Microphone usage resets on MicrousageConfig instead of AdminConfig.
-                        if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.MicrophoneUsage) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.MicrousageConfig) > 0) || (changedFlags & AUPUserConfigData.MicrophoneUsage) > 0)
+                        if (a_forceChange || ((currentConfig.ReadonlyMask & AUPUserConfigData.MicrophoneUsageSyncData) > 0 && (a_template.ResetFlags & AUPTemplateResetFlags.MicrousageConfig) > 0) || (changedFlags & AUPUserConfigData.MicrophoneUsageSyncData) > 0)
                         {
                             m_directoryObject.MicrophoneUsageSyncEnabled = currentConfig.MicrophoneUsageSyncEnabled;
                             m_directoryObject.MicrophoneUsageSyncWhitelist = currentConfig.MicrophoneUsageSyncWhitelist;

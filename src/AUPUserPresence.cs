@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using CALBEREL.Atlas.Configuration;
 using CALBEREL.Atlas.Directory;
-using CALBEREL.Atlas.Diagnostics.Performance;
 using CALBEREL.Atlas.License;
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Log;
@@ -15,10 +14,7 @@ using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.UMS;
 using CALBEREL.Atlas.UserPresence;
-using CALBEREL.Atlas.UserPresence.Naming;
 using CALBEREL.Atlas.User;
-using CALBEREL.Atlas.UserInterface;
-using CALBEREL.Atlas.Caching;
 
 namespace CALBEREL.Atlas.UserPresence
 {
@@ -399,7 +395,7 @@ namespace CALBEREL.Atlas.UserPresence
                         // not clear away.
                         if (m_actualAppointment?.StatusGuid == IntUserPresenceServices.Instance.StdAwayStatusGuid && hadActiveWorkstationsBefore)
                         {
-                            awayGuidToBeDeleted = m_actualAppointment.Guid;
+                            awayGuidToBeDeleted = m_actualAppointment.AppointmentGuid;
                         }
                     }
                 }

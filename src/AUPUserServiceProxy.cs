@@ -54,7 +54,7 @@ namespace CALBEREL.Atlas.UserPresence
 		#region ATConnectionServerControlEvents
 		public bool OnInit(IATConnectionClientControl a_client)
 		{
-			if (Root.State != ATModuleState.modStarted)
+			if (Root.State != ATModuleState.Started)
 				return false;
 			return true;
 		}
@@ -78,33 +78,33 @@ namespace CALBEREL.Atlas.UserPresence
 			var service = GetService(a_user);
 			AUPAccessRights accessRights = 0;
 			if (service.UserGuid == ClientControl.User.UserGuid)
-				accessRights |= AUPAccessRights.SelfPresent;
+				accessRights |= AUPAccessRights.UserIsMe;
 			if (service.MayReadAppointment)
-				accessRights |= AUPAccessRights.ReadAppointment;
+				accessRights |= AUPAccessRights.MayReadAppointment;
 			if (service.MayCreateAppointment)
-				accessRights |= AUPAccessRights.CreateAppointment;
+				accessRights |= AUPAccessRights.MayCreateAppointment;
 			if (service.MayDeleteAppointment)
-				accessRights |= AUPAccessRights.DeleteAppointment;
+				accessRights |= AUPAccessRights.MayDeleteAppointment;
 			if (service.MayReadAppointmentPattern)
-				accessRights |= AUPAccessRights.ReadAppointmentPattern;
+				accessRights |= AUPAccessRights.MayReadAppointmentPattern;
 			if (service.MayCreateAppointmentPattern)
-				accessRights |= AUPAccessRights.CreateAppointmentPattern;
-			if (service.MayDeleteAppointment)
-				accessRights |= AUPAccessRights.DeleteAppointmentPattern;
+				accessRights |= AUPAccessRights.MayCreateAppointmentPattern;
+			if (service.MayDeleteAppointmentPattern)
+				accessRights |= AUPAccessRights.MayDeleteAppointmentPattern;
 			if (service.MaySetAppointmentData("CompanyStatusText"))
-				accessRights |= AUPAccessRights.StateMessageCompany;
+				accessRights |= AUPAccessRights.MayModifyCompanyStatusText;
 			if (service.MaySetAppointmentData("TeamStatusText"))
-				accessRights |= AUPAccessRights.StateMessageTeam;
+				accessRights |= AUPAccessRights.MayModifyTeamStatusText;
 			if (service.MaySetAppointmentData("CallForwarding"))
-				accessRights |= AUPAccessRights.Forwarding;
+				accessRights |= AUPAccessRights.MayModifyCallForwarding;
 			if (service.MaySetAppointmentData("AgentState"))
-				accessRights |= AUPAccessRights.AgentState;
+				accessRights |= AUPAccessRights.MayModifyAgentState;
 			if (service.MaySetAppointmentData("SetupConference"))
-				accessRights |= AUPAccessRights.SetupConference;
+				accessRights |= AUPAccessRights.MayModifySetupConference;
 			if (service.MayShowUserPicture)
-				accessRights |= AUPAccessRights.ShowUserPicture;
+				accessRights |= AUPAccessRights.MayShowUserPicture;
 			if (service.MayShowUserLocation)
-				accessRights |= AUPAccessRights.ShowUserLocation;
+				accessRights |= AUPAccessRights.MayShowUserLocation;
 
 			Dictionary<string, List<string>> appointmentDataCaps = new Dictionary<string, List<string>>();
 			var agentProvider = AUPAgentProvider.None;
@@ -119,7 +119,7 @@ namespace CALBEREL.Atlas.UserPresence
 				appointmentDataCaps.Add(dataCap, caps);
 			}
 
-			return new AUPUserCaps(service.AppointmentStatusList, service.Policy, accessRights, appointmentDataCaps, agentProvider, null);
+			return new AUPUserCaps(service.AppointmentStatusList, service.Policy, accessRights, appointmentDataCaps, agentProvider);
 		}
 
 		public Task<AUPUserCaps> GetUserCapsAsync(ATGuid a_user)

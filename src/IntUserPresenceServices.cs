@@ -8,21 +8,16 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using CALBEREL.Atlas.Resource;
-using CALBEREL.Atlas.Xml;
 using CALBEREL.Atlas.Data;
 using CALBEREL.Atlas.Data.MSSQL;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Permission;
 using CALBEREL.Atlas.Loader;
-using CALBEREL.Atlas.Directory.MSSQL;
-using CALBEREL.Atlas.Directory.Mapping.Searching;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.Cryptography;
 using System.Data.SqlClient;
 using System.Data;
 using Atlas.UMSSrv.UMSSrvManager;
 using static CALBEREL.Atlas.ClientConfig.CCHelper;
-using Services = CALBEREL.Atlas.ClientConfig.Server.Services;
 using System.Timers;
 
 namespace CALBEREL.Atlas.UserPresence {
@@ -207,6 +202,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 m_keepAliveTimer.Start();
             }
 
+            m_inService = true;
             CreateUserObjects(a_reassignTemplate, connection);
             CheckAndCreateLicenseForAll();
 
@@ -216,8 +212,6 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             m_licenseTimer.AutoReset = true;
             m_licenseTimer.Start();
             Log.Module.LOG_DEBUG("CALBEREL.Atlas.UserPresence.IntUserPresenceServices.Init", "m_licenseTimer started");
-
-            m_inService = true;
 
             m_initComplete = true;
         }
@@ -1770,7 +1764,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                             // create new event
                             AUPAgentState newEvent = currentEvent.Clone() as AUPAgentState;
                             newEvent.Enabled = true;
-                            newEvent.AgentStateAction = AUPAgentStateAction.AgentLogout;
+                            newEvent.AgentStateAction = AUPAgentStateAction.Logoff;
                             newEvent.AgentID = a_agentId ?? string.Empty;
                             newEvent.AgentPIN = a_agentPwd ?? string.Empty;
 
@@ -1803,7 +1797,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                             // create new event
                             AUPAgentState newEvent = currentEvent.Clone() as AUPAgentState;
                             newEvent.Enabled = true;
-                            newEvent.AgentStateAction = AUPAgentStateAction.AgentLogin;
+                            newEvent.AgentStateAction = AUPAgentStateAction.Login;
                             newEvent.AgentID = a_agentId ?? string.Empty;
                             newEvent.AgentPIN = a_agentPwd ?? string.Empty;
 
@@ -1831,7 +1825,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                             // create new event
                             AUPAgentState newEvent = currentEvent.Clone() as AUPAgentState;
                             newEvent.Enabled = true;
-                            newEvent.AgentStateAction = AUPAgentStateAction.AgentLogout;
+                            newEvent.AgentStateAction = AUPAgentStateAction.Logoff;
                             newEvent.AgentID = a_agentId ?? string.Empty;
                             newEvent.AgentPIN = a_agentPwd ?? string.Empty;
 
@@ -1863,7 +1857,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                 // create new event
                                 AUPAgentState newEvent = currentEvent.Clone() as AUPAgentState;
                                 newEvent.Enabled = true;
-                                newEvent.AgentStateAction = AUPAgentStateAction.AgentLogout;
+                                newEvent.AgentStateAction = AUPAgentStateAction.Logoff;
                                 newEvent.AgentID = a_agentId ?? string.Empty;
                                 newEvent.AgentPIN = a_agentPwd ?? string.Empty;
 

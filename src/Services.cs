@@ -1,12 +1,9 @@
-using CALBEREL.Atlas.Entity;
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Security;
-using CALBEREL.Atlas.ServiceManagement;
 using CALBEREL.Atlas.ClientConfig;
 using CALBEREL.Atlas.Template;
 using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.User.Language;
-using CALBEREL.Atlas.Setting;
 using CALBEREL.Atlas.UMS;
 
 

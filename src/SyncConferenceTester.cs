@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CALBEREL.Atlas.Entity;
 using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.User.ATUserServices;
 using CALBEREL.Atlas.Loader;

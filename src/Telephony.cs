@@ -11,8 +11,6 @@ using System.Runtime.CompilerServices;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.CallCenter;
-using CALBEREL.Atlas.CallCenter.API;
-using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.Security;

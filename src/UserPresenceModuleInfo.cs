@@ -1,7 +1,6 @@
 using System;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Data;
-using CALBEREL.Atlas.Foundation;
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.User.Language;

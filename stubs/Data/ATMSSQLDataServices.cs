@@ -1,7 +1,8 @@
 // Stand-in for the host platform's table creation on SQL Server (CALBEREL.Atlas.Data.MSSQL): builds the
-// CREATE TABLE statement from column descriptions and runs it on the given connection.
+// CREATE TABLE statement from column descriptions, runs it on the given connection and logs the new table.
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using CALBEREL.Atlas.Log;
 
 namespace CALBEREL.Atlas.Data.MSSQL
 {
@@ -44,6 +45,7 @@ namespace CALBEREL.Atlas.Data.MSSQL
             {
                 command.ExecuteNonQuery();
             }
+            new ATLoggingEx("Atlas", "Atlas.Data").LOG_INFO("ATMSSQLDataServices.CreateDatabaseTable", $"table {a_tableName} created");
         }
     }
 }

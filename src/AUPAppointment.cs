@@ -39,7 +39,7 @@ namespace CALBEREL.Atlas.UserPresence
 		private bool m_active = true;
 		private ATGuid m_statusGuid;
 		private ATGuid? m_creationUser;
-		private string m_originName;
+		private string m_originName = string.Empty;
 		private string m_originItemID;
 		private DateTime m_originModificationTimeUTC = DateTime.MinValue;
 		private string m_organizer;
@@ -50,6 +50,7 @@ namespace CALBEREL.Atlas.UserPresence
 			AppointmentGuid = ATGuid.NewGuid();
 			CreationDateUTC = DateTime.UtcNow;
 			ModificationDateUTC = CreationDateUTC;
+			FirstTimeActive = true;
 			IsDirty = true;
 		}
 
@@ -72,6 +73,7 @@ namespace CALBEREL.Atlas.UserPresence
 		public DateTime CreationDateUTC { get; protected set; }
 		public DateTime ModificationDateUTC { get; protected set; }
 		public bool HasKeepAlive { get; protected set; }
+		/// <summary>The appointment has not been current yet: its call forwarding and agent state are still to be applied.</summary>
 		public bool FirstTimeActive { get; protected set; }
 		/// <summary>Set by every change, cleared when the appointment is stored.</summary>
 		public bool IsDirty { get; protected set; }

@@ -2878,7 +2878,6 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             {
                 m_worker = new Thread(new ThreadStart(Worker));
                 m_worker.IsBackground = true;
-                m_worker.SetApartmentState(ApartmentState.MTA);
                 m_worker.Start();
             }
             m_resetEvent.Set();

@@ -154,7 +154,6 @@ namespace CALBEREL.Atlas.UserPresence
                     {
                         m_worker = new System.Threading.Thread(Worker);
                         m_worker.IsBackground = true;
-                        m_worker.SetApartmentState(System.Threading.ApartmentState.MTA);
                         m_worker.Start();
                     }
                     m_workerHasData.Set();

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using CALBEREL.Atlas.Data;
-using CALBEREL.Atlas.Extensions;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets;
 using CALBEREL.Atlas.UserPresence.CalendarDatabase.RecurrencePattern;
@@ -60,7 +59,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
             // Read-intensive --> use a transaction to allow dirty reads
             using (conn.StartDataAccess(a_bAllowDirtyReads: true))
             using (var sqlConn = conn.SqlConnection)
-            using (var ctx = new CalendarDbSyncContext(sqlConn, new SourceCalendarIdentifier_t(), a_IsolationLevel: System.Data.IsolationLevel.ReadCommitted))
+            using (var ctx = new CalendarDbSyncContext(sqlConn, new SourceCalendarIdentifier_t(), a_isoLevel: System.Data.IsolationLevel.ReadCommitted))
             {
                 var sw = Stopwatch.StartNew();
                 // The query receives the clamped now value. Rows are then further filtered in
@@ -81,8 +80,8 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                             var appDef = AUPCalendarDbClientImpl.LoadAppointmentDefinition(
                                 ctx, 
                                 dbAppointment, 
-                                isOrganizer: false, // not needed
-                                loadRecurrenceExceptions: true);
+                                a_loadMemberList: false, // members not needed
+                                a_loadExceptions: true);
 
                             // Only definitions with a meeting guid and an accepted response are
                             // expanded. Each instance is checked again below, because a changed
@@ -229,7 +228,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
             // Read-intensive --> use a transaction to allow dirty reads
             using (conn.StartDataAccess(a_bAllowDirtyReads: true))
             using (var sqlConn = conn.SqlConnection)
-            using (var ctx = new CalendarDbSyncContext(sqlConn, new SourceCalendarIdentifier_t(), a_IsolationLevel: System.Data.IsolationLevel.ReadCommitted))
+            using (var ctx = new CalendarDbSyncContext(sqlConn, new SourceCalendarIdentifier_t(), a_isoLevel: System.Data.IsolationLevel.ReadCommitted))
             {
                 var sw = Stopwatch.StartNew();
                 // Rows are selected by meeting guid and the clamped now value. Accepted state and
@@ -256,8 +255,8 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         var appDef = AUPCalendarDbClientImpl.LoadAppointmentDefinition(
                             ctx,
                             dbAppointment,
-                            isOrganizer: true, // we need the organizer guid
-                            loadRecurrenceExceptions: true);
+                            a_loadMemberList: true, // the instances carry the meeting's members
+                            a_loadExceptions: true);
 
                         // The definition must belong to the requested meeting and be accepted.
                         // Instances are filtered again in the loop.
@@ -411,7 +410,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
             // Read-intensive --> use a transaction to allow dirty reads
             using (conn.StartDataAccess(a_bAllowDirtyReads: true))
             using (var sqlConn = conn.SqlConnection)
-            using (var ctx = new CalendarDbSyncContext(sqlConn, new SourceCalendarIdentifier_t(), a_IsolationLevel: System.Data.IsolationLevel.ReadCommitted))
+            using (var ctx = new CalendarDbSyncContext(sqlConn, new SourceCalendarIdentifier_t(), a_isoLevel: System.Data.IsolationLevel.ReadCommitted))
             {
                 var sw = Stopwatch.StartNew();
                 using (CalendarDataSetV01.CalendarAppointmentDefinitionDataTable dbAppointmentDefinitionsTable = ctx.Adapter_AppointmentDefinitions.GetDataByIsMeeting2(a_utcNow))
@@ -429,8 +428,8 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                             var appDef = AUPCalendarDbClientImpl.LoadAppointmentDefinition(
                                 ctx,
                                 dbAppointment,
-                                isOrganizer: true, // need organizer info for the appointment
-                                loadRecurrenceExceptions: true);
+                                a_loadMemberList: true, // the instances carry the meeting's members
+                                a_loadExceptions: true);
 
                             if (!appDef.ConferenceGuid.IsEmptyGuid && appDef.ResponseState == RESPONSE_STATE_ACCEPTED)
                             {
@@ -502,7 +501,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                                         {
                                             CalendarDefinitionKey = dbAppointment.DataSourceKey,
                                             CalendarAppointmentInstance = appointment,
-                                            OrganizerGuid = ATGuid.Parse(dbAppointment.Organizer),
+                                            OrganizerGuid = new ATGuid(dbAppointment.UserGuid),
                                             StartTime_utc = startTime_utc
                                         };
                                         result.Add(meetingData);

@@ -4,7 +4,7 @@ using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets;
 using CALBEREL.Atlas.UserPresence.CalendarDatabase.RecurrencePattern;
 using CALBEREL.Atlas.UserPresence.CalendarSync;
-using CALBEREL.Atlas.UserPresence.Services;
+using static CALBEREL.Atlas.UserPresence.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -874,7 +874,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
 
                 using (ATDataConnection.ATDataRunningAccess dataAccess = conn.StartDataAccess(enableTransactions: true))
                 using (SqlConnection connection = conn.SqlConnection)
-                using (CalendarDbSyncContext syncCtx = new CalendarDbSyncContext(connection, default, IsolationLevel.ReadCommitted))
+                using (CalendarDbSyncContext syncCtx = new CalendarDbSyncContext(connection, default(SourceCalendarIdentifier_t), IsolationLevel.ReadCommitted))
                 {
                     try
                     {

@@ -31,7 +31,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
         /// occurrence. An end of DateTime.MaxValue means the series never ends. Errors are logged
         /// and rethrown.
         /// </summary>
-        public static (DateTime, DateTime) CalculateUtcClipDateTimes(this CalendarSourceAppointment a_item
+        public static (DateTime StartClippedDateTime, DateTime EndClippedDateTime) CalculateUtcClipDateTimes(this CalendarSourceAppointment a_item
             , IDictionary<CalendarType_t, Calendar> a_CalendarCache = null
             , IDictionary<string, TimeZoneInfo> a_TimezoneCache = null
             , ATGuid? a_userGuid = null)

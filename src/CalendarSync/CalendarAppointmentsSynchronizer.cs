@@ -1,4 +1,3 @@
-using CALBEREL.Atlas.Cache;
 using CALBEREL.Atlas.UserPresence;
 using System;
 using System.Collections.Generic;
@@ -94,7 +93,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                     // deleted.
                     if (olAppointment == null)
                     {
-                        data.DeletedAppointments.Add(xpAppointment.Guid);
+                        data.DeletedAppointments.Add(xpAppointment.AppointmentGuid);
 
 
                     }
@@ -165,7 +164,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 if (!olAppointment.Matched)
                 {
                     SynchronizerAppointmentType patternType = hasPatternOrConferenceGuid(olAppointment);
-                    if (patternType != SynchronizerAppointmentType.Unknown)
+                    if (patternType != SynchronizerAppointmentType.None)
                     {
                         Log.CalendarSync.TRACE("NEW: Subject={0} From={1} To={2}", new object[] { olAppointment.Subject, olAppointment.StartTime, olAppointment.EndTime });
 
@@ -207,8 +206,8 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                         // appointment through the time comparison above.
                         newAppointment.OriginModificationTimeUTC = olAppointment.LastModificationTime;
                         newAppointment.Confidentiality = olAppointment.IsPrivate
-                                                             ? AUPAppointmentConfidentiality.IsPrivate
-                                                             : AUPAppointmentConfidentiality.IsPublic;
+                                                             ? AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PRIVATE
+                                                             : AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PUBLIC;
                         newAppointment.Priority =
                             AUPAppointmentPriority.User;
                         newAppointment.Location = olAppointment.Location;
@@ -360,7 +359,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                     if (olAppointment == null)
                     {
                         //delete appointment
-                        data.DeletedAppointments.Add(xpAppointment.Guid);
+                        data.DeletedAppointments.Add(xpAppointment.AppointmentGuid);
 
 
                     }

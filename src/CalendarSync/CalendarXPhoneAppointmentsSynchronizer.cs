@@ -72,7 +72,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                     if ((null == olAppointment))
                     {
                         ////Termin nicht mehr in Outlook -> zu Löschen vormerken
-                        returnVal.DeletedAppointments.Add(m_list[i].Guid);
+                        returnVal.DeletedAppointments.Add(m_list[i].AppointmentGuid);
                         continue;
                     }
 
@@ -151,7 +151,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
                     // Entries with neither a pattern nor a conference link are not added; they
                     // only set the invalid pattern flag.
-                    if (SynchronizerAppointmentType.Unknown != syncType)
+                    if (SynchronizerAppointmentType.None != syncType)
                     {
                         ////Neuer Termin
                         Log.CalendarSync.TRACE("NEW: Subject={0} From={1} To={2}", new object[]
@@ -185,7 +185,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
                         ap.CreationUser = m_userPresence.UserGuid;
                         ap.OriginModificationTimeUTC = olAppointment.LastModificationTime;
-                        ap.Confidentiality = olAppointment.IsPrivate == true ? AUPAppointmentConfidentiality.Private : AUPAppointmentConfidentiality.Public;
+                        ap.Confidentiality = olAppointment.IsPrivate == true ? AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PRIVATE : AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PUBLIC;
                         ap.Priority = AUPAppointmentPriority.Default;
 
                         ap.Location = olAppointment.Location;
@@ -325,7 +325,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                     if ((null == olAppointment))
                     {
                         ////Termin nicht mehr in Outlook -> zu Löschen vormerken
-                        returnVal.DeletedAppointments.Add(m_list[i].Guid);
+                        returnVal.DeletedAppointments.Add(m_list[i].AppointmentGuid);
                         continue;
                     }
 

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using CALBEREL.Atlas.Exceptions;  // for ATException
 using CALBEREL.Atlas.Log;
 using System.Runtime.CompilerServices;
-using CALBEREL.Atlas.UserPresence.Exceptions;  // for CTIUPExceptionMail
 
 //----------------------------------------------------------------------------
 /// <summary>
@@ -85,14 +83,14 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         {
           string valueGuid = appointmentPattern.AppointmentPatternGuid.ToString();
           AUPAppointmentStatus status = m_userPresence.AppointmentStatusList[appointmentPattern.StatusGuid];
-          bool bIsHidden = (status.Flags & AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_HIDDEN) == AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_HIDDEN;
-          bool bIsDoNotDisturb = (status.Flags & AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_DONOTDISTURB) == AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_DONOTDISTURB;
-          bool bIsBackHome = (status.Flags & AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_BACKHOME) == AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_BACKHOME;
+          bool bIsHidden = (status.Flags & AUPStatusFlags.AUP_APPOINTMENTSTATUS_HIDDEN) == AUPStatusFlags.AUP_APPOINTMENTSTATUS_HIDDEN;
+          bool bIsDoNotDisturb = (status.Flags & AUPStatusFlags.AUP_APPOINTMENTSTATUS_DONOTDISTURB) == AUPStatusFlags.AUP_APPOINTMENTSTATUS_DONOTDISTURB;
+          bool bIsBackHome = (status.Flags & AUPStatusFlags.AUP_APPOINTMENTSTATUS_BACKHOME) == AUPStatusFlags.AUP_APPOINTMENTSTATUS_BACKHOME;
 
           // A pattern is usable only if its status carries neither HIDDEN nor DONOTDISTURB;
           // BACKHOME alone does not exclude it. Only usable names go into the returned list, and
           // ignored ones appear only in the debug log.
-          if ((status.Flags & (AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_HIDDEN | AUPAppointmentFlags.AUP_APPOINTMENTSTATUS_DONOTDISTURB)) == 0)
+          if ((status.Flags & (AUPStatusFlags.AUP_APPOINTMENTSTATUS_HIDDEN | AUPStatusFlags.AUP_APPOINTMENTSTATUS_DONOTDISTURB)) == 0)
           {
             patternList.AppendLine("Use:  " + appointmentPattern.Name + " " + appointmentPattern.AppointmentPatternGuid.ToString());
             patternsFromUP.Add(appointmentPattern.Name);
@@ -164,7 +162,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
           aupAppointment.Confidentiality = (olAppointment.IsPrivate) ? AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PRIVATE : AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PUBLIC;
 
         // Priority is reset to normal on every update rather than taken from the calendar entry.
-        aupAppointment.Priority = AUPAppointmentPriority.AUP_PRIORITY_NORMAL;  // set default priority
+        aupAppointment.Priority = AUPAppointmentPriority.Default;  // set default priority
         aupAppointment.Location = olAppointment.Location;
 
         // Falls back to the organizer's e-mail when no display name is present; creation in
@@ -333,7 +331,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
  
                 aupAppointment.Confidentiality = (olAppointment.IsPrivate) ? AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PRIVATE : AUPAppointmentConfidentiality.AUP_CONFIDENTIALITY_PUBLIC;
 
-              aupAppointment.Priority = AUPAppointmentPriority.AUP_PRIORITY_NORMAL;  // set default priority
+              aupAppointment.Priority = AUPAppointmentPriority.Default;  // set default priority
               aupAppointment.Location = olAppointment.Location;
 
               string organizerName = olAppointment.OrganizerName;
@@ -841,7 +839,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
       {
         // Nothing is built or written unless debug logging is enabled, which keeps the per-entry
         // ToString calls off the normal path.
-        if (Log.CalendarSync.IsLogEnabled(ATLogLevel.LEVELMASK_DEBUG))
+        if (Log.CalendarSync.IsLogEnabled(ATLogLevel.Debug))
         {
           if (null == a_aupAppointments)
           {
@@ -922,7 +920,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
       }
       catch (Exception e)
       {
-        Log.CalendarSync.LOG_WARNING(ATLogEventType.LOGEVENTTYPE_WARNING, "logAUPAppointments", e.Message + e.StackTrace);
+        Log.CalendarSync.LOG_WARNING(ATLogEventType.Warning, "logAUPAppointments", e.Message + e.StackTrace);
       }
     }
 
@@ -935,7 +933,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
     {
       try
       {
-        if (Log.CalendarSync.IsLogEnabled(ATLogLevel.LEVELMASK_DEBUG))
+        if (Log.CalendarSync.IsLogEnabled(ATLogLevel.Debug))
         {
           if (null == a_outlookAppointments)
           {
@@ -1186,7 +1184,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
       IATLoggingEx logger = getLogger(a_logger);
       string funcInfo = getLogSource(a_fileName, a_function, a_lineNumber);
 
-      logger.LOG_WARNING(ATLogEventType.LOGEVENTTYPE_WARNING, funcInfo, ex);
+      logger.LOG_WARNING(ATLogEventType.Warning, funcInfo, ex);
     }
     protected static void logError(
                                IATLoggingEx a_logger,
@@ -1204,7 +1202,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
       // Errors are logged with the application event type, while the warning helpers use the
       // warning event type.
-      logger.LOG_ERROR(ATLogEventType.LOGEVENTTYPE_APPLICATION, funcInfo, ex);
+      logger.LOG_ERROR(ATLogEventType.Event, funcInfo, ex);
     }
     //-------------------------------------------------------------------------
     #endregion  // protectedmethods

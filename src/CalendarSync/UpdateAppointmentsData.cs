@@ -35,8 +35,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
             result.AppendLine("Added or Updated Appointments:");
             foreach (AUPAppointment app in this.AddOrUpdatedAppointments)
             {
-                // ToFlatString is formatted through its ToString result.
-                result.AppendFormat("   Appointment: {0} OriginItemID: {1}", app.ToFlatString, app.OriginItemID);
+                result.AppendFormat("   Appointment: {0} OriginItemID: {1}", app.ToFlatString(), app.OriginItemID);
                 result.AppendLine();
             }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.User;
-using CALBEREL.Atlas.UserPresence.ClientAPI;
 using CALBEREL.Atlas.UserPresence;
 
 using CALBEREL.Atlas.Mapi;
@@ -421,7 +420,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 {
                     AUPAppointmentStatus status = a_userPresence.AppointmentStatusList[pattern.StatusGuid];
 
-                    if ((status.Flags & (AUPStatusFlag.GroupWareSync | AUPStatusFlag.PermNoSet)) == 0)
+                    if ((status.Flags & (AUPStatusFlags.GroupWareSync | AUPStatusFlags.PermNoSet)) == 0)
                     {
                         resultList.Add(pattern.Name);
                         UserPresence.Log.CalendarSync.LOG_DEBUGHIGH("CategorySync.GetAppointmentPatternList()",

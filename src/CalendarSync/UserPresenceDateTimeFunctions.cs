@@ -1,6 +1,4 @@
 using System;
-using CALBEREL.Atlas.UserPresence.ClientAPIDTO;
-using CALBEREL.Atlas.Keys;
 
 namespace CALBEREL.Atlas.UserPresence.CalendarSync
 {

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.UserPresence.ClientAPIDTO;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.UserPresence;
-using CALBEREL.Atlas.UserPresence.ClientAPI;
 using CALBEREL.Atlas.Dictionary;
 using CALBEREL.Atlas.Log;
 
@@ -243,9 +241,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 }
             }         
 
-            // Only the conference GUIDs are logged, one per line; the count of conferences is
-            // computed but does not appear in the message.
-            string   logMsg = String.Format("{0} Outlook appointment data entries received for {1}, conferences {2}", nCnt, userGuid, sb.ToString());
+            string   logMsg = String.Format("{0} Outlook appointment data entries received for {1}, conferences {2}{3}{4}", nCnt, userGuid, conferenceCnt, Environment.NewLine, sb.ToString());
             return logMsg;
         }
         private static string getLogClass(string a_function)

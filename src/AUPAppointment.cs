@@ -54,9 +54,10 @@ namespace CALBEREL.Atlas.UserPresence
 			IsDirty = true;
 		}
 
-		/// <summary>An appointment with the pattern's status, name, confidentiality and data items.</summary>
+		/// <summary>An appointment of the pattern's owner with the pattern's status, name, confidentiality and data items.</summary>
 		public AUPAppointment(AUPAppointmentPattern a_pattern, AUPPeriod a_validityPeriod) : this()
 		{
+			OwnerGuid = a_pattern.OwnerGuid;
 			m_validityPeriod = a_validityPeriod;
 			m_statusGuid = a_pattern.StatusGuid;
 			PatternName = a_pattern.Name;

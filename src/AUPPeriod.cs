@@ -11,7 +11,7 @@ namespace CALBEREL.Atlas.UserPresence
 	}
 
 	/// <summary>
-	/// Validity time of an appointment: from StartTime (included) to EndTime (excluded). An end of
+	/// Validity time of an appointment: from StartTime to EndTime, both included. An end of
 	/// DateTime.MaxValue means the period never ends.
 	/// </summary>
 	[Serializable]
@@ -28,7 +28,7 @@ namespace CALBEREL.Atlas.UserPresence
 
 		public bool IsUnlimited => EndTime == DateTime.MaxValue;
 
-		public bool IsDateIncluded(DateTime a_dateTime) => StartTime <= a_dateTime && a_dateTime < EndTime;
+		public bool IsDateIncluded(DateTime a_dateTime) => StartTime <= a_dateTime && a_dateTime <= EndTime;
 
 		/// <summary>A shorter period is more specific than a longer one.</summary>
 		public bool IsMoreSpecificAs(AUPPeriod a_other) => (EndTime - StartTime) < (a_other.EndTime - a_other.StartTime);

@@ -1,0 +1,85 @@
+using System;
+using System.Linq;
+using CALBEREL.Atlas;
+using CALBEREL.Atlas.Connection;
+using CALBEREL.Atlas.Data;
+using CALBEREL.Atlas.Security;
+using CALBEREL.Atlas.UserPresence;
+using Xunit;
+
+namespace UserPresence.Tests
+{
+    /// <summary>J1-J5: the host loads, starts, stops and restarts the module.</summary>
+    public class ModuleLifecycleTests
+    {
+        [Fact]
+        public void InitRegistersTheContractsAndTheSecuredClass()
+        {
+            using var module = new StartedModule();
+            ATSecurityAccessToken token = ATSecurityAccessToken.CreateUserToken(module.AddUser());
+
+            using (var client = ATConnectionHost.Connect<IAUPClientContract>(token))
+                Assert.NotNull(client);
+            using (var service = ATConnectionHost.Connect<IAUPUserServiceContract>(token))
+                Assert.NotNull(service);
+            Assert.Contains("Appointment.RightCreate", ATSecurityManager.Instance.GetRightAttributes(typeof(AUPDirectoryObject)).Keys.Cast<string>());
+        }
+
+        [Fact]
+        public void StartCreatesTheTablesStoresTheStatusesAndReadsTheSettings()
+        {
+            using var module = new StartedModule();
+
+            Assert.Equal(7, ATDataServices.GetVersion("UserPresence.TablesVersionId"));
+            Assert.Equal(6, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('AppointmentStatusList', 'AppointmentPatterns', 'Appointments', 'AUPPatternsOrder', 'AUPDataState', 'AUPUserStatusList')"));
+            Assert.Equal(8, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentStatusList"));
+            Assert.Equal("Busy", module.Services.GetAppointmentStatus(module.Services.StdBookedStatusGuid).GetName("en"));
+            Assert.True(module.Services.KeepAliveInfo.Enabled);
+            Assert.Equal(TimeSpan.FromMinutes(1), module.Services.KeepAliveInfo.LifeTime);
+        }
+
+        [Fact]
+        public void TheDefaultLanguageIsSetOnlyOnce()
+        {
+            using var module = new StartedModule();
+            Assert.Equal(15, ATDataServices.GetVersion("UserPresence.ConfigLanguageSettings"));
+
+            module.Host.LanguageManager.DefaultLanguage = "de";
+            try
+            {
+                module.Module.Stop();
+                module.Module.Start();
+                var pattern = StartedModule.AsSystem(() => module.ConfigManager.CreateTemplate()).AdminPatterns[0];
+                Assert.Equal("Present", pattern.Name);
+            }
+            finally
+            {
+                module.Host.LanguageManager.DefaultLanguage = "en";
+            }
+        }
+
+        [Fact]
+        public void StopWithdrawsTheObjectsAndARestartLoadsTheUsersAgain()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            var client = ATConnectionHost.Connect<IAUPClientContract>(ATSecurityAccessToken.CreateUserToken(user), "PC1");
+            client.Interface.Attach(null, true, true);
+            StartedModule.AsSystem(() => module.Presence(user).AddAppointment(
+                module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddSeconds(1)), AUPAddAppointmentFlags.None));
+
+            module.Module.Stop();
+            Assert.Null(module.Module.GetObject("AUPUserPresenceServices"));
+            Assert.Null(module.Module.GetObject("AUPConfigManager"));
+            // the client was detached
+            Assert.Throws<InvalidOperationException>(() => client.Interface.GetCurrentAppointment());
+
+            // the meeting ends while the module is stopped; loading the user at start replaces it by signed off
+            System.Threading.Thread.Sleep(1500);
+            module.Module.Start();
+            Assert.True(StartedModule.WaitUntil(() => (int)TestDatabase.Scalar(
+                $"SELECT COUNT(*) FROM Appointments WHERE ownerGuid = '{user}' AND statusGuid = '{module.Services.StdSignedOffStatusGuid}'") == 1));
+            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM Appointments WHERE ownerGuid = '{user}' AND statusGuid = '{module.Services.StdBookedStatusGuid}'"));
+        }
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Collections;
+using System.Linq;
+using CALBEREL.Atlas;
+using CALBEREL.Atlas.UserPresence;
+using Xunit;
+
+namespace UserPresence.Tests
+{
+    /// <summary>J24-J27: presence templates and the users they apply to, through "AUPConfigManager".</summary>
+    public class TemplateTests
+    {
+        [Fact]
+        public void TemplatesAreSavedReadQueriedDuplicatedAndDeleted()
+        {
+            using var module = new StartedModule();
+            IAUPConfigManager manager = module.ConfigManager;
+            AUPUserPresenceTemplateSerial template = StartedModule.AsSystem(() => manager.CreateTemplate());
+            template.Name = "Sales " + Guid.NewGuid().ToString("N");
+            template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+            config.AwayAutoMinutes = 25;
+            template.SetUserConfig(config, mask);
+
+            ATGuid guid = StartedModule.AsSystem(() => manager.SaveTemplate(template));
+
+            AUPUserPresenceTemplateSerial read = StartedModule.AsSystem(() => manager.GetTemplate(guid, false));
+            read.GetUserConfig(out AUPUserConfig readConfig, out AUPUserConfigData readMask);
+            Assert.Equal((25, mask), (readConfig.AwayAutoMinutes, readMask));
+            Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{guid}'"));
+            Assert.Equal(guid, StartedModule.AsSystem(() => manager.QueryTemplates(AUPTemplateQueryParam.Name, template.Name)).Cast<AUPUserPresenceTemplateSerial>().Single().Guid);
+
+            ATGuid copy = StartedModule.AsSystem(() => ((AUPConfigManager)manager).TemplateDuplicate(guid, ATGuid.Empty));
+            Assert.NotEqual(guid, copy);
+            Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{copy}'"));
+
+            StartedModule.AsSystem(() => manager.DeleteTemplate(guid));
+            Assert.Null(StartedModule.AsSystem(() => manager.GetTemplate(guid, false)));
+            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{guid}'"));
+        }
+
+        [Fact]
+        public void AChangedTemplateIsAppliedToItsUsers()
+        {
+            using var module = new StartedModule();
+            ATGuid group = module.AddGroupWithTemplate(out ATGuid templateGuid);
+            ATGuid user = module.AddUser("Anna", group);
+            IAUPUserPresence presence = module.Presence(user);
+            ATGuid holiday = module.Services.StdHolidayStatusGuid;
+
+            AUPUserPresenceTemplateSerial template = StartedModule.AsSystem(() => module.ConfigManager.GetTemplate(templateGuid, false));
+            template.AdminPatterns.Add(new AUPAppointmentPattern { Name = "Training", StatusGuid = holiday });
+            template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+            config.AwayAutoMinutes = 5;
+            template.SetUserConfig(config, mask);
+            foreach (AUPAppointmentStatus status in template.AppointmentStatusList)
+                status.Active = status.StatusGuid != module.Services.StdDontDisturbStatusGuid;
+            StartedModule.AsSystem(() => module.ConfigManager.SaveTemplate(template));
+
+            Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.AppointmentPatterns).Cast<AUPAppointmentPattern>().Any(p => p.Name == "Training")));
+            Assert.Equal(5, StartedModule.AsSystem(() => presence.UserConfig).AwayAutoMinutes);
+            Assert.False(StartedModule.AsSystem(() => presence.AppointmentStatusList[module.Services.StdDontDisturbStatusGuid]).Active);
+            Assert.DoesNotContain(module.Services.StdDontDisturbStatusGuid.ToString(), (string)TestDatabase.Scalar($"SELECT statusGuid FROM AUPUserStatusList WHERE ownerGuid = '{user}'"));
+        }
+
+        [Fact]
+        public void ARemovedUsersDataIsPurged()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+            StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow, DateTime.UtcNow.AddHours(1)), AUPAddAppointmentFlags.None));
+
+            ((AUPConfigManager)module.ConfigManager).UserRemoved(user);
+
+            foreach (string table in new[] { "Appointments", "AppointmentPatterns", "AUPUserStatusList" })
+                Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM {table} WHERE ownerGuid = '{user}'"));
+            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AUPPatternsOrder WHERE creationUserGuid = '{user}'"));
+        }
+
+        [Fact]
+        public void RightsPolicyAndCalendarSyncUsersAreReported()
+        {
+            using var module = new StartedModule();
+            var manager = (AUPConfigManager)module.ConfigManager;
+            ATGuid group = module.AddGroupWithTemplate(out _, a_template =>
+            {
+                a_template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+                config.GroupWareSyncMethodeByServer = true;
+                a_template.SetUserConfig(config, mask);
+            });
+            ATGuid syncing = module.AddUser("Anna", group);
+            ATGuid other = module.AddUser();
+            module.Presence(syncing);
+            module.Presence(other);
+            module.Host.UserManager.UserSetFunctions(other, new string[0]);
+
+            Hashtable rights = manager.GetRightAttributes("calberelAtlasUserPresence");
+            Assert.Contains("AppointmentPattern.RightDelete", rights.Keys.Cast<string>());
+            Assert.Equal(AUPPolicy.Enabled, AUPConfigManager.GetPolicy(syncing));
+            Assert.Equal(AUPPolicy.Disabled, AUPConfigManager.GetPolicy(other));
+            ATGuidCollection users = StartedModule.AsSystem(() => manager.GetUsersWithCalendarSync());
+            Assert.Contains(syncing, users);
+            Assert.DoesNotContain(other, users);
+        }
+    }
+}

@@ -45,25 +45,5 @@ namespace UserPresence.Tests
                 Assert.Equal(0, TestDatabase.Scalar("[dbo].[Calendar_DeleteOrphanedMembersLists]", CommandType.StoredProcedure));
             }
         }
-
-        [Fact]
-        public void OrphanedMemberListsAreDeletedAndReferencedOnesKept()
-        {
-            using (new TestDatabase())
-            {
-                CalendarDbCreationAndMigration.CheckDatabaseVersionAndCreateOrMigrateTables();
-                TestDatabase.Scalar(
-                    "INSERT INTO [dbo].[CalendarTimezone] (TimezoneName) VALUES ('UTC');" +
-                    "INSERT INTO [dbo].[CalendarAppointmentMemberList] DEFAULT VALUES;" +
-                    "INSERT INTO [dbo].[CalendarAppointmentMemberList] DEFAULT VALUES;" +
-                    "INSERT INTO [dbo].[CalendarAppointmentMemberListEntry] (MemberListId, Name) VALUES (1, 'kept'), (2, 'orphan');" +
-                    "INSERT INTO [dbo].[CalendarAppointmentDefinition] (UserGuid, DataSourceType, DataSourceKey, TimezoneId, ClipStartUtc, ClipEndUtc, MemberListId) " +
-                    "VALUES ('7d1c0e3a-5b8e-4f43-9d51-0f2a9e7c1b11', 1, 'key', 1, '2026-01-01 00:00:00.000', '2026-01-02 00:00:00.000', 1)");
-
-                Assert.Equal(1, TestDatabase.Scalar("[dbo].[Calendar_DeleteOrphanedMembersLists]", CommandType.StoredProcedure));
-                Assert.Equal(1L, TestDatabase.Scalar("SELECT Id FROM [dbo].[CalendarAppointmentMemberList]"));
-                Assert.Equal("kept", TestDatabase.Scalar("SELECT Name FROM [dbo].[CalendarAppointmentMemberListEntry]"));
-            }
-        }
     }
 }

@@ -148,5 +148,29 @@ namespace UserPresence.Tests
             ScheduledMeetingAppointment current = finder.FindCurrentMeetingAppointmentsAsync(now).Result.Single();
             Assert.Equal((moved, organizer), (current.CalendarAppointmentInstance.ConferenceGuid, current.OrganizerGuid));
         }
+
+        [Fact]
+        public void HousekeepingPurgesRemovedUsersAndOrphanedMemberLists()
+        {
+            using var module = new StartedModule();
+            var db = (IAUPCalendarDb)module.Module.GetObject("AUPCalendarDb");
+            ATGuid removed = ATGuid.NewGuid(), user = module.AddUser();
+            CalendarSourceAppointment Meeting(string a_entryId, DateTime a_start)
+            {
+                CalendarSourceAppointment item = Item(a_entryId, a_start, 30);
+                item.ResponseState = 1;
+                item.MessageRecipients = new List<CalendarMessageRecipient> { new CalendarMessageRecipient { DisplayName = a_entryId, SmtpAddress = a_entryId + "@example.test" } };
+                return item;
+            }
+            db.AddOrUpdateAppointmentDefinition(removed, CalendarSyncSource.Exchange, Meeting("gone", s_now.AddHours(1)));
+            db.AddOrUpdateAppointmentDefinition(user, CalendarSyncSource.Exchange, Meeting("kept", s_now.AddHours(1)));
+
+            typeof(CalendarDbManager).GetMethod("CleanUpDatabase", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(CalendarDbManager.Instance, null);
+
+            Assert.Equal(0, Definitions(removed));
+            Assert.Equal("kept", TestDatabase.Scalar($"SELECT DataSourceEntryId FROM CalendarAppointmentDefinition WHERE UserGuid = '{user.Guid:D}'"));
+            Assert.Equal("kept", TestDatabase.Scalar("SELECT e.Name FROM CalendarAppointmentMemberList l JOIN CalendarAppointmentMemberListEntry e ON e.MemberListId = l.Id"));
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace CALBEREL.Atlas.UserPresence
 	[Serializable]
 	public class AUPAppointment : IAUPAppointment
 	{
-		private Dictionary<string, AUPAppointmentData> m_data = new Dictionary<string, AUPAppointmentData>();
+		private AUPAppointmentDataItems m_data = new AUPAppointmentDataItems();
 		private AUPPeriod m_validityPeriod = AUPPeriod.NewPeriodUnlimited;
 		private AUPAppointmentPriority m_priority;
 		private AUPAppointmentConfidentiality m_confidentiality;
@@ -97,43 +97,25 @@ namespace CALBEREL.Atlas.UserPresence
 		public IAUPAppointmentDataConference Conference => GetData(AUPConference.IdentifierConst) as IAUPAppointmentDataConference;
 
 		/// <summary>The data item with the identifier, or null.</summary>
-		public IAUPAppointmentData GetData(string a_identifier)
-		{
-			lock (m_data)
-			{
-				return m_data.TryGetValue(a_identifier, out AUPAppointmentData data) ? data : null;
-			}
-		}
+		public IAUPAppointmentData GetData(string a_identifier) => m_data.Get(a_identifier);
 
 		public IAUPAppointmentData GetData(AUPAppointmentDataType a_type) => GetData(a_type.ToString());
 
 		/// <summary>Adds the item, replacing one with the same identifier.</summary>
 		public void SetData(AUPAppointmentData a_data)
 		{
-			lock (m_data)
-			{
-				m_data[a_data.Identifier] = a_data;
-			}
+			m_data.Set(a_data);
 			IsDirty = true;
 		}
 
 		public void RemoveData(string a_identifier)
 		{
-			lock (m_data)
-			{
-				if (m_data.Remove(a_identifier))
-					IsDirty = true;
-			}
+			if (m_data.Remove(a_identifier))
+				IsDirty = true;
 		}
 
 		/// <summary>An enumerator over a snapshot of the data items (AUPAppointmentData).</summary>
-		public IEnumerator GetDataEnumerator()
-		{
-			lock (m_data)
-			{
-				return m_data.Values.ToList().GetEnumerator();
-			}
-		}
+		public IEnumerator GetDataEnumerator() => m_data.Snapshot().GetEnumerator();
 
 		/// <summary>Same appointment with the same status, period, settings and data items.</summary>
 		public bool CompareContent(AUPAppointment a_other)
@@ -143,19 +125,13 @@ namespace CALBEREL.Atlas.UserPresence
 				a_other.Active != Active || a_other.PatternName != PatternName || a_other.OriginName != OriginName ||
 				a_other.OriginItemID != OriginItemID || a_other.Organizer != Organizer || a_other.Location != Location)
 				return false;
-			lock (m_data)
-			{
-				return m_data.Count == a_other.m_data.Count && m_data.Values.All(data => data.CompareContent(a_other.GetData(data.Identifier) as AUPAppointmentData));
-			}
+			return m_data.CompareContent(a_other.m_data);
 		}
 
 		public AUPAppointment Clone()
 		{
 			AUPAppointment clone = (AUPAppointment)MemberwiseClone();
-			clone.m_data = new Dictionary<string, AUPAppointmentData>();
-			IEnumerator data = GetDataEnumerator();
-			while (data.MoveNext())
-				clone.m_data[((AUPAppointmentData)data.Current).Identifier] = ((AUPAppointmentData)data.Current).Clone();
+			clone.m_data = m_data.Clone();
 			return clone;
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CALBEREL.Atlas.UserPresence
 {
@@ -112,6 +113,53 @@ namespace CALBEREL.Atlas.UserPresence
 			(a_data is AUPCallForwarding || a_data is AUPAgentState) && a_data.Active ? AUPActionType.ConfigurationChange : AUPActionType.None;
 
 		public override string ToString() => $"{Identifier}: {(Enabled ? "enabled" : "disabled")} '{Value}'";
+	}
+
+	/// <summary>The data items of an appointment or pattern, by identifier; several threads may use them at once.</summary>
+	[Serializable]
+	internal sealed class AUPAppointmentDataItems
+	{
+		private readonly Dictionary<string, AUPAppointmentData> m_items = new Dictionary<string, AUPAppointmentData>();
+
+		public AUPAppointmentData Get(string a_identifier)
+		{
+			lock (m_items)
+				return m_items.TryGetValue(a_identifier, out AUPAppointmentData data) ? data : null;
+		}
+
+		/// <summary>Adds the item, replacing one with the same identifier.</summary>
+		public void Set(AUPAppointmentData a_data)
+		{
+			lock (m_items)
+				m_items[a_data.Identifier] = a_data;
+		}
+
+		public bool Remove(string a_identifier)
+		{
+			lock (m_items)
+				return m_items.Remove(a_identifier);
+		}
+
+		public List<AUPAppointmentData> Snapshot()
+		{
+			lock (m_items)
+				return m_items.Values.ToList();
+		}
+
+		/// <summary>A copy holding copies of the items.</summary>
+		public AUPAppointmentDataItems Clone()
+		{
+			var clone = new AUPAppointmentDataItems();
+			foreach (AUPAppointmentData data in Snapshot())
+				clone.Set(data.Clone());
+			return clone;
+		}
+
+		public bool CompareContent(AUPAppointmentDataItems a_other)
+		{
+			List<AUPAppointmentData> items = Snapshot();
+			return items.Count == a_other.Snapshot().Count && items.All(data => data.CompareContent(a_other.Get(data.Identifier)));
+		}
 	}
 
 	[Serializable]

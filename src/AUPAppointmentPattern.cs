@@ -38,7 +38,7 @@ namespace CALBEREL.Atlas.UserPresence
 	[Serializable]
 	public class AUPAppointmentPattern
 	{
-		private Dictionary<string, AUPAppointmentData> m_data = new Dictionary<string, AUPAppointmentData>();
+		private AUPAppointmentDataItems m_data = new AUPAppointmentDataItems();
 		private string m_name = string.Empty;
 		private ATGuid? m_creationUser;
 		private ATGuid m_statusGuid;
@@ -73,41 +73,23 @@ namespace CALBEREL.Atlas.UserPresence
 		/// <summary>The default pattern of its status.</summary>
 		public bool Default { get { return m_default; } set { m_default = value; IsDirty = true; } }
 
-		public IAUPAppointmentData GetData(string a_identifier)
-		{
-			lock (m_data)
-			{
-				return m_data.TryGetValue(a_identifier, out AUPAppointmentData data) ? data : null;
-			}
-		}
+		public IAUPAppointmentData GetData(string a_identifier) => m_data.Get(a_identifier);
 
 		public IAUPAppointmentData GetData(AUPAppointmentDataType a_type) => GetData(a_type.ToString());
 
 		public void SetData(AUPAppointmentData a_data)
 		{
-			lock (m_data)
-			{
-				m_data[a_data.Identifier] = a_data;
-			}
+			m_data.Set(a_data);
 			IsDirty = true;
 		}
 
 		/// <summary>An enumerator over a snapshot of the data items (AUPAppointmentData).</summary>
-		public IEnumerator GetDataEnumerator()
-		{
-			lock (m_data)
-			{
-				return m_data.Values.ToList().GetEnumerator();
-			}
-		}
+		public IEnumerator GetDataEnumerator() => m_data.Snapshot().GetEnumerator();
 
 		public AUPAppointmentPattern Clone()
 		{
 			AUPAppointmentPattern clone = (AUPAppointmentPattern)MemberwiseClone();
-			clone.m_data = new Dictionary<string, AUPAppointmentData>();
-			IEnumerator data = GetDataEnumerator();
-			while (data.MoveNext())
-				clone.m_data[((AUPAppointmentData)data.Current).Identifier] = ((AUPAppointmentData)data.Current).Clone();
+			clone.m_data = m_data.Clone();
 			return clone;
 		}
 

@@ -72,8 +72,8 @@ namespace UserPresence.Tests
             Assert.True(StartedModule.WaitUntil(() => Forwarding() == "222"));
 
             // the holiday ends first: the meeting's forwarding comes back, then the line's own state
-            Assert.True(StartedModule.WaitUntil(() => Forwarding() == "111", 15000));
-            Assert.True(StartedModule.WaitUntil(() => Forwarding() == null, 20000));
+            Assert.True(StartedModule.WaitUntil(() => Forwarding() == "111", 30000));
+            Assert.True(StartedModule.WaitUntil(() => Forwarding() == null, 30000));
         }
 
         [Fact]

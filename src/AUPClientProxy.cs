@@ -480,7 +480,19 @@ namespace CALBEREL.Atlas.UserPresence
                 }
             }
 
-            var result = AddAppointment(appointment, a_flags, a_autoDelete);
+            ATGuid result;
+            try
+            {
+                result = AddAppointment(appointment, a_flags, a_autoDelete);
+            }
+            catch
+            {
+                // A refused away is forgotten, so that FireOnStatusChanged does not add it again
+                // later with another caller's token.
+                if ((object)m_away?.Item1 == (object)appointment)
+                    m_away = null;
+                throw;
+            }
 
             // Away requests always return ClientId, not the service result, because ClientId is
             // the handle the client uses for its away entry.

@@ -103,7 +103,10 @@ namespace CALBEREL.Atlas.UserPresence
 		ResetSelf = 0x8,
 	}
 
-	/// <summary>Processes whose use of the microphone counts as a call; the text form is the names separated by ';'.</summary>
+	/// <summary>
+	/// Processes whose use of the microphone counts as a call; the text form is the names separated and ended by ';'
+	/// (";" for the empty list), so that an empty list is still stored and read back as a value.
+	/// </summary>
 	[Serializable]
 	public class MicrophoneUsageSyncProcessEntryCollection : List<string>
 	{
@@ -117,7 +120,7 @@ namespace CALBEREL.Atlas.UserPresence
 		/// <summary>The whitelist of a new template: no process.</summary>
 		public static MicrophoneUsageSyncProcessEntryCollection DefaultWhitelist() => new MicrophoneUsageSyncProcessEntryCollection();
 
-		public override string ToString() => string.Join(";", this);
+		public override string ToString() => string.Join(";", this) + ";";
 	}
 
 	/// <summary>A user's presence configuration, with the sections the user may not change (ReadonlyMask).</summary>

@@ -388,17 +388,18 @@ namespace CALBEREL.Atlas.UserPresence
                                 }
                             }
 
-                            // Microphone sync values are assigned on every pass without comparing
-                            // first, so a read-only mask for this group refuses every set, even
-                            // one that changes nothing.
-                            if ((readonlyMask & AUPUserConfigData.MicrophoneUsageSyncData) == 0)
+                            if (this.m_directoryObject.MicrophoneUsageSyncEnabled != value.MicrophoneUsageSyncEnabled ||
+                                this.m_directoryObject.MicrophoneUsageSyncWhitelist?.ToString() != value.MicrophoneUsageSyncWhitelist?.ToString())
                             {
-                                m_directoryObject.MicrophoneUsageSyncEnabled = value.MicrophoneUsageSyncEnabled;
-                                m_directoryObject.MicrophoneUsageSyncWhitelist = value.MicrophoneUsageSyncWhitelist;
-                            }
-                            else
-                            {
-                                throw new AUPAccessDeniedException(ResX.Ids_AUPUserConfigModifyDeniedExceptionObj(this.m_userName));
+                                if ((readonlyMask & AUPUserConfigData.MicrophoneUsageSyncData) == 0)
+                                {
+                                    m_directoryObject.MicrophoneUsageSyncEnabled = value.MicrophoneUsageSyncEnabled;
+                                    m_directoryObject.MicrophoneUsageSyncWhitelist = value.MicrophoneUsageSyncWhitelist;
+                                }
+                                else
+                                {
+                                    throw new AUPAccessDeniedException(ResX.Ids_AUPUserConfigModifyDeniedExceptionObj(this.m_userName));
+                                }
                             }
 
                             // After a retry the save runs even when nothing looks dirty, because
@@ -443,6 +444,12 @@ namespace CALBEREL.Atlas.UserPresence
                             ResX.Ids_UserNameText(this.m_userName),
                             exception3.ToString()
                         }));
+                        // A refused set leaves nothing behind: the groups assigned before the
+                        // refusal are dropped by reading the directory object again.
+                        lock (m_directoryObjectLock)
+                        {
+                            this.m_directoryObject.Read(this.m_userGuid);
+                        }
                         throw;
                     }
                     break;

@@ -714,14 +714,15 @@ namespace CALBEREL.Atlas.UserPresence
 										}
 										else
 										{
-											// appointments which start in the future or at least which are not in the past until now.
+											// appointments which start in the future or at least which are not in the past until now;
+											// among them the nearest start wins, and one starting earlier never replaces them.
 											if (!((app.ValidityPeriod.StartTime.CompareTo(m_actualAppointment.ValidityPeriod.StartTime) <= 0) ||
-												  ((newAppointment.ValidityPeriod.StartTime.CompareTo(m_actualAppointment.ValidityPeriod.StartTime) < 0) &&
-												   (app.ValidityPeriod.StartTime.CompareTo(newAppointment.ValidityPeriod.StartTime) <= 0))))
+												  ((newAppointment.ValidityPeriod.StartTime.CompareTo(m_actualAppointment.ValidityPeriod.StartTime) > 0) &&
+												   (app.ValidityPeriod.StartTime.CompareTo(newAppointment.ValidityPeriod.StartTime) >= 0))))
 											{
 												newAppointment = app;
 											}
-											else
+											else if (newAppointment.ValidityPeriod.StartTime.CompareTo(m_actualAppointment.ValidityPeriod.StartTime) <= 0)
 											{
 												// find the app with nearest start time
 												if (newAppointment.ValidityPeriod.StartTime.CompareTo(app.ValidityPeriod.StartTime) > 0)

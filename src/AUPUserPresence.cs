@@ -729,6 +729,16 @@ namespace CALBEREL.Atlas.UserPresence
                     a_keepAliveGuid = AddNotAutoSignedOff(result, ref a_liveTime);
                 }
             }
+            catch (AUPAccessDeniedException)
+            {
+                // Access and licence refusals propagate to the caller, as in the overload without
+                // keep-alive. Every other failure is logged and the guid computed so far returned.
+                throw;
+            }
+            catch (AUPAccessDeniedNoLicenseException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 Log.Module.LOG_ERROR(

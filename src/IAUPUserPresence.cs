@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Threading.Tasks;
+using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.UserPresence.CalendarSync;
 
 namespace CALBEREL.Atlas.UserPresence
@@ -107,6 +108,11 @@ namespace CALBEREL.Atlas.UserPresence
 		ArrayList QueryTemplates(AUPTemplateQueryParam a_queryParam, string a_value);
 		void DeleteTemplate(ATGuid a_guid);
 		void TemplateAssignChanged();
+		void UserNew(ATGuid a_userGuid, ATUserSerial a_user);
+		void UserChanged(ATUserSerial a_oldUser, ATUserSerial a_newUser);
+		void UserRemoved(ATGuid a_userGuid);
+		void UserMoved(ATGuid a_userGuid);
+		void UserLanguageChanged(ATGuid a_userGuid, string a_language);
 	}
 
 	/// <summary>What a connected client is told.</summary>

@@ -189,19 +189,24 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                     return logAppointmentsAndConferences(a_data);
                 });
                 Dictionary<string, CalendarXPhoneAppointment> sourceDirectory;
-                // Matching loads the presence with an empty user info string and saves it in the
-                // user's context; the flag for changed patterns is read but never used.
-                var userPresence = UserPresenceServiceConnector.LoadUserPresence(a_data.UserGuid, String.Empty);
-                var sourceAppointmentsLoader = new CalendarSourceAppointmentsLoader(userPresence);
-                sourceDirectory = sourceAppointmentsLoader.Load(a_data.Appointments);
+                // Matching loads the presence with an empty user info string in the system context,
+                // because no client request is present here, and saves it in the user's context;
+                // the flag for changed patterns is read but never used.
+                UpdateAppointmentsData updateAppointmentsData = UserPresenceServiceConnector.ExecuteInSystemContext(() =>
+                {
+                    var userPresence = UserPresenceServiceConnector.LoadUserPresence(a_data.UserGuid, String.Empty);
+                    var sourceAppointmentsLoader = new CalendarSourceAppointmentsLoader(userPresence);
+                    sourceDirectory = sourceAppointmentsLoader.Load(a_data.Appointments);
 
-                var targetDirectory = userPresence.Appointments;
+                    var targetDirectory = userPresence.Appointments;
 
-                ICalendarAppointmentsSynchronizer synchronizer = new CalendarAppointmentsSynchronizer(userPresence);
-                bool hasAppointmentPatternsChanged;
-                UpdateAppointmentsData updateAppointmentsData = synchronizer.Synchronize(
-                    sourceDirectory, targetDirectory, a_data.SourceOrigin, out hasAppointmentPatternsChanged);
-                synchronizer.LogAppointments(a_data.UserGuid.ToString(), updateAppointmentsData);
+                    ICalendarAppointmentsSynchronizer synchronizer = new CalendarAppointmentsSynchronizer(userPresence);
+                    bool hasAppointmentPatternsChanged;
+                    UpdateAppointmentsData data = synchronizer.Synchronize(
+                        sourceDirectory, targetDirectory, a_data.SourceOrigin, out hasAppointmentPatternsChanged);
+                    synchronizer.LogAppointments(a_data.UserGuid.ToString(), data);
+                    return data;
+                });
 
                 UserPresenceService.UpdateAppointments(a_data.UserGuid, updateAppointmentsData, String.Empty);
             }

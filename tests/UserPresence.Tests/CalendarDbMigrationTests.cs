@@ -1,4 +1,3 @@
-using System.Data;
 using System.Reflection;
 using CALBEREL.Atlas.Data;
 using CALBEREL.Atlas.UserPresence.CalendarDatabase;
@@ -42,7 +41,7 @@ namespace UserPresence.Tests
                 Assert.Equal(3, ATDataServices.GetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER));
                 Assert.Equal(7, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type = 'index' AND name LIKE 'IX_Calendar%'"));
                 // version 3's procedure: with no member lists, none is deleted
-                Assert.Equal(0, TestDatabase.Scalar("[dbo].[Calendar_DeleteOrphanedMembersLists]", CommandType.StoredProcedure));
+                Assert.Equal(0, TestDatabase.Procedure("[dbo].[Calendar_DeleteOrphanedMembersLists]"));
             }
         }
     }

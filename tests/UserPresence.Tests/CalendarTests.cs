@@ -23,7 +23,7 @@ namespace UserPresence.Tests
             new CalendarSourceAppointment
             {
                 EntryId = a_entryId, Subject = a_entryId, StartTime = a_start, EndTime = a_start.AddMinutes(a_minutes), Duration = a_minutes,
-                TimeZoneId = "UTC", LastModificationTime = s_now, ConferenceGuid = a_meeting, ResponseState = a_meeting.IsEmptyGuid ? 0 : 1,
+                TimeZoneId = "UTC", LastModificationTime = s_now, ConferenceGuid = a_meeting, ResponseState = a_meeting.IsEmptyGuid ? 0 : 1, BusyState = 2,
             };
 
         private static CalendarAppointmentListData List(ATGuid a_user, params CalendarSourceAppointment[] a_items)
@@ -35,7 +35,7 @@ namespace UserPresence.Tests
         }
 
         private static int Definitions(ATGuid a_user) =>
-            (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM CalendarAppointmentDefinition WHERE UserGuid = '{a_user.Guid:D}'");
+            (int)TestDatabase.Scalar("SELECT COUNT(*) FROM CalendarAppointmentDefinition WHERE UserGuid = @p0", a_user.Guid);
 
         private sealed class Observer : ICalendarSyncObserver
         {
@@ -56,10 +56,16 @@ namespace UserPresence.Tests
         }
 
         [Fact]
-        public void AClientPushedListIsStoredObservedAndReplacedAndItsPresencePartIsRefused()
+        public void AClientPushedListIsStoredObservedAndReplacedAndItsPresencePartIsMatchedAndRefusedItsSave()
         {
             using var module = new StartedModule();
-            ATGuid user = module.AddUser();
+            ATGuid user = module.AddUser("Anna", module.AddGroupWithTemplate(out _, a_template =>
+            {
+                a_template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+                config.GroupWareSyncMethodeByServer = true;
+                config.GroupWareFlags |= AUPGroupWareFlags.withoutProfile;
+                a_template.SetUserConfig(config, mask);
+            }));
             var observer = new Observer();
             ((IObservableCalendarDb)module.Module.GetObject("AUPObservableCalendarDb")).CalendarSyncStart += (s, e) => e.RegisterObserver(observer);
             ATSecurityAccessToken token = ATSecurityAccessToken.CreateUserToken(user);
@@ -74,9 +80,12 @@ namespace UserPresence.Tests
                 Assert.True(StartedModule.WaitUntil(() => Definitions(user) == 2 && observer.Calls.Contains("finished")));
                 Assert.Equal(new[] { "started", "synced a Inserted", "synced b Inserted", "finished" }, observer.Calls);
 
-                // the presence part of the list is refused: its worker has no identity, and its update would run as the
-                // user, whom the licence server refuses
-                Assert.True(StartedModule.WaitUntil(() => log.ToString().Contains("UserPresenceSynchronizationWorker.synchronize: " + typeof(AUPAccessDeniedException).FullName)));
+                // the presence part is matched in the system context (both items on the user's default profile), then
+                // its save runs as the user, whom the licence server refuses
+                string refusal = "UserPresenceService.UpdateAppointments: " + typeof(AUPAccessDeniedNoLicenseException).FullName;
+                Assert.True(StartedModule.WaitUntil(() => log.ToString().Contains(refusal)));
+                string matched = log.ToString().Split("Merged appoinments for user: " + user)[1].Split(refusal)[0];
+                Assert.Matches("(?s)Added or Updated Appointments:.*'Meeting'.*OriginItemID: a@.*'Meeting'.*OriginItemID: b@", matched);
 
                 observer.Calls.Clear();
                 client.Interface.UpdateAppointments2(List(user, Item("a", s_now.AddHours(1), 30)));
@@ -169,7 +178,7 @@ namespace UserPresence.Tests
                 .Invoke(CalendarDbManager.Instance, null);
 
             Assert.Equal(0, Definitions(removed));
-            Assert.Equal("kept", TestDatabase.Scalar($"SELECT DataSourceEntryId FROM CalendarAppointmentDefinition WHERE UserGuid = '{user.Guid:D}'"));
+            Assert.Equal("kept", TestDatabase.Scalar("SELECT DataSourceEntryId FROM CalendarAppointmentDefinition WHERE UserGuid = @p0", user.Guid));
             Assert.Equal("kept", TestDatabase.Scalar("SELECT e.Name FROM CalendarAppointmentMemberList l JOIN CalendarAppointmentMemberListEntry e ON e.MemberListId = l.Id"));
         }
     }

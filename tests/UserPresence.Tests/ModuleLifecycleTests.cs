@@ -78,8 +78,8 @@ namespace UserPresence.Tests
             System.Threading.Thread.Sleep(1500);
             module.Module.Start();
             Assert.True(StartedModule.WaitUntil(() => (int)TestDatabase.Scalar(
-                $"SELECT COUNT(*) FROM Appointments WHERE ownerGuid = '{user}' AND statusGuid = '{module.Services.StdSignedOffStatusGuid}'") == 1));
-            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM Appointments WHERE ownerGuid = '{user}' AND statusGuid = '{module.Services.StdBookedStatusGuid}'"));
+                "SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", user, module.Services.StdSignedOffStatusGuid) == 1));
+            Assert.Equal(0, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", user, module.Services.StdBookedStatusGuid));
         }
     }
 }

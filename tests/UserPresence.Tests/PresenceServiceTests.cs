@@ -25,11 +25,11 @@ namespace UserPresence.Tests
 
             Assert.Equal("Schulung", services.GetAppointmentStatus(guid).GetName("de"));
             Assert.Equal(guid, services.AppointmentStatusList.Cast<AUPAppointmentStatus>().First().StatusGuid);
-            Assert.Contains("de=Schulung\n", (string)TestDatabase.Scalar($"SELECT statusNames FROM AppointmentStatusList WHERE statusGuid = '{guid}'"));
+            Assert.Contains("de=Schulung\n", (string)TestDatabase.Scalar("SELECT statusNames FROM AppointmentStatusList WHERE statusGuid = @p0", guid));
 
             services.DeleteAppointmentStatus(guid);
             Assert.Null(services.GetAppointmentStatus(guid));
-            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentStatusList WHERE statusGuid = '{guid}'"));
+            Assert.Equal(0, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentStatusList WHERE statusGuid = @p0", guid));
         }
 
         [Fact]
@@ -41,8 +41,8 @@ namespace UserPresence.Tests
             ATGuid user = module.AddUser();
 
             Assert.Equal(user, module.Presence(user).UserGuid);
-            Assert.Equal(6, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{user}'"));
-            Assert.Equal(module.Services.StdSignedOffStatusGuid.ToString(), TestDatabase.Scalar($"SELECT statusGuid FROM Appointments WHERE ownerGuid = '{user}'"));
+            Assert.Equal(6, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = @p0", user));
+            Assert.Equal(module.Services.StdSignedOffStatusGuid.ToString(), TestDatabase.Scalar("SELECT statusGuid FROM Appointments WHERE ownerGuid = @p0", user));
             Assert.Null(module.Presence(admin));
             Assert.Null(module.Presence(ATGuid.NewGuid()));
         }
@@ -78,7 +78,7 @@ namespace UserPresence.Tests
             var offState = (AUPAgentState)StartedModule.AsSystem(() => presence.GetDefaultAppointmentPattern(module.Services.StdSignedOffStatusGuid)).GetData("AgentState");
             Assert.Equal((AUPAgentStateAction.Login, "4711"), (onState.AgentStateAction, onState.AgentID));
             Assert.Equal(AUPAgentStateAction.Logoff, offState.AgentStateAction);
-            Assert.Equal("B1login;4711;1234", TestDatabase.Scalar($"SELECT agentState FROM AppointmentPatterns WHERE ownerGuid = '{user}' AND statusGuid = '{module.Services.StdSignedOnStatusGuid}'"));
+            Assert.Equal("B1login;4711;1234", TestDatabase.Scalar("SELECT agentState FROM AppointmentPatterns WHERE ownerGuid = @p0 AND statusGuid = @p1", user, module.Services.StdSignedOnStatusGuid));
         }
 
         [Fact]

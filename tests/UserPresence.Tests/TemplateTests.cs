@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Linq;
 using CALBEREL.Atlas;
+using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
@@ -23,19 +24,21 @@ namespace UserPresence.Tests
 
             ATGuid guid = StartedModule.AsSystem(() => manager.SaveTemplate(template));
 
+            // read back from the database, with the default (empty) microphone whitelist
+            manager.Reset();
             AUPUserPresenceTemplateSerial read = StartedModule.AsSystem(() => manager.GetTemplate(guid, false));
             read.GetUserConfig(out AUPUserConfig readConfig, out AUPUserConfigData readMask);
             Assert.Equal((25, mask), (readConfig.AwayAutoMinutes, readMask));
-            Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{guid}'"));
+            Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = @p0", guid));
             Assert.Equal(guid, StartedModule.AsSystem(() => manager.QueryTemplates(AUPTemplateQueryParam.Name, template.Name)).Cast<AUPUserPresenceTemplateSerial>().Single().Guid);
 
             ATGuid copy = StartedModule.AsSystem(() => ((AUPConfigManager)manager).TemplateDuplicate(guid, ATGuid.Empty));
             Assert.NotEqual(guid, copy);
-            Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{copy}'"));
+            Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = @p0", copy));
 
             StartedModule.AsSystem(() => manager.DeleteTemplate(guid));
             Assert.Null(StartedModule.AsSystem(() => manager.GetTemplate(guid, false)));
-            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = '{guid}'"));
+            Assert.Equal(0, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = @p0", guid));
         }
 
         [Fact]
@@ -59,7 +62,7 @@ namespace UserPresence.Tests
             Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.AppointmentPatterns).Cast<AUPAppointmentPattern>().Any(p => p.Name == "Training")));
             Assert.Equal(5, StartedModule.AsSystem(() => presence.UserConfig).AwayAutoMinutes);
             Assert.False(StartedModule.AsSystem(() => presence.AppointmentStatusList[module.Services.StdDontDisturbStatusGuid]).Active);
-            Assert.DoesNotContain(module.Services.StdDontDisturbStatusGuid.ToString(), (string)TestDatabase.Scalar($"SELECT statusGuid FROM AUPUserStatusList WHERE ownerGuid = '{user}'"));
+            Assert.DoesNotContain(module.Services.StdDontDisturbStatusGuid.ToString(), (string)TestDatabase.Scalar("SELECT statusGuid FROM AUPUserStatusList WHERE ownerGuid = @p0", user));
         }
 
         [Fact]
@@ -70,11 +73,18 @@ namespace UserPresence.Tests
             IAUPUserPresence presence = module.Presence(user);
             StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow, DateTime.UtcNow.AddHours(1)), AUPAddAppointmentFlags.None));
 
-            ((AUPConfigManager)module.ConfigManager).UserRemoved(user);
+            // the host's user hooks, as it calls them on the config manager it was handed
+            IAUPConfigManager hooks = module.ConfigManager;
+            ATUserSerial serial = module.Host.UserManager.UserGet(user);
+            hooks.UserNew(user, serial);
+            module.Host.UserManager.UserUpdate(user, a_email: "anna.new@example.test");
+            hooks.UserChanged(serial, module.Host.UserManager.UserGet(user));
+            module.Host.UserManager.UserRemove(user);
+            hooks.UserRemoved(user);
 
             foreach (string table in new[] { "Appointments", "AppointmentPatterns", "AUPUserStatusList" })
-                Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM {table} WHERE ownerGuid = '{user}'"));
-            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AUPPatternsOrder WHERE creationUserGuid = '{user}'"));
+                Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM {table} WHERE ownerGuid = @p0", user));
+            Assert.Equal(0, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AUPPatternsOrder WHERE creationUserGuid = @p0", user));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using CALBEREL.Atlas;
 using CALBEREL.Atlas.Data;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -21,13 +22,20 @@ namespace UserPresence.Tests
             ATDataServices.DatabaseFile = Path.Combine(m_folder, "Main.db");
         }
 
-        /// <summary>Runs a query on the database and returns the first value.</summary>
-        public static object Scalar(string a_sql, CommandType a_type = CommandType.Text)
+        /// <summary>Runs a query on the database, with the values as parameters @p0, @p1, ..., and returns the first value.</summary>
+        public static object Scalar(string a_sql, params object[] a_values) => Run(a_sql, CommandType.Text, a_values);
+
+        /// <summary>Runs a stored procedure of the database and returns the first value.</summary>
+        public static object Procedure(string a_name) => Run(a_name, CommandType.StoredProcedure, new object[0]);
+
+        private static object Run(string a_sql, CommandType a_type, object[] a_values)
         {
             ATDataConnection db = ATDataServices.GetDBConnection("Main");
             using (db.StartDataAccess(true))
             using (SqlCommand command = new SqlCommand(a_sql, db.SqlConnection) { CommandType = a_type })
             {
+                for (int i = 0; i < a_values.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, a_values[i] is ATGuid guid ? guid.ToString() : a_values[i]);
                 return command.ExecuteScalar();
             }
         }

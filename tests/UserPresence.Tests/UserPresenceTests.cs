@@ -16,7 +16,7 @@ namespace UserPresence.Tests
     {
         private static DateTime Now => DateTime.UtcNow;
 
-        private static int Rows(string a_where) => (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE " + a_where);
+        private static int Rows(string a_where, params object[] a_values) => (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE " + a_where, a_values);
 
         [Fact]
         public void AddingAnAppointmentSetsTheUsersStatus()
@@ -28,7 +28,7 @@ namespace UserPresence.Tests
             ATGuid guid = StartedModule.AsSystem(() => presence.AddAppointment(
                 module.Appointment(user, module.Services.StdBookedStatusGuid, Now.AddMinutes(-1), Now.AddHours(1)), AUPAddAppointmentFlags.None));
 
-            Assert.Equal(1, Rows($"appointmentGuid = '{guid}' AND ownerGuid = '{user}'"));
+            Assert.Equal(1, Rows("appointmentGuid = @p0 AND ownerGuid = @p1", guid, user));
             Assert.Equal(module.Services.StdBookedStatusGuid, StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid);
         }
 
@@ -48,24 +48,31 @@ namespace UserPresence.Tests
 
             AUPAppointment holiday = module.Appointment(user, module.Services.StdHolidayStatusGuid, Now.AddDays(1), Now.AddDays(2));
             StartedModule.AsSystem(() => presence.UpdateAppointments(new List<ATGuid> { meeting }, new List<AUPAppointment> { holiday }));
-            Assert.Equal(0, Rows($"appointmentGuid = '{meeting}'"));
-            Assert.Equal(1, Rows($"appointmentGuid = '{holiday.AppointmentGuid}'"));
+            Assert.Equal(0, Rows("appointmentGuid = @p0", meeting));
+            Assert.Equal(1, Rows("appointmentGuid = @p0", holiday.AppointmentGuid));
 
             StartedModule.AsSystem(() => presence.DeleteAppointment(holiday.AppointmentGuid));
-            Assert.Equal(0, Rows($"appointmentGuid = '{holiday.AppointmentGuid}'"));
+            Assert.Equal(0, Rows("appointmentGuid = @p0", holiday.AppointmentGuid));
         }
 
         [Fact]
-        public void TheCurrentStatusChangesWhenAnAppointmentStartsAndEnds()
+        public void TheNearestLaterAppointmentIsNextAndTheStatusChangesWhenItStartsAndEnds()
         {
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
             IAUPUserPresence presence = module.Presence(user);
             ATGuid busy = module.Services.StdBookedStatusGuid;
-            StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, busy, Now.AddSeconds(2), Now.AddSeconds(4)), AUPAddAppointmentFlags.None));
+            DateTime start = Now.AddSeconds(4);
+            StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, busy, start, start.AddSeconds(2)), AUPAddAppointmentFlags.None));
 
+            // whatever order the presence keeps them in, each later appointment leaves the nearest one next
+            foreach (int hours in new[] { 20, 40, 60, 80 })
+            {
+                StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, busy, Now.AddHours(hours), Now.AddHours(hours + 1)), AUPAddAppointmentFlags.None));
+                var next = StartedModule.AsSystem(() => presence.GetNextAppointmentInfo("en"));
+                Assert.Equal(start, ((AUPPeriod)next.Info["APPOINTMENT_PERIOD"]).StartTime, TimeSpan.FromSeconds(1));
+            }
             Assert.Equal(module.Services.StdSignedOffStatusGuid, StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid);
-            Assert.Equal(busy, (ATGuid)StartedModule.AsSystem(() => presence.GetNextAppointmentInfo("en")).Info["STATUS_GUID"]);
             Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid == busy));
             Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid == module.Services.StdSignedOffStatusGuid));
         }
@@ -106,9 +113,9 @@ namespace UserPresence.Tests
 
             Assert.Equal("Back at 3", StartedModule.AsSystem(() => presence.GetCurrentAppointmentData("CompanyStatusText")).Value);
             Assert.Equal("Room 12", StartedModule.AsSystem(() => presence.GetCurrentAppointmentData("TeamStatusText")).Value);
-            Assert.Equal("B1Back at 3", TestDatabase.Scalar($"SELECT infoTextAll FROM Appointments WHERE appointmentGuid = '{guid}'"));
+            Assert.Equal("B1Back at 3", TestDatabase.Scalar("SELECT infoTextAll FROM Appointments WHERE appointmentGuid = @p0", guid));
             // the team text is stored encrypted behind its plain prefix
-            string team = (string)TestDatabase.Scalar($"SELECT infoTextTeam FROM Appointments WHERE appointmentGuid = '{guid}'");
+            string team = (string)TestDatabase.Scalar("SELECT infoTextTeam FROM Appointments WHERE appointmentGuid = @p0", guid);
             Assert.StartsWith("B1", team);
             Assert.DoesNotContain("Room 12", team);
         }
@@ -130,8 +137,8 @@ namespace UserPresence.Tests
             StartedModule.AsSystem(() => presence.SetDefaultAppointmentPattern(pause, lunch.AppointmentPatternGuid));
 
             Assert.Equal("Long lunch", StartedModule.AsSystem(() => presence.GetDefaultAppointmentPattern(pause)).Name);
-            Assert.Equal("Long lunch", TestDatabase.Scalar($"SELECT patternName FROM AppointmentPatterns WHERE patternGuid = '{lunch.AppointmentPatternGuid}'"));
-            Assert.Contains(lunch.AppointmentPatternGuid.ToString(), (string)TestDatabase.Scalar($"SELECT GUIDs FROM AUPPatternsOrder WHERE creationUserGuid = '{user}'"));
+            Assert.Equal("Long lunch", TestDatabase.Scalar("SELECT patternName FROM AppointmentPatterns WHERE patternGuid = @p0", lunch.AppointmentPatternGuid));
+            Assert.Contains(lunch.AppointmentPatternGuid.ToString(), (string)TestDatabase.Scalar("SELECT GUIDs FROM AUPPatternsOrder WHERE creationUserGuid = @p0", user));
 
             // the default profile is used in the configuration and stays
             StartedModule.AsSystem(() => presence.DeleteAppointmentPattern(lunch.AppointmentPatternGuid));
@@ -140,30 +147,27 @@ namespace UserPresence.Tests
             StartedModule.AsSystem(() => presence.SetDefaultAppointmentPattern(pause, ATGuid.Empty));
             StartedModule.AsSystem(() => presence.DeleteAppointmentPattern(lunch.AppointmentPatternGuid));
             Assert.Null(StartedModule.AsSystem(() => presence.GetAppointmentPattern(lunch.AppointmentPatternGuid)));
-            Assert.Equal(0, (int)TestDatabase.Scalar($"SELECT COUNT(*) FROM AppointmentPatterns WHERE patternGuid = '{lunch.AppointmentPatternGuid}'"));
+            Assert.Equal(0, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE patternGuid = @p0", lunch.AppointmentPatternGuid));
         }
 
         [Fact]
-        public void TheConfigurationIsReadAndWrittenButAReadOnlyGroupIsRefused()
+        public void TheConfigurationIsWrittenUnderTheDefaultTemplateButAReadOnlyGroupIsRefusedAndLeavesNothing()
         {
             using var module = new StartedModule();
-            ATGuid group = module.AddGroupWithTemplate(out _, a_template =>
-            {
-                // only Skype for Business is read-only for the users
-                a_template.GetUserConfig(out AUPUserConfig templateConfig, out AUPUserConfigData mask);
-                AUPUserConfig.SetReadonlyMask(templateConfig, AUPUserConfigData.SkypeForBusinessData);
-                a_template.SetUserConfig(templateConfig, mask);
-            });
-            IAUPUserPresence presence = module.Presence(module.AddUser("Anna", group));
+            IAUPUserPresence presence = module.Presence(module.AddUser());
 
+            // the default template makes Skype for Business, Teams and the microphone group read-only; what was read
+            // is sent back with them
             AUPUserConfig config = StartedModule.AsSystem(() => presence.UserConfig);
             Assert.Equal(10, config.AwayAutoMinutes);
             config.AwayAutoMinutes = 15;
             StartedModule.AsSystem(() => presence.UserConfig = config);
             Assert.Equal(15, StartedModule.AsSystem(() => presence.UserConfig).AwayAutoMinutes);
 
+            config.AwayAutoMinutes = 20;
             config.SkypeForBusinessPresenceSyncOneWay = !config.SkypeForBusinessPresenceSyncOneWay;
             Assert.Throws<AUPAccessDeniedException>(() => StartedModule.AsSystem(() => presence.UserConfig = config));
+            Assert.Equal(15, StartedModule.AsSystem(() => presence.UserConfig).AwayAutoMinutes);
         }
 
         [Fact]
@@ -212,10 +216,11 @@ namespace UserPresence.Tests
             client.Interface.AddWellknownAppointment(module.Services.StdSignedOnStatusGuid, AUPPeriod.NewPeriodUnlimited, AUPAddAppointmentFlags.None, false);
             ATGuid meeting = client.Interface.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, Now.AddHours(1), Now.AddHours(2)), AUPAddAppointmentFlags.None, true);
             Assert.Equal(module.Services.StdSignedOnStatusGuid, StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid);
+            Assert.Equal(1, Rows("appointmentGuid = @p0", meeting));
 
             client.Dispose();
 
-            Assert.True(StartedModule.WaitUntil(() => Rows($"appointmentGuid = '{meeting}'") == 0));
+            Assert.True(StartedModule.WaitUntil(() => Rows("appointmentGuid = @p0", meeting) == 0));
             Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid == module.Services.StdSignedOffStatusGuid));
         }
     }

@@ -49,5 +49,8 @@ namespace CALBEREL.Atlas.License
     {
         /// <summary>A client for the requested feature; it never holds the licence.</summary>
         public static ATLicenseFeatureClient CreateFeatureClient(ATLicenseFeatureRequest a_request) => new ATLicenseFeatureClient(a_request);
+
+        /// <summary>A client for a module's named licence (e.g. the telephony licence the telephony server asks for); it never holds it.</summary>
+        public static ATSingleLicenseClient CreateLicenseClient(string a_moduleId, string a_licenseName) => new ATSingleLicenseClient();
     }
 }

@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace CALBEREL.Atlas.Telephony
 {
@@ -42,9 +41,7 @@ namespace CALBEREL.Atlas.Telephony
 
     public enum enumCallNumberFormat
     {
-        /// <summary>The number as it was given.</summary>
         NUMBER,
-        /// <summary>Only a leading '+' and the digits.</summary>
         COMPACT,
     }
 
@@ -57,13 +54,7 @@ namespace CALBEREL.Atlas.Telephony
             m_number = a_number?.Trim() ?? string.Empty;
         }
 
-        public string GetCallNumber(enumCallNumberFormat a_format)
-        {
-            if (a_format != enumCallNumberFormat.COMPACT)
-                return m_number;
-            string digits = new string(m_number.Where(char.IsAsciiDigit).ToArray());
-            return m_number.StartsWith('+') ? "+" + digits : digits;
-        }
+        public string GetCallNumber(enumCallNumberFormat a_format) => m_number;
     }
 
     /// <summary>The state of one feature of a line.</summary>
@@ -79,8 +70,6 @@ namespace CALBEREL.Atlas.Telephony
         public enumFeatureStates State { get; }
         public enumFeatureForwardFlags Flags { get; set; }
         public ATTCallNumber ForwardNumber { get; set; }
-
-        internal ATTForwardData Copy() => new ATTForwardData(Type, State) { Flags = Flags, ForwardNumber = ForwardNumber };
     }
 
     public class ATTForwardDataList : IEnumerable<ATTForwardData>

@@ -1,143 +1,105 @@
-// Stand-in for the telephony server's remote client (CALBEREL.Atlas.Telephony): reads and sets the lines that
-// ATTServer keeps. A user has one line; a_line null and "FindFirstAgentLine" both name it.
+// Stand-in for the telephony server's remote client (CALBEREL.Atlas.Telephony): the telephony server is not rebuilt.
+// It serves a module only with the module's telephony licence, which it asks of the licence server; the licence
+// server stand-in (stubs/License) refuses every licence, so this remote never connects and every call fails as a
+// telephony remote without licence does (ATTCallException). Nothing grants the licence: no setting, key, date,
+// token or host call.
 using System.Threading.Tasks;
-using CALBEREL.Atlas.Security;
+using CALBEREL.Atlas.License;
 
 namespace CALBEREL.Atlas.Telephony
 {
     public class ATTRemote
     {
-        /// <summary>The lines are in this process: neither the server objects nor the licence are needed to reach them.</summary>
+        private readonly ATTLicense m_license;
+        private readonly ATSingleLicenseClient m_licenseClient;
+
+        /// <summary>Asks the licence server for the module's telephony licence, as the telephony server does.</summary>
         public ATTRemote(object a_serverObjects, ATTLicense a_license)
         {
-            License = a_license;
+            m_license = a_license;
+            m_licenseClient = ATLicenseServices.CreateLicenseClient(a_license.ModuleId, a_license.LicenseName);
         }
 
-        public ATTLicense License { get; }
+        /// <summary>Connected only while the licence server grants the licence: the licence client holds none.</summary>
+        public bool IsConnected
+        {
+            get
+            {
+                return m_licenseClient.LicenseState != ATSingleLicenseClient.enumLicenseState.enumNotRequested;
+            }
+        }
 
-        public bool IsConnected => ATTServer.Available;
-
-        /// <summary>The address of the user's line; empty when the user has none.</summary>
         public string GetLineAddress(ATGuid a_userGuid, string a_line)
         {
-            CheckAvailable();
-            return ATTServer.GetLine(a_userGuid)?.Address ?? string.Empty;
+            throw Refused();
         }
 
-        /// <summary>
-        /// Whether the caller holds each right on the user's line: a system token and the line's user hold all, others
-        /// what ATTServer.GrantRight gave them; a caller without identity holds none.
-        /// </summary>
         public void AccessCheck(ATGuid a_userGuid, string a_line, string[] a_rights, out bool[] a_results)
         {
-            GetLine(a_userGuid);
-            ATClientIdentity caller = ATAuthenticationServices.ClientIdentity;
-            bool all = ATAuthenticationServices.SecurityAccessToken?.IsSystem == true || (caller != null && caller.UserGuid == a_userGuid);
-            a_results = new bool[a_rights.Length];
-            for (int i = 0; i < a_rights.Length; i++)
-                a_results[i] = all || (caller != null && ATTServer.HasRight(a_userGuid, caller.UserGuid, a_rights[i]));
+            throw Refused();
         }
 
         public string TranslateNumber(ATGuid a_userGuid, string a_line, string a_number, enumCallNumberFormat a_format)
         {
-            CheckAvailable();
-            return new ATTCallNumber(a_number).GetCallNumber(a_format);
+            throw Refused();
         }
 
-        /// <summary>Sets the listed features of the line; a null list switches forwarding and busy off.</summary>
         public void SetLineFeatureForward(ATGuid a_userGuid, string a_line, ATTForwardDataList a_forwardData)
         {
-            GetLine(a_userGuid).SetForwarding(a_forwardData);
+            throw Refused();
         }
 
-        /// <summary>The state of each forwarding feature of the line, with the line's forwarding flags and read-only state.</summary>
         public void GetLineFeatureForward(ATGuid a_userGuid, string a_line, ref ATTForwardDataList a_forwardData,
             ref enumFeatureForwardFlags a_flags, ref bool a_readOnly)
         {
-            ATTLine line = GetLine(a_userGuid);
-            a_forwardData = line.Forwarding;
-            a_flags = line.ForwardFlags;
-            a_readOnly = line.ForwardReadOnly;
+            throw Refused();
         }
 
         public void GetLineFeatureForwardCaps(ATGuid a_userGuid, string a_line, ref enumFeatures a_features,
             ref enumFeatureForwardFlags a_flags, ref bool a_readOnly)
         {
-            ATTLine line = GetLine(a_userGuid);
-            a_features = line.ForwardFeatures;
-            a_flags = line.ForwardFlags;
-            a_readOnly = line.ForwardReadOnly;
+            throw Refused();
         }
 
         public Task<(enumFeatures, enumFeatureForwardFlags, bool)> GetLineFeatureForwardCapsAsync(ATGuid a_userGuid)
         {
-            return Task.Run(() =>
-            {
-                enumFeatures features = default;
-                enumFeatureForwardFlags flags = default;
-                bool readOnly = false;
-                GetLineFeatureForwardCaps(a_userGuid, null, ref features, ref flags, ref readOnly);
-                return (features, flags, readOnly);
-            });
+            return Task.FromException<(enumFeatures, enumFeatureForwardFlags, bool)>(Refused());
         }
 
-        /// <summary>Whether the agent (any agent for an empty a_agentId) is logged on at the line; a_readOnly: the agent state cannot be changed.</summary>
         public enumAgentStates GetAgentState(ATGuid a_userGuid, string a_line, string a_agentId, ref bool a_readOnly)
         {
-            ATTLine line = GetLine(a_userGuid);
-            a_readOnly = line.AgentReadOnly;
-            return line.GetAgentState(a_agentId);
+            throw Refused();
         }
 
-        /// <summary>As GetAgentState, also giving the logged-on agent's id and PIN.</summary>
         public enumAgentStates GetAgentStateEx(ATGuid a_userGuid, string a_line, string a_agentId, ref bool a_readOnly,
             ref string a_currentAgentId, ref string a_currentAgentPin)
         {
-            ATTLine line = GetLine(a_userGuid);
-            a_readOnly = line.AgentReadOnly;
-            a_currentAgentId = line.AgentId;
-            a_currentAgentPin = line.AgentPin;
-            return line.GetAgentState(a_agentId);
+            throw Refused();
         }
 
-        /// <summary>The agent states the line supports (UNKNOWN: none).</summary>
         public enumAgentStates GetAgentCaps(ATGuid a_userGuid, string a_line, ref bool a_readOnly)
         {
-            ATTLine line = GetLine(a_userGuid);
-            a_readOnly = line.AgentReadOnly;
-            return line.AgentSupported ? enumAgentStates.AGENT_STATE_LOGGED_ON | enumAgentStates.AGENT_STATE_LOGGED_OFF : enumAgentStates.AGENT_STATE_UNKNOWN;
+            throw Refused();
         }
 
         public Task<(enumAgentStates, bool)> GetAgentCapsAsync(ATGuid a_userGuid, string a_line)
         {
-            return Task.Run(() =>
-            {
-                bool readOnly = false;
-                enumAgentStates states = GetAgentCaps(a_userGuid, a_line, ref readOnly);
-                return (states, readOnly);
-            });
+            return Task.FromException<(enumAgentStates, bool)>(Refused());
         }
 
         public void AgentLogin(ATGuid a_userGuid, string a_line, string a_agentId, string a_agentPin)
         {
-            GetLine(a_userGuid).AgentLogin(a_agentId, a_agentPin);
+            throw Refused();
         }
 
         public void AgentLogoff(ATGuid a_userGuid, string a_line, string a_agentId)
         {
-            GetLine(a_userGuid).AgentLogoff();
+            throw Refused();
         }
 
-        private static void CheckAvailable()
+        private ATTCallException Refused()
         {
-            if (!ATTServer.Available)
-                throw new ATTCallException("The telephony server is not available.");
-        }
-
-        private static ATTLine GetLine(ATGuid a_userGuid)
-        {
-            CheckAvailable();
-            return ATTServer.GetLine(a_userGuid) ?? throw new ATTCallException($"User {a_userGuid} has no line.");
+            return new ATTCallException($"The telephony server does not serve {m_license.ModuleId}: the licence server refused the licence {m_license.LicenseName}.");
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Connection;
@@ -71,31 +70,21 @@ namespace UserPresence.Tests
             ATSecurityAccessToken token = ATSecurityAccessToken.CreateUserToken(user);
             using var client = ATConnectionHost.Connect<IAUPClientContract>(token);
             client.Interface.Attach(null, false, false);
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(log));
-            try
-            {
-                client.Interface.UpdateAppointments2(List(user, Item("a", s_now.AddHours(1), 30), Item("b", s_now.AddHours(2), 30)));
-                Assert.True(StartedModule.WaitUntil(() => Definitions(user) == 2 && observer.Calls.Contains("finished")));
-                Assert.Equal(new[] { "started", "synced a Inserted", "synced b Inserted", "finished" }, observer.Calls);
+            client.Interface.UpdateAppointments2(List(user, Item("a", s_now.AddHours(1), 30), Item("b", s_now.AddHours(2), 30)));
+            Assert.True(StartedModule.WaitUntil(() => Definitions(user) == 2 && observer.Calls.Contains("finished")));
+            Assert.Equal(new[] { "started", "synced a Inserted", "synced b Inserted", "finished" }, observer.Calls);
 
-                // the presence part is matched in the system context (both items on the user's default profile), then
-                // its save runs as the user, whom the licence server refuses
-                string refusal = "UserPresenceService.UpdateAppointments: " + typeof(AUPAccessDeniedNoLicenseException).FullName;
-                Assert.True(StartedModule.WaitUntil(() => log.ToString().Contains(refusal)));
-                string matched = log.ToString().Split("Merged appoinments for user: " + user)[1].Split(refusal)[0];
-                Assert.Matches("(?s)Added or Updated Appointments:.*'Meeting'.*OriginItemID: a@.*'Meeting'.*OriginItemID: b@", matched);
+            // the presence part is matched in the system context (both items on the user's default profile), then
+            // its save runs as the user, whom the licence server refuses
+            string refusal = "UserPresenceService.UpdateAppointments: " + typeof(AUPAccessDeniedNoLicenseException).FullName;
+            Assert.True(StartedModule.WaitUntil(() => module.Log.Contains(refusal)));
+            string matched = module.Log.Split("Merged appoinments for user: " + user)[1].Split(refusal)[0];
+            Assert.Matches("(?s)Added or Updated Appointments:.*'Meeting'.*OriginItemID: a@.*'Meeting'.*OriginItemID: b@", matched);
 
-                observer.Calls.Clear();
-                client.Interface.UpdateAppointments2(List(user, Item("a", s_now.AddHours(1), 30)));
-                Assert.True(StartedModule.WaitUntil(() => Definitions(user) == 1 && observer.Calls.Contains("finished")));
-                Assert.Contains("deleted", observer.Calls);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            observer.Calls.Clear();
+            client.Interface.UpdateAppointments2(List(user, Item("a", s_now.AddHours(1), 30)));
+            Assert.True(StartedModule.WaitUntil(() => Definitions(user) == 1 && observer.Calls.Contains("finished")));
+            Assert.Contains("deleted", observer.Calls);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using CALBEREL.Atlas;
@@ -14,15 +15,27 @@ namespace UserPresence.Tests
     public sealed class StartedModule : IDisposable
     {
         private readonly TestDatabase m_database = new TestDatabase();
+        private readonly TextWriter m_console = Console.Out;
+        private readonly StringWriter m_log = new StringWriter();
+        private readonly TextWriter m_logWriter;
 
         public StartedModule()
         {
+            m_logWriter = TextWriter.Synchronized(m_log);
+            Console.SetOut(m_logWriter);
             Host = ATHost.Start(ATDataServices.DatabaseFile);
             Module = new UserPresenceModuleInfo();
             Host.Load(Module);
         }
 
         public ATHost Host { get; }
+
+        /// <summary>What the module logged (to the console) since it was started.</summary>
+        public string Log
+        {
+            get { lock (m_logWriter) { return m_log.ToString(); } }
+        }
+
         public UserPresenceModuleInfo Module { get; }
         public IAUPUserPresenceServices Services => (IAUPUserPresenceServices)Module.GetObject("AUPUserPresenceServices");
         public IAUPConfigManager ConfigManager => (IAUPConfigManager)Module.GetObject("AUPConfigManager");
@@ -93,6 +106,7 @@ namespace UserPresence.Tests
         {
             Module.Stop();
             m_database.Dispose();
+            Console.SetOut(m_console);
         }
     }
 }

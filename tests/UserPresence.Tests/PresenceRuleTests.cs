@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
@@ -47,33 +46,6 @@ namespace UserPresence.Tests
             Assert.Equal(("0170222", AUPNumberTemplate.None), (forwarding.ForwardingNumber, forwarding.ForwardingNumberTemplate));
             // the source keeps its placeholder
             Assert.Equal(AUPNumberTemplate.MobileNumber, ((AUPCallForwarding)source.GetData("CallForwarding")).ForwardingNumberTemplate);
-        }
-
-        [Fact]
-        public void OverlappingForwardingsAreRestoredInTurn()
-        {
-            using var module = new StartedModule();
-            ATGuid user = module.AddUser();
-            ATTServer.AddLine(user, "401", enumFeatures.CALLFORWARD | enumFeatures.CALLRINGBACK, enumFeatureForwardFlags.FORWARD_EXTERNAL | enumFeatureForwardFlags.FORWARD_INTERNAL, false);
-            IAUPUserPresence presence = module.Presence(user);
-            string Forwarding() => ATTServer.GetLine(user).Forwarding.Cast<ATTForwardData>()
-                .Where(f => f.State == enumFeatureStates.STATE_FORWARD_BUSY).Select(f => f.ForwardNumber.GetCallNumber(enumCallNumberFormat.NUMBER)).SingleOrDefault();
-            AUPAppointment Forward(ATGuid a_status, string a_number, int a_seconds)
-            {
-                AUPAppointment appointment = module.Appointment(user, a_status, Now.AddMinutes(-1), Now.AddSeconds(a_seconds));
-                appointment.SetData(new AUPCallForwarding { Enabled = true, ForwardingType = "fwd_all", ForwardingNumber = a_number });
-                StartedModule.AsSystem(() => presence.AddAppointment(appointment, AUPAddAppointmentFlags.None));
-                return appointment;
-            }
-
-            Forward(module.Services.StdBookedStatusGuid, "111", 12);
-            Assert.True(StartedModule.WaitUntil(() => Forwarding() == "111"));
-            Forward(module.Services.StdHolidayStatusGuid, "222", 5);
-            Assert.True(StartedModule.WaitUntil(() => Forwarding() == "222"));
-
-            // the holiday ends first: the meeting's forwarding comes back, then the line's own state
-            Assert.True(StartedModule.WaitUntil(() => Forwarding() == "111", 30000));
-            Assert.True(StartedModule.WaitUntil(() => Forwarding() == null, 30000));
         }
 
         [Fact]

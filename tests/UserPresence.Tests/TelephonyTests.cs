@@ -1,49 +1,56 @@
 using System;
-using System.Linq;
 using CALBEREL.Atlas;
+using CALBEREL.Atlas.CallCenter;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J28-J29: what a current appointment sets on the user's line, and what is restored after it.</summary>
+    /// <summary>
+    /// What a current appointment sets on the user's telephony: the telephony server refuses the module (the licence
+    /// server refuses its telephony licence), the call centre sets the agent's state.
+    /// </summary>
     public class TelephonyTests
     {
-        private static bool Forwarded(ATGuid a_user, string a_number) =>
-            ATTServer.GetLine(a_user).Forwarding.Cast<ATTForwardData>().Any(f =>
-                f.Type == enumFeatures.CALLFORWARD && f.State == enumFeatureStates.STATE_FORWARD_BUSY && f.ForwardNumber.GetCallNumber(enumCallNumberFormat.NUMBER) == a_number);
+        private const string Refusal = "the licence server refused the licence TelLicense";
 
         [Fact]
-        public void CallForwardingIsSetWhileTheAppointmentIsCurrentAndRestoredAfterIt()
+        public void TheCurrentAppointmentsForwardingReachesTheTelephonyServerAndIsRefusedThere()
         {
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
-            ATTServer.AddLine(user, "301", enumFeatures.CALLFORWARD | enumFeatures.CALLRINGBACK, enumFeatureForwardFlags.FORWARD_EXTERNAL | enumFeatureForwardFlags.FORWARD_INTERNAL, false);
             IAUPUserPresence presence = module.Presence(user);
-            AUPAppointment meeting = module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddSeconds(5));
+            AUPAppointment meeting = module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddHours(1));
             meeting.SetData(new AUPCallForwarding { Enabled = true, ForwardingType = "fwd_all", ForwardingNumber = "0302000" });
 
             StartedModule.AsSystem(() => presence.AddAppointment(meeting, AUPAddAppointmentFlags.None));
 
-            Assert.True(StartedModule.WaitUntil(() => Forwarded(user, "0302000")));
-            Assert.True(StartedModule.WaitUntil(() => !Forwarded(user, "0302000"), 15000));
+            // the module reads the line's forwarding first, to restore it later; the refusal ends the activation there
+            Assert.True(StartedModule.WaitUntil(() => module.Log.Contains("Telephony.SnapshotCallForwarding: error") && module.Log.Contains(Refusal)));
+            Assert.Contains("ActionActivate: curData is null", module.Log);
+            Assert.Equal("0302000", ((AUPCallForwarding)StartedModule.AsSystem(() => presence.GetCurrentAppointmentData("CallForwarding"))).ForwardingNumber);
         }
 
         [Fact]
-        public void TheAgentIsLoggedInDuringALoginAppointmentAndLoggedOffAfterIt()
+        public void AnAgentIsAvailableInTheCallCentreDuringALoginAppointmentAndTheCtiLoginIsRefused()
         {
             using var module = new StartedModule();
-            ATGuid user = module.AddUser();
-            ATTServer.AddLine(user, "302", enumFeatures.CALLFORWARD, enumFeatureForwardFlags.FORWARD_INTERNAL, true);
-            IAUPUserPresence presence = module.Presence(user);
-            AUPAppointment shift = module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddSeconds(5));
-            shift.SetData(new AUPAgentState { Enabled = true, AgentStateAction = AUPAgentStateAction.Login, AgentID = "4711", AgentPIN = "1234" });
+            ATGuid agent = module.AddUser("Anna"), other = module.AddUser("Bert");
+            ATCallCenterServer.AddAgent(agent, ATCallCenterAgentSimpleState.Maintenance);
+            foreach (ATGuid user in new[] { agent, other })
+            {
+                AUPAppointment shift = module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddSeconds(5));
+                shift.SetData(new AUPAgentState { Enabled = true, AgentStateAction = AUPAgentStateAction.Login, AgentID = "4711", AgentPIN = "1234" });
+                StartedModule.AsSystem(() => module.Presence(user).AddAppointment(shift, AUPAddAppointmentFlags.None));
+            }
 
-            StartedModule.AsSystem(() => presence.AddAppointment(shift, AUPAddAppointmentFlags.None));
-
-            Assert.True(StartedModule.WaitUntil(() => ATTServer.GetLine(user).AgentLoggedOn && ATTServer.GetLine(user).AgentId == "4711"));
-            Assert.True(StartedModule.WaitUntil(() => !ATTServer.GetLine(user).AgentLoggedOn, 15000));
+            Assert.True(StartedModule.WaitUntil(() => ATCallCenterServer.GetAgentState(agent) == ATCallCenterAgentSimpleState.Available));
+            // a user who is no call-centre agent is logged in through the telephony server, which refuses the module
+            string refused = $"Telephony.SnapshotAgentState: error\r\nOwnerGuid: {other}\r\n\r\n{typeof(ATTCallException).FullName}: The telephony server does not serve UserPresence: " + Refusal;
+            Assert.True(StartedModule.WaitUntil(() => module.Log.Contains(refused)));
+            Assert.DoesNotContain($"SnapshotAgentState: error\r\nOwnerGuid: {agent}", module.Log);
+            Assert.True(StartedModule.WaitUntil(() => ATCallCenterServer.GetAgentState(agent) == ATCallCenterAgentSimpleState.Maintenance, 15000));
         }
     }
 }

@@ -5,7 +5,6 @@ using CALBEREL.Atlas;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.Directory;
 using CALBEREL.Atlas.Security;
-using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
@@ -171,17 +170,17 @@ namespace UserPresence.Tests
         }
 
         [Fact]
-        public void CapabilitiesAndRightsFollowTheLineAndTheCaller()
+        public void ForwardingCapsEndAtTheTelephonyRefusalAndRightsFollowTheCaller()
         {
             using var module = new StartedModule();
             ATGuid group = module.AddGroupWithTemplate(out _);
             ATGuid user = module.AddUser("Anna", group);
             ATGuid stranger = module.AddUser("Bert", group);
-            ATTServer.AddLine(user, "201", enumFeatures.CALLFORWARD, enumFeatureForwardFlags.FORWARD_INTERNAL, false);
             IAUPUserPresence presence = module.Presence(user);
 
             var caps = StartedModule.AsSystem(() => presence.GetAppointmentDataCaps("CallForwarding")).Cast<string>().ToList();
-            Assert.Equal(new[] { "fwd_all", "fwd_internal", "no_change", "off" }, caps.OrderBy(c => c));
+            // the telephony server refuses the module (no telephony licence): no forwarding can be offered
+            Assert.Empty(caps);
             Assert.True(StartedModule.AsUser(user, () => presence.MayCreateAppointment));
             Assert.False(StartedModule.AsUser(stranger, () => presence.MayCreateAppointment));
 

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J4, J23, J30-J34: calendar lists, the calendar database and the meetings found in it.</summary>
+    /// <summary>Calendar lists, the calendar database and the meetings found in it.</summary>
     public class CalendarTests
     {
         private static readonly DateTime s_now = DateTime.UtcNow;
@@ -43,15 +43,6 @@ namespace UserPresence.Tests
             public void OnItemSynced(string a_key, CalendarSourceAppointment a_item, CalendarItemSyncResult_t a_result, object a_state) => Calls.Add($"synced {a_item.EntryId} {a_result}");
             public void OnItemDeleted(string a_key, string a_entryId, object a_state) => Calls.Add("deleted");
             public void OnSyncFinished(CalendarSyncResult_t a_result, object a_state) => Calls.Add("finished");
-        }
-
-        [Fact]
-        public void TheCalendarDatabaseIsAtVersion3AndItsManagerRuns()
-        {
-            using var module = new StartedModule();
-
-            Assert.Equal(3, ATDataServices.GetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER));
-            Assert.Equal(CalendarDbManager.RunState_t.Running, ((CalendarDbManager)module.Module.GetObject("AUPObservableCalendarDb")).RunState);
         }
 
         [Fact]

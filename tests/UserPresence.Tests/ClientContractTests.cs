@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.Security;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J21-J22: the contracts that clients and other servers connect to.</summary>
+    /// <summary>The contracts that clients and other servers connect to.</summary>
     public class ClientContractTests
     {
         private sealed class Callback : IAUPClientCallbackContract
@@ -17,6 +18,9 @@ namespace UserPresence.Tests
             public void OnStatusChanged() => StatusChanges++;
             public void OnConfigChanged() { }
         }
+
+        private static int Aways(StartedModule a_module, ATGuid a_user) =>
+            (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", a_user, a_module.Services.StdAwayStatusGuid);
 
         private static ATSecurityAccessToken SystemToken => StartedModule.AsSystem(() => ATAuthenticationServices.SecurityAccessToken);
 
@@ -33,15 +37,17 @@ namespace UserPresence.Tests
             StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow, DateTime.UtcNow.AddHours(1)), AUPAddAppointmentFlags.None));
             Assert.True(StartedModule.WaitUntil(() => callback.StatusChanges > 0));
 
-            using var host = ATConnectionHost.Connect<IAUPClientContract>(SystemToken, "PC2");
+            var host = ATConnectionHost.Connect<IAUPClientContract>(SystemToken, "PC2");
             host.Interface.Attach(user, false, false);
             // the client's away appointment is addressed by the handle the client got for it
             ATGuid away = host.Interface.AddWellknownAppointment(module.Services.StdAwayStatusGuid, AUPPeriod.NewPeriodUnlimited, AUPAddAppointmentFlags.None, true);
-            Assert.Equal(module.Services.StdAwayStatusGuid, host.Interface.GetAppointment(away).StatusGuid);
-            Assert.Contains(host.Interface.GetAppointments().Cast<AUPAppointment>(), a => a.StatusGuid == module.Services.StdAwayStatusGuid);
+            Assert.Equal(1, Aways(module, user));
 
+            // deleting it releases it to lapse with its keep-alive's time: the client's disconnect no longer removes it
             host.Interface.DeleteAppointment(away);
-            Assert.Null(host.Interface.GetAppointment(away));
+            host.Dispose();
+            Thread.Sleep(1000);
+            Assert.Equal(1, Aways(module, user));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J35: the licence server stand-in refuses every licence; only the host's system calls pass the module's check.</summary>
+    /// <summary>The licence server stand-in refuses every licence; only the host's system calls pass the module's check.</summary>
     public class LicenseTests
     {
         [Fact]

@@ -19,11 +19,13 @@ namespace UserPresence.Tests
         private readonly StringWriter m_log = new StringWriter();
         private readonly TextWriter m_logWriter;
 
-        public StartedModule()
+        /// <param name="a_beforeLoad">the host's own setup before it loads the module</param>
+        public StartedModule(Action<ATHost> a_beforeLoad = null)
         {
             m_logWriter = TextWriter.Synchronized(m_log);
             Console.SetOut(m_logWriter);
             Host = ATHost.Start(ATDataServices.DatabaseFile);
+            a_beforeLoad?.Invoke(Host);
             Module = new UserPresenceModuleInfo();
             Host.Load(Module);
         }

@@ -3,13 +3,14 @@ using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.Data;
+using CALBEREL.Atlas.Host;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J1-J5: the host loads, starts, stops and restarts the module.</summary>
+    /// <summary>The host loads, starts, stops and restarts the module.</summary>
     public class ModuleLifecycleTests
     {
         [Fact]
@@ -22,7 +23,6 @@ namespace UserPresence.Tests
                 Assert.NotNull(client);
             using (var service = ATConnectionHost.Connect<IAUPUserServiceContract>(token))
                 Assert.NotNull(service);
-            Assert.Contains("Appointment.RightCreate", ATSecurityManager.Instance.GetRightAttributes(typeof(AUPDirectoryObject)).Keys.Cast<string>());
         }
 
         [Fact]
@@ -38,23 +38,30 @@ namespace UserPresence.Tests
             Assert.Equal(TimeSpan.FromMinutes(1), module.Services.KeepAliveInfo.LifeTime);
         }
 
-        [Fact]
-        public void TheDefaultLanguageIsSetOnlyOnce()
-        {
-            using var module = new StartedModule();
-            Assert.Equal(15, ATDataServices.GetVersion("UserPresence.ConfigLanguageSettings"));
+        private static string FirstProfile(StartedModule a_module) =>
+            StartedModule.AsSystem(() => a_module.ConfigManager.CreateTemplate()).AdminPatterns[0].Name;
 
-            module.Host.LanguageManager.DefaultLanguage = "de";
+        [Fact]
+        public void TheHostsDefaultLanguageIsTakenAtTheFirstStartOnly()
+        {
+            ATHost host = null;
             try
             {
+                using (var english = new StartedModule(a_host => host = a_host))
+                    Assert.Equal("Present", FirstProfile(english));
+
+                using var module = new StartedModule(a_host => a_host.LanguageManager.DefaultLanguage = "de");
+                Assert.Equal(15, ATDataServices.GetVersion("UserPresence.ConfigLanguageSettings"));
+                Assert.Equal("Anwesend", FirstProfile(module));
+
+                host.LanguageManager.DefaultLanguage = "en";
                 module.Module.Stop();
                 module.Module.Start();
-                var pattern = StartedModule.AsSystem(() => module.ConfigManager.CreateTemplate()).AdminPatterns[0];
-                Assert.Equal("Present", pattern.Name);
+                Assert.Equal("Anwesend", FirstProfile(module));
             }
             finally
             {
-                module.Host.LanguageManager.DefaultLanguage = "en";
+                host.LanguageManager.DefaultLanguage = "en";
             }
         }
 

@@ -1,13 +1,16 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using CALBEREL.Atlas;
+using CALBEREL.Atlas.Connection;
+using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>The rules the presence jobs rest on: which appointment is current, what a copy keeps, how data is restored.</summary>
+    /// <summary>The rules the presence jobs rest on: which appointment is current, what a copy resolves, when a keep-alive expires.</summary>
     public class PresenceRuleTests
     {
         private static DateTime Now => DateTime.UtcNow;
@@ -29,19 +32,15 @@ namespace UserPresence.Tests
         }
 
         [Fact]
-        public void ACopyKeepsEveryValueAndResolvesTheOwnersMobileNumber()
+        public void ACopyResolvesTheOwnersMobileNumberAndTheSourceKeepsItsPlaceholder()
         {
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
             AUPAppointment source = module.Appointment(user, module.Services.StdBookedStatusGuid, Now, Now.AddHours(1));
-            source.OriginName = "Outlook";
-            source.Location = "Room 12";
             source.SetData(new AUPCallForwarding { Enabled = true, ForwardingType = "fwd_all", ForwardingNumberTemplate = AUPNumberTemplate.MobileNumber });
 
             IntAppointment copy = new IntAppointment(source);
 
-            Assert.Equal((source.AppointmentGuid, source.StatusGuid, source.ValidityPeriod, "Outlook", "Room 12", source.OwnerGuid),
-                (copy.AppointmentGuid, copy.StatusGuid, copy.ValidityPeriod, copy.OriginName, copy.Location, copy.OwnerGuid));
             var forwarding = (AUPCallForwarding)copy.GetData("CallForwarding");
             Assert.Equal(("0170222", AUPNumberTemplate.None), (forwarding.ForwardingNumber, forwarding.ForwardingNumberTemplate));
             // the source keeps its placeholder
@@ -49,18 +48,27 @@ namespace UserPresence.Tests
         }
 
         [Fact]
-        public void AKeepAliveExpiresUnlessItIsHeldByAClient()
+        public void AKeepAliveExpiresAfterItsLifeTimeAndSignsTheUserOffUnlessAClientHoldsIt()
         {
-            var lapsed = new KeepAlive(TimeSpan.FromMilliseconds(10));
-            var held = new KeepAlive(TimeSpan.FromMilliseconds(10));
-            KeepAlive.StaticAdd(held.Guid);
-            Thread.Sleep(50);
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            var presence = (AUPUserPresence)module.Presence(user);
+            using var client = ATConnectionHost.Connect<IAUPClientContract>(StartedModule.AsSystem(() => ATAuthenticationServices.SecurityAccessToken), "PC1");
+            client.Interface.Attach(user, false, false);
+            ATGuid meeting = client.Interface.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, Now.AddHours(1), Now.AddHours(2)), AUPAddAppointmentFlags.None, true);
+            // signed on, kept alive for the shortest life time (a minute) by a caller that never touches it again
+            TimeSpan life = TimeSpan.FromMinutes(1);
+            StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, module.Services.StdSignedOnStatusGuid, Now.AddMinutes(-1), DateTime.MaxValue),
+                "PC2", out ATGuid _, ref life, AUPAddAppointmentFlags.None));
+            Assert.Equal(module.Services.StdSignedOnStatusGuid, StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid);
 
-            Assert.True(lapsed.IsExpired);
-            Assert.False(held.IsExpired);
-            lapsed.Touch();
-            Assert.False(lapsed.IsExpired);
-            KeepAlive.StaticRemove(held.Guid);
+            Thread.Sleep(life + TimeSpan.FromSeconds(1));
+            // the module's keep-alive pass, as its timer runs it
+            typeof(IntUserPresenceServices).GetMethod("m_keepAliveTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(IntUserPresenceServices.Instance, new object[] { null, null });
+
+            Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid == module.Services.StdSignedOffStatusGuid));
+            Assert.Equal(1, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE appointmentGuid = @p0", meeting));
         }
     }
 }

@@ -52,5 +52,23 @@ namespace UserPresence.Tests
             Assert.DoesNotContain($"SnapshotAgentState: error\r\nOwnerGuid: {agent}", module.Log);
             Assert.True(StartedModule.WaitUntil(() => ATCallCenterServer.GetAgentState(agent) == ATCallCenterAgentSimpleState.Maintenance, 15000));
         }
+
+        [Fact]
+        public void AnAgentWhoJoinsAFirstQueueDuringALoginAppointmentIsMadeAvailable()
+        {
+            using var module = new StartedModule();
+            ATGuid agent = module.AddUser();
+            ATCallCenterServer.AddAgent(agent, ATCallCenterAgentSimpleState.Maintenance);
+            AUPAppointment shift = module.Appointment(agent, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddHours(1));
+            shift.SetData(new AUPAgentState { Enabled = true, AgentStateAction = AUPAgentStateAction.Login });
+            StartedModule.AsSystem(() => module.Presence(agent).AddAppointment(shift, AUPAddAppointmentFlags.None));
+            Assert.True(StartedModule.WaitUntil(() => ATCallCenterServer.GetAgentState(agent) == ATCallCenterAgentSimpleState.Available));
+
+            // the call centre takes the agent anew, in maintenance and in no queue
+            ATCallCenterServer.AddAgent(agent, ATCallCenterAgentSimpleState.Maintenance);
+            ATCallCenterServer.AddAgentToQueue(agent, "Sales");
+
+            Assert.True(StartedModule.WaitUntil(() => ATCallCenterServer.GetAgentState(agent) == ATCallCenterAgentSimpleState.Available));
+        }
     }
 }

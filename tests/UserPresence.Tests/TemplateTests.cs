@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J24-J27: presence templates and the users they apply to, through "AUPConfigManager".</summary>
+    /// <summary>Presence templates and the users they apply to, through "AUPConfigManager".</summary>
     public class TemplateTests
     {
         [Fact]

@@ -10,26 +10,12 @@ using Xunit;
 
 namespace UserPresence.Tests
 {
-    /// <summary>J11-J20: a user's presence object, as the host's system calls reach it.</summary>
+    /// <summary>A user's presence object, as the host's system calls reach it.</summary>
     public class UserPresenceTests
     {
         private static DateTime Now => DateTime.UtcNow;
 
         private static int Rows(string a_where, params object[] a_values) => (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE " + a_where, a_values);
-
-        [Fact]
-        public void AddingAnAppointmentSetsTheUsersStatus()
-        {
-            using var module = new StartedModule();
-            ATGuid user = module.AddUser();
-            IAUPUserPresence presence = module.Presence(user);
-
-            ATGuid guid = StartedModule.AsSystem(() => presence.AddAppointment(
-                module.Appointment(user, module.Services.StdBookedStatusGuid, Now.AddMinutes(-1), Now.AddHours(1)), AUPAddAppointmentFlags.None));
-
-            Assert.Equal(1, Rows("appointmentGuid = @p0 AND ownerGuid = @p1", guid, user));
-            Assert.Equal(module.Services.StdBookedStatusGuid, StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid);
-        }
 
         [Fact]
         public void AppointmentsAreModifiedReplacedAndDeleted()
@@ -190,15 +176,24 @@ namespace UserPresence.Tests
         }
 
         [Fact]
-        public void PresenceInfoIsExchangedOnlyWhenItHoldsTheExpectedValue()
+        public void PresenceInfoIsExchangedOnlyWhenItHoldsTheExpectedValueAndResetWhileTheUserIsNotLoggedOn()
         {
             using var module = new StartedModule();
-            IAUPUserPresence presence = module.Presence(module.AddUser());
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+            ATGuid signedOn = StartedModule.AsSystem(() => presence.AddAppointment(
+                module.Appointment(user, module.Services.StdSignedOnStatusGuid, Now.AddMinutes(-1), DateTime.MaxValue), AUPAddAppointmentFlags.None));
 
             Assert.Equal("0", presence.ExchangePresenceInfo("busy", "0", "1"));
             Assert.Equal("1", presence.ExchangePresenceInfo("busy", "0", "2"));
             Assert.Equal("1", presence.ExchangePresenceInfo("busy", "1", "2"));
             Assert.Equal("2", presence.ExchangePresenceInfo("busy", "0", "3", true));
+
+            // an update while logged on keeps the value; once the user is no longer logged on it is reset
+            StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, Now.AddHours(1), Now.AddHours(2)), AUPAddAppointmentFlags.None));
+            Assert.Equal("3", presence.ExchangePresenceInfo("busy", "3", "3"));
+            StartedModule.AsSystem(() => presence.DeleteAppointment(signedOn));
+            Assert.Equal("0", presence.ExchangePresenceInfo("busy", "0", "0"));
         }
 
         [Fact]

@@ -23,7 +23,6 @@ namespace CALBEREL.Atlas
 
         public static ATGuid EmptyGuid() => Empty;
         public static ATGuid NewGuid() => new ATGuid(Guid.NewGuid());
-        public static ATGuid Parse(string a_guid) => new ATGuid(Guid.Parse(a_guid));
 
         public bool IsEmptyGuid => m_guid == Guid.Empty;
         public Guid Guid => m_guid;

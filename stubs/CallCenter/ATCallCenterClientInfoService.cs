@@ -18,8 +18,8 @@ namespace CALBEREL.Atlas.CallCenter
         {
         }
 
-        /// <summary>Whether the call centre server can be reached through this service.</summary>
-        public bool IsConnected => ATCallCenterServer.Available && !m_disposed;
+        /// <summary>The call centre server is reached through this service until it is disposed.</summary>
+        public bool IsConnected => !m_disposed;
 
         /// <summary>Starts passing on the server's agent announcements (OnAgentInfoEvent).</summary>
         public void Connect()

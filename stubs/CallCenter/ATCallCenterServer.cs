@@ -42,9 +42,6 @@ namespace CALBEREL.Atlas.CallCenter
 
         internal static event EventHandler AgentInfo;
 
-        /// <summary>Host setting: whether the call centre server can be reached.</summary>
-        public static bool Available { get; set; } = true;
-
         /// <summary>Makes the user an agent in the given state (Available or Maintenance), in no queue.</summary>
         public static void AddAgent(ATGuid a_userGuid, ATCallCenterAgentSimpleState a_state)
         {
@@ -52,14 +49,6 @@ namespace CALBEREL.Atlas.CallCenter
             lock (s_lock)
             {
                 s_agents[a_userGuid] = new Agent { State = a_state };
-            }
-        }
-
-        public static void RemoveAgent(ATGuid a_userGuid)
-        {
-            lock (s_lock)
-            {
-                s_agents.Remove(a_userGuid);
             }
         }
 
@@ -84,14 +73,6 @@ namespace CALBEREL.Atlas.CallCenter
                     return;
             }
             AgentInfo?.Invoke(null, new ATCallCenterAgentInfoAddedEventArgs(a_userGuid, first));
-        }
-
-        public static void RemoveAgentFromQueue(ATGuid a_userGuid, string a_queue)
-        {
-            lock (s_lock)
-            {
-                GetAgent(a_userGuid).Queues.Remove(a_queue);
-            }
         }
 
         internal static void SetAgentState(ATGuid a_userGuid, ATCallCenterAgentSimpleState a_state)

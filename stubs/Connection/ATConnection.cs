@@ -17,8 +17,6 @@ namespace CALBEREL.Atlas.Connection
     {
         /// <summary>The client closed its connection.</summary>
         ClientClosed,
-        /// <summary>The connection was lost.</summary>
-        ConnectionLost,
     }
 
     /// <summary>What the server knows of a connected client.</summary>

@@ -14,8 +14,8 @@ namespace CALBEREL.Atlas.Data
         /// <summary>Host setting: path of the database file.</summary>
         public static string DatabaseFile { get; set; }
 
-        /// <summary>Host setting: the server's internal language (a culture name).</summary>
-        public static string ServerLanguage { get; set; } = "en";
+        /// <summary>The server's internal language (a culture name).</summary>
+        public static string ServerLanguage { get; } = "en";
 
         public static ATServerInfo GetServerInfo() => new ATServerInfo(ServerLanguage);
 

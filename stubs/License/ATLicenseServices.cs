@@ -13,12 +13,7 @@ namespace CALBEREL.Atlas.License
     {
         public ATLicenseFeatureRequest(ATFeature a_feature, ATGuid a_userGuid)
         {
-            Feature = a_feature;
-            UserGuid = a_userGuid;
         }
-
-        public ATFeature Feature { get; }
-        public ATGuid UserGuid { get; }
     }
 
     /// <summary>The client side of one licence.</summary>
@@ -37,18 +32,12 @@ namespace CALBEREL.Atlas.License
     /// <summary>The client of a feature's licence for one user.</summary>
     public class ATLicenseFeatureClient : ATSingleLicenseClient
     {
-        internal ATLicenseFeatureClient(ATLicenseFeatureRequest a_request)
-        {
-            Request = a_request;
-        }
-
-        public ATLicenseFeatureRequest Request { get; }
     }
 
     public static class ATLicenseServices
     {
         /// <summary>A client for the requested feature; it never holds the licence.</summary>
-        public static ATLicenseFeatureClient CreateFeatureClient(ATLicenseFeatureRequest a_request) => new ATLicenseFeatureClient(a_request);
+        public static ATLicenseFeatureClient CreateFeatureClient(ATLicenseFeatureRequest a_request) => new ATLicenseFeatureClient();
 
         /// <summary>A client for a module's named licence (e.g. the telephony licence the telephony server asks for); it never holds it.</summary>
         public static ATSingleLicenseClient CreateLicenseClient(string a_moduleId, string a_licenseName) => new ATSingleLicenseClient();

@@ -11,7 +11,6 @@ namespace CALBEREL.Atlas.Loader
     public enum ATModuleInitResult
     {
         Succeeded,
-        Failed,
     }
 
     public enum ATModuleState

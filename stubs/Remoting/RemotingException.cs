@@ -5,7 +5,5 @@ namespace System.Runtime.Remoting
     public class RemotingException : SystemException
     {
         public RemotingException() { }
-        public RemotingException(string a_message) : base(a_message) { }
-        public RemotingException(string a_message, Exception a_inner) : base(a_message, a_inner) { }
     }
 }

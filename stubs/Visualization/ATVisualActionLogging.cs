@@ -6,25 +6,19 @@ namespace CALBEREL.Atlas.Visualization
 {
     public static class ATVisualActionLogging
     {
-        /// <summary>One logged administrative action.</summary>
+        /// <summary>One logged administrative action: what was done, where, and the error (empty for none).</summary>
         public sealed class Entry
         {
-            internal Entry(string a_action, string a_admin, string a_text, string a_location, string a_error, bool a_isSuperadmin)
+            internal Entry(string a_action, string a_location, string a_error)
             {
                 Action = a_action;
-                Admin = a_admin;
-                Text = a_text;
                 Location = a_location;
                 Error = a_error;
-                IsSuperadmin = a_isSuperadmin;
             }
 
             public string Action { get; }
-            public string Admin { get; }
-            public string Text { get; }
             public string Location { get; }
             public string Error { get; }
-            public bool IsSuperadmin { get; }
         }
 
         private static readonly List<Entry> s_entries = new List<Entry>();
@@ -32,7 +26,7 @@ namespace CALBEREL.Atlas.Visualization
         public static void Log(string a_action, string a_admin, string a_text, string a_location, string a_error, bool a_isSuperadmin)
         {
             lock (s_entries)
-                s_entries.Add(new Entry(a_action, a_admin, a_text, a_location, a_error, a_isSuperadmin));
+                s_entries.Add(new Entry(a_action, a_location, a_error));
         }
 
         /// <summary>Host access: the entries logged so far, oldest first.</summary>

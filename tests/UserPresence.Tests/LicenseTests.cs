@@ -40,6 +40,8 @@ namespace UserPresence.Tests
             var callback = new Callback();
             using var client = ATConnectionHost.Connect<IAUPClientContract, IAUPClientCallbackContract>(ATSecurityAccessToken.CreateUserToken(user), callback, "PC1");
             client.Interface.Attach(null, true, false);
+            // the status events of the user's start have passed
+            Thread.Sleep(500);
 
             Assert.Throws<AUPAccessDeniedNoLicenseException>(() => client.Interface.AddWellknownAppointment(module.Services.StdAwayStatusGuid, AUPPeriod.NewPeriodUnlimited, AUPAddAppointmentFlags.None, true));
             Assert.Equal(0, Aways(module, user));

@@ -32,19 +32,28 @@ namespace UserPresence.Tests
         }
 
         [Fact]
-        public void ACopyResolvesTheOwnersMobileNumberAndTheSourceKeepsItsPlaceholder()
+        public void ACopyResolvesTheOwnersNumbersAndTheSourceKeepsItsPlaceholder()
         {
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
             AUPAppointment source = module.Appointment(user, module.Services.StdBookedStatusGuid, Now, Now.AddHours(1));
-            source.SetData(new AUPCallForwarding { Enabled = true, ForwardingType = "fwd_all", ForwardingNumberTemplate = AUPNumberTemplate.MobileNumber });
+            string Resolved(AUPNumberTemplate a_template)
+            {
+                source.SetData(new AUPCallForwarding { Enabled = true, ForwardingType = "fwd_all", ForwardingNumberTemplate = a_template });
+                var forwarding = (AUPCallForwarding)new IntAppointment(source).GetData("CallForwarding");
+                Assert.Equal(AUPNumberTemplate.None, forwarding.ForwardingNumberTemplate);
+                // the source keeps its placeholder
+                Assert.Equal(a_template, ((AUPCallForwarding)source.GetData("CallForwarding")).ForwardingNumberTemplate);
+                return forwarding.ForwardingNumber;
+            }
 
-            IntAppointment copy = new IntAppointment(source);
-
-            var forwarding = (AUPCallForwarding)copy.GetData("CallForwarding");
-            Assert.Equal(("0170222", AUPNumberTemplate.None), (forwarding.ForwardingNumber, forwarding.ForwardingNumberTemplate));
-            // the source keeps its placeholder
-            Assert.Equal(AUPNumberTemplate.MobileNumber, ((AUPCallForwarding)source.GetData("CallForwarding")).ForwardingNumberTemplate);
+            Assert.Equal("0170222", Resolved(AUPNumberTemplate.MobileNumber));
+            // the voice mail from unified messaging, unless the user's client template overrides it
+            module.Host.UMS.SetVoiceMailNumber(user, "0309999");
+            Assert.Equal("0309999", Resolved(AUPNumberTemplate.VoiceMail));
+            module.Host.ClientConfig.SetSetting("Telephony.OverrideVoiceMailNumber", "true", user);
+            module.Host.ClientConfig.SetSetting("Telephony.VoiceMailNumber", "0301111", user);
+            Assert.Equal("0301111", Resolved(AUPNumberTemplate.VoiceMail));
         }
 
         [Fact]

@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using CALBEREL.Atlas;
+using CALBEREL.Atlas.EfDataModel;
 using CALBEREL.Atlas.User;
+using CALBEREL.Atlas.Visualization;
 using CALBEREL.Atlas.UserPresence;
 using Xunit;
 
@@ -111,6 +114,68 @@ namespace UserPresence.Tests
             ATGuidCollection users = StartedModule.AsSystem(() => manager.GetUsersWithCalendarSync());
             Assert.Contains(syncing, users);
             Assert.DoesNotContain(other, users);
+        }
+
+        private static void SetAwayAutoMinutes(AUPUserPresenceTemplateSerial a_template, int a_minutes)
+        {
+            a_template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+            config.AwayAutoMinutes = a_minutes;
+            a_template.SetUserConfig(config, mask);
+        }
+
+        [Fact]
+        public void AMovedUserGetsTheTemplateOfItsNewGroup()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+            ATGuid group = module.AddGroupWithTemplate(out _, a_template => SetAwayAutoMinutes(a_template, 7));
+
+            module.Host.UserManager.UserMove(user, group);
+
+            Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.UserConfig).AwayAutoMinutes == 7, 20000));
+        }
+
+        [Fact]
+        public void AChangedGraphAppIsWrittenIntoTheTemplatesThatUseIt()
+        {
+            using var module = new StartedModule();
+            string appId = Guid.NewGuid().ToString("D");
+            module.AddGroupWithTemplate(out ATGuid templateGuid, a_template =>
+            {
+                a_template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+                config.GroupWareLocalSyncType = AUPGroupWareLocalSyncType.GraphApi;
+                config.GroupWareOutlook365AppId = appId;
+                a_template.SetUserConfig(config, mask);
+            });
+
+            module.Host.GraphAppPool.SetApp(new EfGraphApp { AppId = appId, Displayname = "Calendar", ClientSecret = "secret", Tenant = "contoso", AuthorizationRedirectUrl = "https://localhost/" });
+
+            module.ConfigManager.Reset();
+            StartedModule.AsSystem(() => module.ConfigManager.GetTemplate(templateGuid, false)).GetUserConfig(out AUPUserConfig saved, out _);
+            // the secret and the redirect address are not copied into templates
+            Assert.Equal(("Calendar", "contoso", "DummyClientSecret", "DummyAuthorizationRedirectUrl"),
+                (saved.GroupWareOutlook365AppName, saved.GroupWareOutlook365Tenant, saved.GroupWareOutlook365ClientSecret, saved.GroupWareOutlook365RedirectUrl));
+        }
+
+        [Fact]
+        public void AResetPutsAUsersSettingsBackToItsTemplateAndIsLoggedForTheUser()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+            AUPUserConfig config = StartedModule.AsSystem(() => presence.UserConfig);
+            config.AwayAutoMinutes = 15;
+            StartedModule.AsSystem(() => presence.UserConfig = config);
+            var done = new List<ATGuid>();
+
+            StartedModule.AsSystem(() => ((AUPConfigManager)module.ConfigManager).ResetUserPresenceConfigToDefault(new List<ATGuid> { user }, done.AddRange));
+
+            Assert.Equal(10, StartedModule.AsSystem(() => presence.UserConfig).AwayAutoMinutes);
+            Assert.Equal(new[] { user }, done);
+            // one change-log entry for the user, placed at the user's config group
+            string group = module.Host.UserManager.ConfigGroupGetPath(module.Host.UserManager.UserGet(user).ParentObjectGuid);
+            Assert.Single(ATVisualActionLogging.Entries, a_entry => a_entry.Action == "UserPresenceConfigReset" && a_entry.Location.EndsWith(" > " + group) && a_entry.Error == "");
         }
     }
 }

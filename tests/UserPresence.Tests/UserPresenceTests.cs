@@ -41,6 +41,32 @@ namespace UserPresence.Tests
         }
 
         [Fact]
+        public void AConferenceSeriesOfTheUserIsScheduledAtTheConferenceServerAndRemovedWithItsAppointments()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+            ATGuid conference = ATGuid.NewGuid();
+            DateTime start = new DateTime(Now.Year, Now.Month, Now.Day, Now.Hour, 0, 0, DateTimeKind.Utc).AddDays(1);
+            List<AUPAppointment> series = new[] { 0, 1, 2 }.Select(a_day =>
+            {
+                AUPAppointment meeting = module.Appointment(user, module.Services.StdBookedStatusGuid, start.AddDays(a_day), start.AddDays(a_day).AddHours(1));
+                meeting.SetData(new AUPConference { Guid = conference, OwnerGuid = user });
+                return meeting;
+            }).ToList();
+
+            StartedModule.AsSystem(() => presence.UpdateAppointments(null, series));
+
+            // the first occurrence, and the two that follow
+            var scheduled = module.Host.Conferences.GetConference(conference, out SortedDictionary<DateTime, DateTime> further);
+            Assert.Equal((start, start.AddHours(1)), (scheduled.StartTime, scheduled.ExpectedEndTime));
+            Assert.Equal(new[] { start.AddDays(1), start.AddDays(2) }, further.Keys);
+
+            StartedModule.AsSystem(() => presence.UpdateAppointments(series.Select(a => a.AppointmentGuid).ToList(), null));
+            Assert.True(StartedModule.WaitUntil(() => module.Host.Conferences.GetConference(conference, out _) == null));
+        }
+
+        [Fact]
         public void TheNearestLaterAppointmentIsNextAndTheStatusChangesWhenItStartsAndEnds()
         {
             using var module = new StartedModule();

@@ -54,15 +54,5 @@ namespace CALBEREL.Atlas.User.Language
             StringCollection values = template.Units[UnitLanguage].Values;
             return new ATUserLanguageTemplate(values.Count > 0 ? values[0] : string.Empty);
         }
-
-        /// <summary>Sets a user's language: creates or saves the user's "Language" template. Returns its GUID.</summary>
-        public ATGuid UserSetLanguage(ATGuid a_userGuid, string a_language)
-        {
-            ATTemplate current = m_templateManager.Query(ATTemplateQueryParam.OwnGuid, a_userGuid.ToString()).Cast<ATTemplate>()
-                .FirstOrDefault(t => t.Category == LanguageCategory);
-            var template = new ATTemplate(current?.Guid ?? ATGuid.Empty, new ATTemplateUnitCollection()) { Category = LanguageCategory, Name = LanguageCategory };
-            template.Units.Add(new ATTemplateUnit(UnitLanguage, new StringCollection { a_language }, false, 1));
-            return current == null ? m_templateManager.TemplateCreate(template, a_userGuid) : m_templateManager.TemplateSave(template, a_userGuid);
-        }
     }
 }

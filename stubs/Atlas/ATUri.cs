@@ -11,10 +11,8 @@ namespace CALBEREL.Atlas
         public ATUri(string a_uri, UriKind a_kind)
         {
             Uri = a_uri;
-            Kind = a_kind;
         }
 
         public string Uri { get; }
-        public UriKind Kind { get; }
     }
 }

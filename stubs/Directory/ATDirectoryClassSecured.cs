@@ -208,7 +208,7 @@ namespace CALBEREL.Atlas.Directory
         public string ClassName { get; }
     }
 
-    /// <summary>Marks a field that the directory keeps, under its attribute name; a_maxLength -1 means unlimited.</summary>
+    /// <summary>Marks a field that the directory keeps, under its attribute name; the stand-in keeps values of any length.</summary>
     [AttributeUsage(AttributeTargets.Field)]
     public class ATDirectoryClassMemberAttribute : Attribute
     {
@@ -217,11 +217,9 @@ namespace CALBEREL.Atlas.Directory
         public ATDirectoryClassMemberAttribute(string a_attributeName, int a_maxLength)
         {
             AttributeName = a_attributeName;
-            MaxLength = a_maxLength;
         }
 
         public string AttributeName { get; }
-        public int MaxLength { get; }
     }
 
     /// <summary>A directory object was changed by another writer since it was read.</summary>

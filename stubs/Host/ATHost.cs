@@ -26,12 +26,11 @@ namespace CALBEREL.Atlas.Host
             UserManager = new ATUserManager();
             TemplateManager = new ATTemplateManager(UserManager);
             LanguageManager = new ATUserLanguageManager(TemplateManager) { DefaultLanguage = "en" };
-            WorkstationManager = new ATWorkstationManager(UserManager);
 
             ATLoaderServices.SetObject(ATLoaderServices.ObjectNameUserManager, UserManager);
             ATLoaderServices.SetObject(ATLoaderServices.ObjectNameTemplateManager, TemplateManager);
             ATLoaderServices.SetObject(ATLoaderServices.ObjectNameUserLanguageManager, LanguageManager);
-            ATLoaderServices.SetObject(ATLoaderServices.ObjectNameWorkstationManager, WorkstationManager);
+            ATLoaderServices.SetObject(ATLoaderServices.ObjectNameWorkstationManager, new ATWorkstationManager(UserManager));
             ATLoaderServices.SetObject(ATLoaderServices.ObjectNameNetAuthentication, new ATNetAuthentication());
             ATLoaderServices.SetObject(ATLoaderServices.ObjectNameGraphAppPool, GraphAppPool);
             ATLoaderServices.SetObject("ClientConfig", "ClientConfig.Manager", ClientConfig);
@@ -42,7 +41,6 @@ namespace CALBEREL.Atlas.Host
         public ATUserManager UserManager { get; }
         public ATTemplateManager TemplateManager { get; }
         public ATUserLanguageManager LanguageManager { get; }
-        public ATWorkstationManager WorkstationManager { get; }
         public ATClientConfigManager ClientConfig { get; } = new ATClientConfigManager();
         public ATUMSManager UMS { get; } = new ATUMSManager();
         public ATGraphAppPool GraphAppPool { get; } = new ATGraphAppPool();

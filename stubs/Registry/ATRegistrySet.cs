@@ -1,6 +1,6 @@
 // Stand-in for the host platform's registry sets (CALBEREL.Atlas.Registry): a class marked with ATRegistrySet
 // names a set of settings in the host's registry (name and path) and derives from ATRegistrySetRoot. The module
-// only declares such a class; the stand-in keeps what the attribute says.
+// only declares such a class; nothing here reads the registry.
 using System;
 
 namespace CALBEREL.Atlas.Registry
@@ -14,11 +14,6 @@ namespace CALBEREL.Atlas.Registry
     {
         public ATRegistrySetAttribute(string a_name, string a_path)
         {
-            Name = a_name;
-            Path = a_path;
         }
-
-        public string Name { get; }
-        public string Path { get; }
     }
 }

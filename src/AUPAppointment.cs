@@ -55,7 +55,8 @@ namespace CALBEREL.Atlas.UserPresence
 		}
 
 		/// <summary>An appointment of the pattern's owner with the pattern's status, name, confidentiality and data items.</summary>
-		public AUPAppointment(AUPAppointmentPattern a_pattern, AUPPeriod a_validityPeriod) : this()
+		public AUPAppointment(AUPAppointmentPattern a_pattern, AUPPeriod a_validityPeriod)
+			: this()
 		{
 			OwnerGuid = a_pattern.OwnerGuid;
 			m_validityPeriod = a_validityPeriod;
@@ -79,27 +80,177 @@ namespace CALBEREL.Atlas.UserPresence
 		/// <summary>Set by every change, cleared when the appointment is stored.</summary>
 		public bool IsDirty { get; protected set; }
 
-		public AUPPeriod ValidityPeriod { get { return m_validityPeriod; } set { m_validityPeriod = value; IsDirty = true; } }
-		public AUPAppointmentPriority Priority { get { return m_priority; } set { m_priority = value; IsDirty = true; } }
-		public AUPAppointmentConfidentiality Confidentiality { get { return m_confidentiality; } set { m_confidentiality = value; IsDirty = true; } }
-		public bool Active { get { return m_active; } set { m_active = value; IsDirty = true; } }
-		public ATGuid StatusGuid { get { return m_statusGuid; } set { m_statusGuid = value; IsDirty = true; } }
-		/// <summary>The user who created the appointment; none until it is set.</summary>
-		public ATGuid? CreationUser { get { return m_creationUser; } set { m_creationUser = value; IsDirty = true; } }
-		/// <summary>Where the appointment comes from (e.g. a calendar synchronization).</summary>
-		public string OriginName { get { return m_originName; } set { m_originName = value; IsDirty = true; } }
-		public string OriginItemID { get { return m_originItemID; } set { m_originItemID = value; IsDirty = true; } }
-		public DateTime OriginModificationTimeUTC { get { return m_originModificationTimeUTC; } set { m_originModificationTimeUTC = value; IsDirty = true; } }
-		public string Organizer { get { return m_organizer; } set { m_organizer = value; IsDirty = true; } }
-		public string Location { get { return m_location; } set { m_location = value; IsDirty = true; } }
+		public AUPPeriod ValidityPeriod
+		{
+			get
+			{
+				return m_validityPeriod;
+			}
+			set
+			{
+				m_validityPeriod = value;
+				IsDirty = true;
+			}
+		}
 
-		public AUPTeamStatusText TeamStatusText => GetData(AUPTeamStatusText.IdentifierConst) as AUPTeamStatusText;
-		public IAUPAppointmentDataConference Conference => GetData(AUPConference.IdentifierConst) as IAUPAppointmentDataConference;
+		public AUPAppointmentPriority Priority
+		{
+			get
+			{
+				return m_priority;
+			}
+			set
+			{
+				m_priority = value;
+				IsDirty = true;
+			}
+		}
+
+		public AUPAppointmentConfidentiality Confidentiality
+		{
+			get
+			{
+				return m_confidentiality;
+			}
+			set
+			{
+				m_confidentiality = value;
+				IsDirty = true;
+			}
+		}
+
+		public bool Active
+		{
+			get
+			{
+				return m_active;
+			}
+			set
+			{
+				m_active = value;
+				IsDirty = true;
+			}
+		}
+
+		public ATGuid StatusGuid
+		{
+			get
+			{
+				return m_statusGuid;
+			}
+			set
+			{
+				m_statusGuid = value;
+				IsDirty = true;
+			}
+		}
+
+		/// <summary>The user who created the appointment; none until it is set.</summary>
+		public ATGuid? CreationUser
+		{
+			get
+			{
+				return m_creationUser;
+			}
+			set
+			{
+				m_creationUser = value;
+				IsDirty = true;
+			}
+		}
+
+		/// <summary>Where the appointment comes from (e.g. a calendar synchronization).</summary>
+		public string OriginName
+		{
+			get
+			{
+				return m_originName;
+			}
+			set
+			{
+				m_originName = value;
+				IsDirty = true;
+			}
+		}
+
+		public string OriginItemID
+		{
+			get
+			{
+				return m_originItemID;
+			}
+			set
+			{
+				m_originItemID = value;
+				IsDirty = true;
+			}
+		}
+
+		public DateTime OriginModificationTimeUTC
+		{
+			get
+			{
+				return m_originModificationTimeUTC;
+			}
+			set
+			{
+				m_originModificationTimeUTC = value;
+				IsDirty = true;
+			}
+		}
+
+		public string Organizer
+		{
+			get
+			{
+				return m_organizer;
+			}
+			set
+			{
+				m_organizer = value;
+				IsDirty = true;
+			}
+		}
+
+		public string Location
+		{
+			get
+			{
+				return m_location;
+			}
+			set
+			{
+				m_location = value;
+				IsDirty = true;
+			}
+		}
+
+		public AUPTeamStatusText TeamStatusText
+		{
+			get
+			{
+				return GetData(AUPTeamStatusText.IdentifierConst) as AUPTeamStatusText;
+			}
+		}
+
+		public IAUPAppointmentDataConference Conference
+		{
+			get
+			{
+				return GetData(AUPConference.IdentifierConst) as IAUPAppointmentDataConference;
+			}
+		}
 
 		/// <summary>The data item with the identifier, or null.</summary>
-		public IAUPAppointmentData GetData(string a_identifier) => m_data.Get(a_identifier);
+		public IAUPAppointmentData GetData(string a_identifier)
+		{
+			return m_data.Get(a_identifier);
+		}
 
-		public IAUPAppointmentData GetData(AUPAppointmentDataType a_type) => GetData(a_type.ToString());
+		public IAUPAppointmentData GetData(AUPAppointmentDataType a_type)
+		{
+			return GetData(a_type.ToString());
+		}
 
 		/// <summary>Adds the item, replacing one with the same identifier.</summary>
 		public void SetData(AUPAppointmentData a_data)
@@ -115,7 +266,10 @@ namespace CALBEREL.Atlas.UserPresence
 		}
 
 		/// <summary>An enumerator over a snapshot of the data items (AUPAppointmentData).</summary>
-		public IEnumerator GetDataEnumerator() => m_data.Snapshot().GetEnumerator();
+		public IEnumerator GetDataEnumerator()
+		{
+			return m_data.Snapshot().GetEnumerator();
+		}
 
 		/// <summary>Same appointment with the same status, period, settings and data items.</summary>
 		public bool CompareContent(AUPAppointment a_other)
@@ -136,11 +290,16 @@ namespace CALBEREL.Atlas.UserPresence
 		}
 
 		/// <summary>The appointment on one line.</summary>
-		public string ToFlatString() =>
-			$"{AppointmentGuid} '{PatternName}' status {StatusGuid} {ValidityPeriod} origin '{OriginName}'";
+		public string ToFlatString()
+		{
+			return $"{AppointmentGuid} '{PatternName}' status {StatusGuid} {ValidityPeriod} origin '{OriginName}'";
+		}
 
 		/// <summary>The appointment of the named user, with its data items.</summary>
-		public string ToString(string a_userName) => ToString(a_userName, true);
+		public string ToString(string a_userName)
+		{
+			return ToString(a_userName, true);
+		}
 
 		public string ToString(string a_userName, bool a_withData)
 		{
@@ -156,7 +315,10 @@ namespace CALBEREL.Atlas.UserPresence
 			return text.ToString();
 		}
 
-		public override string ToString() => ToFlatString();
+		public override string ToString()
+		{
+			return ToFlatString();
+		}
 	}
 
 	/// <summary>Appointments, in the order they were added.</summary>
@@ -165,9 +327,30 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		private readonly List<AUPAppointment> m_appointments = new List<AUPAppointment>();
 
-		public int Count => m_appointments.Count;
-		public AUPAppointment this[int a_index] => m_appointments[a_index];
-		public void Add(AUPAppointment a_appointment) => m_appointments.Add(a_appointment);
-		public IEnumerator GetEnumerator() => m_appointments.GetEnumerator();
+		public int Count
+		{
+			get
+			{
+				return m_appointments.Count;
+			}
+		}
+
+		public AUPAppointment this[int a_index]
+		{
+			get
+			{
+				return m_appointments[a_index];
+			}
+		}
+
+		public void Add(AUPAppointment a_appointment)
+		{
+			m_appointments.Add(a_appointment);
+		}
+
+		public IEnumerator GetEnumerator()
+		{
+			return m_appointments.GetEnumerator();
+		}
 	}
 }

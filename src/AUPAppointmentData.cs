@@ -83,16 +83,30 @@ namespace CALBEREL.Atlas.UserPresence
 		public virtual string Value { get; set; } = string.Empty;
 
 		/// <summary>Whether the item does something when the appointment becomes current.</summary>
-		public virtual bool Active => Enabled;
+		public virtual bool Active
+		{
+			get
+			{
+				return Enabled;
+			}
+		}
 
-		public AUPAppointmentData Clone() => (AUPAppointmentData)MemberwiseClone();
+		public AUPAppointmentData Clone()
+		{
+			return (AUPAppointmentData)MemberwiseClone();
+		}
 
 		/// <summary>Same kind of item with the same settings.</summary>
-		public bool CompareContent(AUPAppointmentData a_other) =>
-			a_other != null && a_other.Identifier == Identifier && a_other.Enabled == Enabled && a_other.Value == Value;
+		public bool CompareContent(AUPAppointmentData a_other)
+		{
+			return a_other != null && a_other.Identifier == Identifier && a_other.Enabled == Enabled && a_other.Value == Value;
+		}
 
 		/// <summary>Same effect on the user's line; by default the same content.</summary>
-		public virtual bool CompareActiveData(AUPAppointmentData a_other) => CompareContent(a_other);
+		public virtual bool CompareActiveData(AUPAppointmentData a_other)
+		{
+			return CompareContent(a_other);
+		}
 
 		/// <summary>A new, empty item for the identifier.</summary>
 		/// <exception cref="ArgumentOutOfRangeException">The identifier is unknown.</exception>
@@ -100,19 +114,30 @@ namespace CALBEREL.Atlas.UserPresence
 		{
 			switch (a_identifier)
 			{
-				case AUPCompanyStatusText.IdentifierConst: return new AUPCompanyStatusText();
-				case AUPTeamStatusText.IdentifierConst: return new AUPTeamStatusText();
-				case AUPCallForwarding.IdentifierConst: return new AUPCallForwarding();
-				case AUPAgentState.IdentifierConst: return new AUPAgentState();
-				case AUPConference.IdentifierConst: return new AUPConference();
-				default: throw new ArgumentOutOfRangeException(nameof(a_identifier), a_identifier, "Unknown appointment data.");
+				case AUPCompanyStatusText.IdentifierConst:
+					return new AUPCompanyStatusText();
+				case AUPTeamStatusText.IdentifierConst:
+					return new AUPTeamStatusText();
+				case AUPCallForwarding.IdentifierConst:
+					return new AUPCallForwarding();
+				case AUPAgentState.IdentifierConst:
+					return new AUPAgentState();
+				case AUPConference.IdentifierConst:
+					return new AUPConference();
+				default:
+					throw new ArgumentOutOfRangeException(nameof(a_identifier), a_identifier, "Unknown appointment data.");
 			}
 		}
 
-		public static AUPActionType GetActionType(AUPAppointmentData a_data) =>
-			(a_data is AUPCallForwarding || a_data is AUPAgentState) && a_data.Active ? AUPActionType.ConfigurationChange : AUPActionType.None;
+		public static AUPActionType GetActionType(AUPAppointmentData a_data)
+		{
+			return (a_data is AUPCallForwarding || a_data is AUPAgentState) && a_data.Active ? AUPActionType.ConfigurationChange : AUPActionType.None;
+		}
 
-		public override string ToString() => $"{Identifier}: {(Enabled ? "enabled" : "disabled")} '{Value}'";
+		public override string ToString()
+		{
+			return $"{Identifier}: {(Enabled ? "enabled" : "disabled")} '{Value}'";
+		}
 	}
 
 	/// <summary>The data items of an appointment or pattern, by identifier; several threads may use them at once.</summary>
@@ -167,7 +192,10 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		public const string IdentifierConst = "CompanyStatusText";
 
-		public AUPCompanyStatusText() : base(IdentifierConst) { }
+		public AUPCompanyStatusText()
+			: base(IdentifierConst)
+		{
+		}
 	}
 
 	[Serializable]
@@ -175,20 +203,27 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		public const string IdentifierConst = "TeamStatusText";
 
-		public AUPTeamStatusText() : base(IdentifierConst) { }
+		public AUPTeamStatusText()
+			: base(IdentifierConst)
+		{
+		}
 	}
 
 	/// <summary>
 	/// Call forwarding: ForwardingType is one of "no_change", "off", "fwd_all", "fwd_internal",
-	/// "fwd_external", "busy" (the forms ConvertForwardingType gives). The text form is
-	/// "type;number;template".
+	/// "fwd_external", "fwd_time", "fwd_immediate", "busy" (the forms ConvertForwardingType gives;
+	/// "fwd_time" for ForwardDelayed, "fwd_immediate" for ForwardImmediate and any other action).
+	/// The text form is "type;number;template".
 	/// </summary>
 	[Serializable]
 	public class AUPCallForwarding : AUPAppointmentData
 	{
 		public const string IdentifierConst = "CallForwarding";
 
-		public AUPCallForwarding() : base(IdentifierConst) { }
+		public AUPCallForwarding()
+			: base(IdentifierConst)
+		{
+		}
 
 		public string ForwardingType { get; set; } = "no_change";
 		public string ForwardingNumber { get; set; } = string.Empty;
@@ -198,7 +233,10 @@ namespace CALBEREL.Atlas.UserPresence
 
 		public override string Value
 		{
-			get { return $"{ForwardingType};{ForwardingNumber};{(int)ForwardingNumberTemplate}"; }
+			get
+			{
+				return $"{ForwardingType};{ForwardingNumber};{(int)ForwardingNumberTemplate}";
+			}
 			set
 			{
 				string[] parts = (value ?? string.Empty).Split(';');
@@ -209,7 +247,13 @@ namespace CALBEREL.Atlas.UserPresence
 			}
 		}
 
-		public override bool Active => Enabled && ForwardingType != "no_change";
+		public override bool Active
+		{
+			get
+			{
+				return Enabled && ForwardingType != "no_change";
+			}
+		}
 
 		public override bool CompareActiveData(AUPAppointmentData a_other)
 		{
@@ -234,14 +278,22 @@ namespace CALBEREL.Atlas.UserPresence
 		{
 			switch (a_action)
 			{
-				case AUPCallForwardingAction.Off: return "off";
-				case AUPCallForwardingAction.On: return "no_change";
-				case AUPCallForwardingAction.Forward: return "fwd_all";
-				case AUPCallForwardingAction.ForwardInternal: return "fwd_internal";
-				case AUPCallForwardingAction.ForwardExternal: return "fwd_external";
-				case AUPCallForwardingAction.ForwardDelayed: return "fwd_time";
-				case AUPCallForwardingAction.Busy: return "busy";
-				default: return "fwd_immediate";
+				case AUPCallForwardingAction.Off:
+					return "off";
+				case AUPCallForwardingAction.On:
+					return "no_change";
+				case AUPCallForwardingAction.Forward:
+					return "fwd_all";
+				case AUPCallForwardingAction.ForwardInternal:
+					return "fwd_internal";
+				case AUPCallForwardingAction.ForwardExternal:
+					return "fwd_external";
+				case AUPCallForwardingAction.ForwardDelayed:
+					return "fwd_time";
+				case AUPCallForwardingAction.Busy:
+					return "busy";
+				default:
+					return "fwd_immediate";
 			}
 		}
 	}
@@ -255,7 +307,10 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		public const string IdentifierConst = "AgentState";
 
-		public AUPAgentState() : base(IdentifierConst) { }
+		public AUPAgentState()
+			: base(IdentifierConst)
+		{
+		}
 
 		public string AgentState { get; set; } = "no_change";
 		public string AgentID { get; set; } = string.Empty;
@@ -263,13 +318,22 @@ namespace CALBEREL.Atlas.UserPresence
 
 		public AUPAgentStateAction AgentStateAction
 		{
-			get { return AgentState == "login" ? AUPAgentStateAction.Login : AgentState == "logoff" ? AUPAgentStateAction.Logoff : AUPAgentStateAction.NoChange; }
-			set { AgentState = value == AUPAgentStateAction.Login ? "login" : value == AUPAgentStateAction.Logoff ? "logoff" : "no_change"; }
+			get
+			{
+				return AgentState == "login" ? AUPAgentStateAction.Login : AgentState == "logoff" ? AUPAgentStateAction.Logoff : AUPAgentStateAction.NoChange;
+			}
+			set
+			{
+				AgentState = value == AUPAgentStateAction.Login ? "login" : value == AUPAgentStateAction.Logoff ? "logoff" : "no_change";
+			}
 		}
 
 		public override string Value
 		{
-			get { return $"{AgentState};{AgentID};{AgentPIN}"; }
+			get
+			{
+				return $"{AgentState};{AgentID};{AgentPIN}";
+			}
 			set
 			{
 				string[] parts = (value ?? string.Empty).Split(';');
@@ -279,9 +343,18 @@ namespace CALBEREL.Atlas.UserPresence
 			}
 		}
 
-		public override bool Active => Enabled && AgentState != "no_change";
+		public override bool Active
+		{
+			get
+			{
+				return Enabled && AgentState != "no_change";
+			}
+		}
 
-		public override bool CompareActiveData(AUPAppointmentData a_other) => a_other is AUPAgentState other && other.AgentState == AgentState;
+		public override bool CompareActiveData(AUPAppointmentData a_other)
+		{
+			return a_other is AUPAgentState other && other.AgentState == AgentState;
+		}
 	}
 
 	/// <summary>A conference to set up, named by its GUID and its owner. The text form is "guid;owner".</summary>
@@ -290,14 +363,20 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		public const string IdentifierConst = "SetupConference";
 
-		public AUPConference() : base(IdentifierConst) { }
+		public AUPConference()
+			: base(IdentifierConst)
+		{
+		}
 
 		public ATGuid Guid { get; set; }
 		public ATGuid OwnerGuid { get; set; }
 
 		public override string Value
 		{
-			get { return $"{Guid};{OwnerGuid}"; }
+			get
+			{
+				return $"{Guid};{OwnerGuid}";
+			}
 			set
 			{
 				string[] parts = (value ?? string.Empty).Split(';');

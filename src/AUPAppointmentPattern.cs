@@ -65,17 +65,94 @@ namespace CALBEREL.Atlas.UserPresence
 		/// <summary>The template pattern this copy was made from.</summary>
 		public ATGuid AdminPatternGuid { get; protected set; }
 
-		public string Name { get { return m_name; } set { m_name = value; IsDirty = true; } }
-		public ATGuid? CreationUser { get { return m_creationUser; } set { m_creationUser = value; IsDirty = true; } }
-		public ATGuid StatusGuid { get { return m_statusGuid; } set { m_statusGuid = value; IsDirty = true; } }
-		public AUPAppointmentConfidentiality Confidentiality { get { return m_confidentiality; } set { m_confidentiality = value; IsDirty = true; } }
-		public bool Active { get { return m_active; } set { m_active = value; IsDirty = true; } }
+		public string Name
+		{
+			get
+			{
+				return m_name;
+			}
+			set
+			{
+				m_name = value;
+				IsDirty = true;
+			}
+		}
+
+		public ATGuid? CreationUser
+		{
+			get
+			{
+				return m_creationUser;
+			}
+			set
+			{
+				m_creationUser = value;
+				IsDirty = true;
+			}
+		}
+
+		public ATGuid StatusGuid
+		{
+			get
+			{
+				return m_statusGuid;
+			}
+			set
+			{
+				m_statusGuid = value;
+				IsDirty = true;
+			}
+		}
+
+		public AUPAppointmentConfidentiality Confidentiality
+		{
+			get
+			{
+				return m_confidentiality;
+			}
+			set
+			{
+				m_confidentiality = value;
+				IsDirty = true;
+			}
+		}
+
+		public bool Active
+		{
+			get
+			{
+				return m_active;
+			}
+			set
+			{
+				m_active = value;
+				IsDirty = true;
+			}
+		}
+
 		/// <summary>The default pattern of its status.</summary>
-		public bool Default { get { return m_default; } set { m_default = value; IsDirty = true; } }
+		public bool Default
+		{
+			get
+			{
+				return m_default;
+			}
+			set
+			{
+				m_default = value;
+				IsDirty = true;
+			}
+		}
 
-		public IAUPAppointmentData GetData(string a_identifier) => m_data.Get(a_identifier);
+		public IAUPAppointmentData GetData(string a_identifier)
+		{
+			return m_data.Get(a_identifier);
+		}
 
-		public IAUPAppointmentData GetData(AUPAppointmentDataType a_type) => GetData(a_type.ToString());
+		public IAUPAppointmentData GetData(AUPAppointmentDataType a_type)
+		{
+			return GetData(a_type.ToString());
+		}
 
 		public void SetData(AUPAppointmentData a_data)
 		{
@@ -84,7 +161,10 @@ namespace CALBEREL.Atlas.UserPresence
 		}
 
 		/// <summary>An enumerator over a snapshot of the data items (AUPAppointmentData).</summary>
-		public IEnumerator GetDataEnumerator() => m_data.Snapshot().GetEnumerator();
+		public IEnumerator GetDataEnumerator()
+		{
+			return m_data.Snapshot().GetEnumerator();
+		}
 
 		public AUPAppointmentPattern Clone()
 		{
@@ -103,12 +183,36 @@ namespace CALBEREL.Atlas.UserPresence
 		public static bool MergeContent(AUPAppointmentPattern a_adminPattern, AUPAppointmentPattern a_pattern, AUPTemplateResetFlags a_resetFlags)
 		{
 			bool modified = false;
-			if (a_pattern.Name != a_adminPattern.Name) { a_pattern.Name = a_adminPattern.Name; modified = true; }
-			if (a_pattern.StatusGuid != a_adminPattern.StatusGuid) { a_pattern.StatusGuid = a_adminPattern.StatusGuid; modified = true; }
-			if (a_pattern.Confidentiality != a_adminPattern.Confidentiality) { a_pattern.Confidentiality = a_adminPattern.Confidentiality; modified = true; }
-			if (a_pattern.Active != a_adminPattern.Active) { a_pattern.Active = a_adminPattern.Active; modified = true; }
-			if (a_pattern.Default != a_adminPattern.Default) { a_pattern.Default = a_adminPattern.Default; modified = true; }
-			if (a_pattern.ReadonlyMask != a_adminPattern.ReadonlyMask) { a_pattern.ReadonlyMask = a_adminPattern.ReadonlyMask; modified = true; }
+			if (a_pattern.Name != a_adminPattern.Name)
+			{
+				a_pattern.Name = a_adminPattern.Name;
+				modified = true;
+			}
+			if (a_pattern.StatusGuid != a_adminPattern.StatusGuid)
+			{
+				a_pattern.StatusGuid = a_adminPattern.StatusGuid;
+				modified = true;
+			}
+			if (a_pattern.Confidentiality != a_adminPattern.Confidentiality)
+			{
+				a_pattern.Confidentiality = a_adminPattern.Confidentiality;
+				modified = true;
+			}
+			if (a_pattern.Active != a_adminPattern.Active)
+			{
+				a_pattern.Active = a_adminPattern.Active;
+				modified = true;
+			}
+			if (a_pattern.Default != a_adminPattern.Default)
+			{
+				a_pattern.Default = a_adminPattern.Default;
+				modified = true;
+			}
+			if (a_pattern.ReadonlyMask != a_adminPattern.ReadonlyMask)
+			{
+				a_pattern.ReadonlyMask = a_adminPattern.ReadonlyMask;
+				modified = true;
+			}
 
 			IEnumerator adminData = a_adminPattern.GetDataEnumerator();
 			while (adminData.MoveNext())
@@ -127,7 +231,10 @@ namespace CALBEREL.Atlas.UserPresence
 			return modified;
 		}
 
-		public override string ToString() => $"{AppointmentPatternGuid} '{Name}' status {StatusGuid}";
+		public override string ToString()
+		{
+			return $"{AppointmentPatternGuid} '{Name}' status {StatusGuid}";
+		}
 	}
 
 	/// <summary>Patterns in order, found by index, GUID or name.</summary>
@@ -136,7 +243,9 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		private readonly List<AUPAppointmentPattern> m_patterns = new List<AUPAppointmentPattern>();
 
-		public AUPAppointmentPatternCollection() { }
+		public AUPAppointmentPatternCollection()
+		{
+		}
 
 		/// <param name="a_patterns">the patterns to take</param>
 		/// <param name="a_clone">whether the collection holds copies of them</param>
@@ -146,13 +255,44 @@ namespace CALBEREL.Atlas.UserPresence
 				m_patterns.Add(a_clone ? pattern.Clone() : pattern);
 		}
 
-		public int Count => m_patterns.Count;
-		public AUPAppointmentPattern this[int a_index] => m_patterns[a_index];
-		public AUPAppointmentPattern this[ATGuid a_patternGuid] => m_patterns.FirstOrDefault(p => p.AppointmentPatternGuid == a_patternGuid);
+		public int Count
+		{
+			get
+			{
+				return m_patterns.Count;
+			}
+		}
 
-		public void Add(AUPAppointmentPattern a_pattern) => m_patterns.Add(a_pattern);
-		public void Clear() => m_patterns.Clear();
-		public bool ContainGuid(ATGuid a_patternGuid) => this[a_patternGuid] != null;
+		public AUPAppointmentPattern this[int a_index]
+		{
+			get
+			{
+				return m_patterns[a_index];
+			}
+		}
+
+		public AUPAppointmentPattern this[ATGuid a_patternGuid]
+		{
+			get
+			{
+				return m_patterns.FirstOrDefault(p => p.AppointmentPatternGuid == a_patternGuid);
+			}
+		}
+
+		public void Add(AUPAppointmentPattern a_pattern)
+		{
+			m_patterns.Add(a_pattern);
+		}
+
+		public void Clear()
+		{
+			m_patterns.Clear();
+		}
+
+		public bool ContainGuid(ATGuid a_patternGuid)
+		{
+			return this[a_patternGuid] != null;
+		}
 
 		/// <summary>The default pattern of the status, else its first pattern, else the empty GUID.</summary>
 		public ATGuid FindDefaultPatternGuid(ATGuid a_statusGuid)
@@ -162,14 +302,45 @@ namespace CALBEREL.Atlas.UserPresence
 			return pattern?.AppointmentPatternGuid ?? ATGuid.EmptyGuid();
 		}
 
-		public AUPAppointmentPattern GetPatternByName(string a_name) => m_patterns.FirstOrDefault(p => p.Name == a_name);
-		public bool IsValidPattern(string a_patternName) => GetPatternByName(a_patternName) != null;
+		public AUPAppointmentPattern GetPatternByName(string a_name)
+		{
+			return m_patterns.FirstOrDefault(p => p.Name == a_name);
+		}
 
-		public AUPAppointmentPatternCollection Clone() => new AUPAppointmentPatternCollection(m_patterns, true);
+		public bool IsValidPattern(string a_patternName)
+		{
+			return GetPatternByName(a_patternName) != null;
+		}
 
-		public IEnumerator GetEnumerator() => m_patterns.GetEnumerator();
-		bool ICollection.IsSynchronized => false;
-		object ICollection.SyncRoot => ((ICollection)m_patterns).SyncRoot;
-		void ICollection.CopyTo(Array a_array, int a_index) => ((ICollection)m_patterns).CopyTo(a_array, a_index);
+		public AUPAppointmentPatternCollection Clone()
+		{
+			return new AUPAppointmentPatternCollection(m_patterns, true);
+		}
+
+		public IEnumerator GetEnumerator()
+		{
+			return m_patterns.GetEnumerator();
+		}
+
+		bool ICollection.IsSynchronized
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		object ICollection.SyncRoot
+		{
+			get
+			{
+				return ((ICollection)m_patterns).SyncRoot;
+			}
+		}
+
+		void ICollection.CopyTo(Array a_array, int a_index)
+		{
+			((ICollection)m_patterns).CopyTo(a_array, a_index);
+		}
 	}
 }

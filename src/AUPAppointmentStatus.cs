@@ -56,7 +56,8 @@ namespace CALBEREL.Atlas.UserPresence
 			Hashtable a_names, AUPStatusDurations a_durations, int a_index, bool a_readonly)
 			: this(a_statusGuid, a_deletable, a_active, a_iconId, a_flags, a_names, a_durations, a_index, a_readonly,
 				ATGuid.EmptyGuid(), ATGuid.EmptyGuid(), null)
-		{ }
+		{
+		}
 
 		public AUPAppointmentStatus(ATGuid a_statusGuid, bool a_deletable, bool a_active, byte a_iconId, AUPStatusFlags a_flags,
 			Hashtable a_names, AUPStatusDurations a_durations, int a_index, bool a_readonly,
@@ -94,7 +95,10 @@ namespace CALBEREL.Atlas.UserPresence
 		/// <exception cref="InvalidOperationException">The status is a read-only copy.</exception>
 		public bool Active
 		{
-			get { return m_active; }
+			get
+			{
+				return m_active;
+			}
 			set
 			{
 				if (m_readonly)
@@ -110,11 +114,16 @@ namespace CALBEREL.Atlas.UserPresence
 			return name ?? Names.Values.OfType<string>().FirstOrDefault() ?? string.Empty;
 		}
 
-		public AUPAppointmentStatus Clone(bool a_readonly) =>
-			new AUPAppointmentStatus(StatusGuid, Deletable, m_active, IconId, Flags, (Hashtable)Names.Clone(), Durations, Index, a_readonly,
+		public AUPAppointmentStatus Clone(bool a_readonly)
+		{
+			return new AUPAppointmentStatus(StatusGuid, Deletable, m_active, IconId, Flags, (Hashtable)Names.Clone(), Durations, Index, a_readonly,
 				TeamStatusGuid, CommonStatusGuid, Profiles);
+		}
 
-		public override string ToString() => $"{GetName(null)} ({StatusGuid})";
+		public override string ToString()
+		{
+			return $"{GetName(null)} ({StatusGuid})";
+		}
 	}
 
 	/// <summary>Presence statuses by GUID, in order.</summary>
@@ -123,7 +132,9 @@ namespace CALBEREL.Atlas.UserPresence
 	{
 		private readonly List<AUPAppointmentStatus> m_statuses = new List<AUPAppointmentStatus>();
 
-		public AUPAppointmentStatusCollection() { }
+		public AUPAppointmentStatusCollection()
+		{
+		}
 
 		/// <param name="a_statuses">the statuses to take</param>
 		/// <param name="a_clone">whether the collection holds copies of them</param>
@@ -134,11 +145,23 @@ namespace CALBEREL.Atlas.UserPresence
 				m_statuses.Add(a_clone ? status.Clone(a_readonly) : status);
 		}
 
-		public AUPAppointmentStatus this[ATGuid a_statusGuid] => m_statuses.FirstOrDefault(s => s.StatusGuid == a_statusGuid);
+		public AUPAppointmentStatus this[ATGuid a_statusGuid]
+		{
+			get
+			{
+				return m_statuses.FirstOrDefault(s => s.StatusGuid == a_statusGuid);
+			}
+		}
 
-		public void Add(AUPAppointmentStatus a_status) => m_statuses.Add(a_status);
+		public void Add(AUPAppointmentStatus a_status)
+		{
+			m_statuses.Add(a_status);
+		}
 
-		public AUPAppointmentStatusCollection Clone(bool a_readonly) => new AUPAppointmentStatusCollection(m_statuses, true, a_readonly);
+		public AUPAppointmentStatusCollection Clone(bool a_readonly)
+		{
+			return new AUPAppointmentStatusCollection(m_statuses, true, a_readonly);
+		}
 
 		/// <summary>Orders the statuses by their Index.</summary>
 		public void SortIndex(bool a_ascending)
@@ -147,9 +170,14 @@ namespace CALBEREL.Atlas.UserPresence
 		}
 
 		/// <param name="a_activeOnly">only the GUIDs of active statuses</param>
-		public ATGuidCollection GetGuids(bool a_activeOnly) =>
-			new ATGuidCollection(m_statuses.Where(s => !a_activeOnly || s.Active).Select(s => s.StatusGuid));
+		public ATGuidCollection GetGuids(bool a_activeOnly)
+		{
+			return new ATGuidCollection(m_statuses.Where(s => !a_activeOnly || s.Active).Select(s => s.StatusGuid));
+		}
 
-		public IEnumerator GetEnumerator() => m_statuses.GetEnumerator();
+		public IEnumerator GetEnumerator()
+		{
+			return m_statuses.GetEnumerator();
+		}
 	}
 }

@@ -26,15 +26,33 @@ namespace CALBEREL.Atlas.UserPresence
 		public DateTime StartTime { get; }
 		public DateTime EndTime { get; }
 
-		public bool IsUnlimited => EndTime == DateTime.MaxValue;
+		public bool IsUnlimited
+		{
+			get
+			{
+				return EndTime == DateTime.MaxValue;
+			}
+		}
 
-		public bool IsDateIncluded(DateTime a_dateTime) => StartTime <= a_dateTime && a_dateTime <= EndTime;
+		public bool IsDateIncluded(DateTime a_dateTime)
+		{
+			return StartTime <= a_dateTime && a_dateTime <= EndTime;
+		}
 
 		/// <summary>A shorter period is more specific than a longer one.</summary>
-		public bool IsMoreSpecificAs(AUPPeriod a_other) => (EndTime - StartTime) < (a_other.EndTime - a_other.StartTime);
+		public bool IsMoreSpecificAs(AUPPeriod a_other)
+		{
+			return (EndTime - StartTime) < (a_other.EndTime - a_other.StartTime);
+		}
 
 		/// <summary>A period without start and end.</summary>
-		public static AUPPeriod NewPeriodUnlimited => new AUPPeriod(DateTime.MinValue, DateTime.MaxValue);
+		public static AUPPeriod NewPeriodUnlimited
+		{
+			get
+			{
+				return new AUPPeriod(DateTime.MinValue, DateTime.MaxValue);
+			}
+		}
 
 		/// <summary>
 		/// A period starting now: unlimited where the durations allow it, otherwise until the end of
@@ -47,9 +65,20 @@ namespace CALBEREL.Atlas.UserPresence
 			return new AUPPeriod(DateTime.UtcNow, DateTime.Today.AddDays(1).ToUniversalTime());
 		}
 
-		public override bool Equals(object a_obj) => a_obj is AUPPeriod other && StartTime == other.StartTime && EndTime == other.EndTime;
-		public override int GetHashCode() => HashCode.Combine(StartTime, EndTime);
-		public override string ToString() => $"{StartTime:u} - {EndTime:u}";
+		public override bool Equals(object a_obj)
+		{
+			return a_obj is AUPPeriod other && StartTime == other.StartTime && EndTime == other.EndTime;
+		}
+
+		public override int GetHashCode()
+		{
+			return HashCode.Combine(StartTime, EndTime);
+		}
+
+		public override string ToString()
+		{
+			return $"{StartTime:u} - {EndTime:u}";
+		}
 	}
 
 	/// <summary>Texts for showing a validity period to a user.</summary>
@@ -70,9 +99,21 @@ namespace CALBEREL.Atlas.UserPresence
 
 			DateTime start = a_period.StartTime.ToLocalTime();
 			DateTime end = a_period.EndTime.ToLocalTime();
-			string Time(DateTime a_time) => a_time.ToString("t", culture);
-			string Date(DateTime a_time) => a_time.ToString("d", culture);
-			string Day(DateTime a_time) => culture.DateTimeFormat.GetDayName(a_time.DayOfWeek);
+
+			string Time(DateTime a_time)
+			{
+				return a_time.ToString("t", culture);
+			}
+
+			string Date(DateTime a_time)
+			{
+				return a_time.ToString("d", culture);
+			}
+
+			string Day(DateTime a_time)
+			{
+				return culture.DateTimeFormat.GetDayName(a_time.DayOfWeek);
+			}
 
 			if (openStart)
 				return end.Date == today

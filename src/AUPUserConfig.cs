@@ -110,24 +110,40 @@ namespace CALBEREL.Atlas.UserPresence
 	[Serializable]
 	public class MicrophoneUsageSyncProcessEntryCollection : List<string>
 	{
-		public MicrophoneUsageSyncProcessEntryCollection() { }
+		public MicrophoneUsageSyncProcessEntryCollection()
+		{
+		}
 
-		private MicrophoneUsageSyncProcessEntryCollection(IEnumerable<string> a_processes) : base(a_processes) { }
+		private MicrophoneUsageSyncProcessEntryCollection(IEnumerable<string> a_processes)
+			: base(a_processes)
+		{
+		}
 
-		public static MicrophoneUsageSyncProcessEntryCollection Parse(string a_text) =>
-			new MicrophoneUsageSyncProcessEntryCollection((a_text ?? string.Empty).Split(';').Where(p => p.Length > 0));
+		public static MicrophoneUsageSyncProcessEntryCollection Parse(string a_text)
+		{
+			return new MicrophoneUsageSyncProcessEntryCollection((a_text ?? string.Empty).Split(';').Where(p => p.Length > 0));
+		}
 
 		/// <summary>The whitelist of a new template: no process.</summary>
-		public static MicrophoneUsageSyncProcessEntryCollection DefaultWhitelist() => new MicrophoneUsageSyncProcessEntryCollection();
+		public static MicrophoneUsageSyncProcessEntryCollection DefaultWhitelist()
+		{
+			return new MicrophoneUsageSyncProcessEntryCollection();
+		}
 
-		public override string ToString() => string.Join(";", this) + ";";
+		public override string ToString()
+		{
+			return string.Join(";", this) + ";";
+		}
 	}
 
 	/// <summary>A user's presence configuration, with the sections the user may not change (ReadonlyMask).</summary>
 	[Serializable]
 	public class AUPUserConfig
 	{
-		public AUPUserConfig() : this(AUPVersion.Version1, AUPUserConfigData.None) { }
+		public AUPUserConfig()
+			: this(AUPVersion.Version1, AUPUserConfigData.None)
+		{
+		}
 
 		public AUPUserConfig(AUPVersion a_version, AUPUserConfigData a_readonlyMask)
 		{
@@ -138,7 +154,10 @@ namespace CALBEREL.Atlas.UserPresence
 		public AUPVersion Version { get; }
 		public AUPUserConfigData ReadonlyMask { get; private set; }
 
-		public static void SetReadonlyMask(AUPUserConfig a_config, AUPUserConfigData a_mask) => a_config.ReadonlyMask = a_mask;
+		public static void SetReadonlyMask(AUPUserConfig a_config, AUPUserConfigData a_mask)
+		{
+			a_config.ReadonlyMask = a_mask;
+		}
 
 		public ATGuid SignedOnDefaultPattern { get; set; }
 		public bool SignedOnAutoEnabled { get; set; }
@@ -170,6 +189,9 @@ namespace CALBEREL.Atlas.UserPresence
 		public bool MicrophoneUsageSyncEnabled { get; set; }
 		public MicrophoneUsageSyncProcessEntryCollection MicrophoneUsageSyncWhitelist { get; set; }
 
-		internal AUPUserConfig Clone() => (AUPUserConfig)MemberwiseClone();
+		internal AUPUserConfig Clone()
+		{
+			return (AUPUserConfig)MemberwiseClone();
+		}
 	}
 }

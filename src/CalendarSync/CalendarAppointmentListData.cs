@@ -50,7 +50,13 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         public List<CalendarSourceAppointment> ComplexAppointments { get; set; }
 
         /// <summary>The origin name that presence appointments made from the list carry (see AppointmentFlags).</summary>
-        public string SourceOrigin => AppointmentFlags.GetOriginName(SyncSource);
+        public string SourceOrigin
+        {
+            get
+            {
+                return AppointmentFlags.GetOriginName(SyncSource);
+            }
+        }
 
         /// <summary>One id per user and source: a newer list replaces an older one that is still waiting.</summary>
         public string CreateId()

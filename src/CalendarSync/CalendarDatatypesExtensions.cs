@@ -34,11 +34,20 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
             switch (a_type)
             {
-                case CalendarType_t.Gregorian: calendar = new GregorianCalendar(); break;
-                case CalendarType_t.Hebrew: calendar = new HebrewCalendar(); break;
-                case CalendarType_t.Hijri: calendar = new HijriCalendar(); break;
-                case CalendarType_t.UmAlQura: calendar = new UmAlQuraCalendar(); break;
-                default: throw new NotSupportedException($"Calendar type {a_type}");
+                case CalendarType_t.Gregorian:
+                    calendar = new GregorianCalendar();
+                    break;
+                case CalendarType_t.Hebrew:
+                    calendar = new HebrewCalendar();
+                    break;
+                case CalendarType_t.Hijri:
+                    calendar = new HijriCalendar();
+                    break;
+                case CalendarType_t.UmAlQura:
+                    calendar = new UmAlQuraCalendar();
+                    break;
+                default:
+                    throw new NotSupportedException($"Calendar type {a_type}");
             }
             if (a_cache != null)
                 a_cache[a_type] = calendar;

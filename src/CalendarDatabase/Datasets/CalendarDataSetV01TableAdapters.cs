@@ -14,7 +14,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets.CalendarDataSetV
     /// </summary>
     public abstract class CalendarTableAdapter<TTable> : Component where TTable : DataTable, new()
     {
-        protected readonly SqlDataAdapter Adapter = new SqlDataAdapter();
+        protected readonly SqlDataAdapter m_adapter = new SqlDataAdapter();
         private readonly string m_select;
         private SqlConnection m_connection;
         private SqlTransaction m_transaction;
@@ -29,14 +29,14 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets.CalendarDataSetV
             string insert = a_columns.Length > 0
                 ? $"INSERT INTO {table} ({columns}) VALUES ({string.Join(", ", a_columns.Select(c => "@" + c.Name))})"
                 : $"INSERT INTO {table} DEFAULT VALUES";
-            Adapter.InsertCommand = Command($"{insert}; {m_select} WHERE ([Id] = SCOPE_IDENTITY())", RowParameters(a_columns));
+            m_adapter.InsertCommand = Command($"{insert}; {m_select} WHERE ([Id] = SCOPE_IDENTITY())", RowParameters(a_columns));
             if (a_columns.Length > 0)
             {
                 string set = string.Join(", ", a_columns.Select(c => $"[{c.Name}] = @{c.Name}"));
-                Adapter.UpdateCommand = Command($"UPDATE {table} SET {set} WHERE ([Id] = @Original_Id)", RowParameters(a_columns));
-                Adapter.UpdateCommand.Parameters.Add(OriginalId(a_idType));
+                m_adapter.UpdateCommand = Command($"UPDATE {table} SET {set} WHERE ([Id] = @Original_Id)", RowParameters(a_columns));
+                m_adapter.UpdateCommand.Parameters.Add(OriginalId(a_idType));
             }
-            Adapter.DeleteCommand = Command($"DELETE FROM {table} WHERE ([Id] = @Original_Id)", OriginalId(a_idType));
+            m_adapter.DeleteCommand = Command($"DELETE FROM {table} WHERE ([Id] = @Original_Id)", OriginalId(a_idType));
         }
 
         public SqlConnection Connection
@@ -63,9 +63,9 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets.CalendarDataSetV
 
         /// <summary>The commands that Update runs. Queries make their commands when they run, with Connection and Transaction.</summary>
         private IEnumerable<SqlCommand> UpdateCommands =>
-            new[] { Adapter.InsertCommand, Adapter.UpdateCommand, Adapter.DeleteCommand }.Where(c => c != null);
+            new[] { m_adapter.InsertCommand, m_adapter.UpdateCommand, m_adapter.DeleteCommand }.Where(c => c != null);
 
-        public int Update(TTable a_table) => Adapter.Update(a_table);
+        public int Update(TTable a_table) => m_adapter.Update(a_table);
 
         /// <summary>The rows of the table that the WHERE (and ORDER BY) clause selects.</summary>
         protected TTable Fill(string a_where, params SqlParameter[] a_parameters)
@@ -126,7 +126,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets.CalendarDataSetV
         protected override void Dispose(bool a_disposing)
         {
             if (a_disposing)
-                Adapter.Dispose();
+                m_adapter.Dispose();
             base.Dispose(a_disposing);
         }
     }
@@ -197,7 +197,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase.Datasets.CalendarDataSetV
                 ("XPhoneMeeting", SqlDbType.UniqueIdentifier, 0),
                 ("RecurrencePattern", SqlDbType.VarBinary, -1)) { }
 
-        public int Update(CalendarDataSetV01.CalendarAppointmentDefinitionRow a_row) => Adapter.Update(new DataRow[] { a_row });
+        public int Update(CalendarDataSetV01.CalendarAppointmentDefinitionRow a_row) => m_adapter.Update(new DataRow[] { a_row });
 
         /// <summary>The user's definitions that overlap the range; touching edges do not count.</summary>
         public CalendarDataSetV01.CalendarAppointmentDefinitionDataTable GetDataByUserGuid(Guid a_userGuid, DateTime a_earliestUtc, DateTime a_latestUtc)

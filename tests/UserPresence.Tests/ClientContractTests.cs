@@ -12,16 +12,6 @@ namespace UserPresence.Tests
     /// <summary>The contracts that clients and other servers connect to.</summary>
     public class ClientContractTests
     {
-        private sealed class Callback : IAUPClientCallbackContract
-        {
-            public int StatusChanges;
-            public void OnStatusChanged() => StatusChanges++;
-            public void OnConfigChanged() { }
-        }
-
-        private static int Aways(StartedModule a_module, ATGuid a_user) =>
-            (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", a_user, a_module.Services.StdAwayStatusGuid);
-
         private static ATSecurityAccessToken SystemToken => StartedModule.AsSystem(() => ATAuthenticationServices.SecurityAccessToken);
 
         [Fact]
@@ -29,7 +19,7 @@ namespace UserPresence.Tests
         {
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
-            var callback = new Callback();
+            var callback = new StatusCallback();
             using var client = ATConnectionHost.Connect<IAUPClientContract, IAUPClientCallbackContract>(ATSecurityAccessToken.CreateUserToken(user), callback, "PC1");
             client.Interface.Attach(null, true, false);
             IAUPUserPresence presence = module.Presence(user);
@@ -41,13 +31,13 @@ namespace UserPresence.Tests
             host.Interface.Attach(user, false, false);
             // the client's away appointment is addressed by the handle the client got for it
             ATGuid away = host.Interface.AddWellknownAppointment(module.Services.StdAwayStatusGuid, AUPPeriod.NewPeriodUnlimited, AUPAddAppointmentFlags.None, true);
-            Assert.Equal(1, Aways(module, user));
+            Assert.Equal(1, TestDatabase.Appointments(user, module.Services.StdAwayStatusGuid));
 
             // deleting it releases it to lapse with its keep-alive's time: the client's disconnect no longer removes it
             host.Interface.DeleteAppointment(away);
             host.Dispose();
             Thread.Sleep(1000);
-            Assert.Equal(1, Aways(module, user));
+            Assert.Equal(1, TestDatabase.Appointments(user, module.Services.StdAwayStatusGuid));
         }
 
         [Fact]

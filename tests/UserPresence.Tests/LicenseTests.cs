@@ -24,36 +24,26 @@ namespace UserPresence.Tests
             Assert.NotEqual(ATGuid.Empty, StartedModule.AsSystem(() => presence.AddAppointment(meeting, AUPAddAppointmentFlags.None)));
         }
 
-        private sealed class Callback : IAUPClientCallbackContract
-        {
-            public int StatusChanges;
-            public void OnStatusChanged() => StatusChanges++;
-            public void OnConfigChanged() { }
-        }
-
         [Fact]
         public void AUsersAwayFromItsClientIsRefusedAndNotAddedLaterByAnotherCaller()
         {
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
             IAUPUserPresence presence = module.Presence(user);
-            var callback = new Callback();
+            var callback = new StatusCallback();
             using var client = ATConnectionHost.Connect<IAUPClientContract, IAUPClientCallbackContract>(ATSecurityAccessToken.CreateUserToken(user), callback, "PC1");
             client.Interface.Attach(null, true, false);
             // the status events of the user's start have passed
             Thread.Sleep(500);
 
             Assert.Throws<AUPAccessDeniedNoLicenseException>(() => client.Interface.AddWellknownAppointment(module.Services.StdAwayStatusGuid, AUPPeriod.NewPeriodUnlimited, AUPAddAppointmentFlags.None, true));
-            Assert.Equal(0, Aways(module, user));
+            Assert.Equal(0, TestDatabase.Appointments(user, module.Services.StdAwayStatusGuid));
 
             // the host changes the user's status; the client hears of it and has no away to add again
             StartedModule.AsSystem(() => presence.AddAppointment(module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow, DateTime.UtcNow.AddHours(1)), AUPAddAppointmentFlags.None));
             Assert.True(StartedModule.WaitUntil(() => callback.StatusChanges > 0));
             Thread.Sleep(500);
-            Assert.Equal(0, Aways(module, user));
+            Assert.Equal(0, TestDatabase.Appointments(user, module.Services.StdAwayStatusGuid));
         }
-
-        private static int Aways(StartedModule a_module, ATGuid a_user) =>
-            (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", a_user, a_module.Services.StdAwayStatusGuid);
     }
 }

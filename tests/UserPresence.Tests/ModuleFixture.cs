@@ -11,6 +11,14 @@ using CALBEREL.Atlas.UserPresence;
 
 namespace UserPresence.Tests
 {
+    /// <summary>A connected client's callback that counts the status changes it hears of.</summary>
+    public sealed class StatusCallback : IAUPClientCallbackContract
+    {
+        public int StatusChanges;
+        public void OnStatusChanged() => StatusChanges++;
+        public void OnConfigChanged() { }
+    }
+
     /// <summary>The module started by the host stand-in on a fresh database file, as the example does; stopped on dispose.</summary>
     public sealed class StartedModule : IDisposable
     {

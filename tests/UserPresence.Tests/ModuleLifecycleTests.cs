@@ -84,9 +84,8 @@ namespace UserPresence.Tests
             // the meeting ends while the module is stopped; loading the user at start replaces it by signed off
             System.Threading.Thread.Sleep(1500);
             module.Module.Start();
-            Assert.True(StartedModule.WaitUntil(() => (int)TestDatabase.Scalar(
-                "SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", user, module.Services.StdSignedOffStatusGuid) == 1));
-            Assert.Equal(0, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", user, module.Services.StdBookedStatusGuid));
+            Assert.True(StartedModule.WaitUntil(() => TestDatabase.Appointments(user, module.Services.StdSignedOffStatusGuid) == 1));
+            Assert.Equal(0, TestDatabase.Appointments(user, module.Services.StdBookedStatusGuid));
         }
     }
 }

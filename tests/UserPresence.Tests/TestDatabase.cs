@@ -25,6 +25,10 @@ namespace UserPresence.Tests
         /// <summary>Runs a query on the database, with the values as parameters @p0, @p1, ..., and returns the first value.</summary>
         public static object Scalar(string a_sql, params object[] a_values) => Run(a_sql, CommandType.Text, a_values);
 
+        /// <summary>How many appointments of the status the user has in the database.</summary>
+        public static int Appointments(ATGuid a_owner, ATGuid a_status) =>
+            (int)Scalar("SELECT COUNT(*) FROM Appointments WHERE ownerGuid = @p0 AND statusGuid = @p1", a_owner, a_status);
+
         /// <summary>Runs a stored procedure of the database and returns the first value.</summary>
         public static object Procedure(string a_name) => Run(a_name, CommandType.StoredProcedure, new object[0]);
 

@@ -251,8 +251,8 @@ namespace CALBEREL.Atlas.UserPresence
 					{
 						if( a_info != null )
 						{
-							// A change equal in content to the last queued one is dropped.
-							if( m_queue.Count > 0 && ( (AUPDataInfo) m_queue[ m_queue.Count - 1 ] ).Data.CompareContent( a_info.Data ) )
+							// A change equal in action and content to the last queued one is dropped.
+							if( m_queue.Count > 0 && ( (AUPDataInfo) m_queue[ m_queue.Count - 1 ] ).GetAction == a_info.GetAction && ( (AUPDataInfo) m_queue[ m_queue.Count - 1 ] ).Data.CompareContent( a_info.Data ) )
 								return m_queue.Count;
 
 							if( a_info.GetAction == AUPDataInfo.Action.Rollback ||
@@ -279,9 +279,12 @@ namespace CALBEREL.Atlas.UserPresence
 										}
 									}
 
-									// if not found: nothing to rollback!
+									// if not found: nothing to rollback! The queue without the cancelled activations is saved first.
 									if( !found )
+									{
+										WriteToDB();
 										return m_queue.Count;
+									}
 								}
 							}
 

@@ -525,7 +525,10 @@ namespace CALBEREL.Atlas.UserPresence
 			{
 				lock (m_appointments.SyncRoot)
 				{
-					m_appointments.Clear();
+					foreach (ATGuid guid in m_appointments.Keys.Cast<ATGuid>().ToList())
+					{
+						DeleteAppointmentInternal(guid);
+					}
 				}
 
 				DBServices.DeleteAllAppointmentsFromDB(m_userGuid);

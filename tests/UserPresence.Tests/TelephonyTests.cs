@@ -33,6 +33,45 @@ namespace UserPresence.Tests
         }
 
         [Fact]
+        public void DeletingAnAppointmentCancelsItsRefusedForwardingWaitingInTheQueue()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+
+            // a current appointment with forwarding: its refused activation waits in the user's saved data state
+            ATGuid AddForwarding(string a_number)
+            {
+                AUPAppointment meeting = module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddHours(1));
+                meeting.SetData(new AUPCallForwarding { Enabled = true, ForwardingType = "fwd_all", ForwardingNumber = a_number });
+                ATGuid guid = StartedModule.AsSystem(() => presence.AddAppointment(meeting, AUPAddAppointmentFlags.None));
+                Assert.True(StartedModule.WaitUntil(() => Queued(guid) == 1));
+                return guid;
+            }
+
+            // the next appointment's activation is tried first, not the deleted one's
+            ATGuid AssertCancelled(ATGuid a_deleted, int a_logMark, string a_nextNumber)
+            {
+                Assert.Equal(0, Queued(a_deleted));
+                ATGuid next = AddForwarding(a_nextNumber);
+                Assert.DoesNotContain("ActionActivate: AppointmentGuid: " + a_deleted, module.Log.Substring(a_logMark));
+                return next;
+            }
+
+            ATGuid first = AddForwarding("0302000");
+            int mark = module.Log.Length;
+            StartedModule.AsSystem(() => presence.DeleteAppointment(first));
+            ATGuid second = AssertCancelled(first, mark, "0302001");
+
+            mark = module.Log.Length;
+            StartedModule.AsSystem(() => presence.DeleteAllAppointments());
+            AssertCancelled(second, mark, "0302002");
+        }
+
+        private static int Queued(ATGuid a_appointment) =>
+            (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AUPDataState WHERE appointmentGuid = @p0", a_appointment);
+
+        [Fact]
         public void AnAgentIsAvailableInTheCallCentreDuringALoginAppointmentAndTheCtiLoginIsRefused()
         {
             using var module = new StartedModule();

@@ -210,6 +210,7 @@ namespace CALBEREL.Atlas.UserPresence
                 IntUserPresenceServices.Instance.UnregisterClientProxy(m_service.UserGuid, this);
 
             m_service = null;
+            m_away = null;
         }
 
         public AUPSystemCaps GetSystemCaps()

@@ -482,11 +482,12 @@ namespace CALBEREL.Atlas.UserPresence
 						{
 							// Optimistic concurrency: the caller's timestamp must match the stored
 							// one, or the save is rejected as a concurrent edit. The exception is
-							// caught below and only logged, and the method still returns the guid.
+							// logged below and passed on to the caller.
 							if(original.ModifyTimeStamp != a_template.ModifyTimeStamp)
 							{
 								throw new ArgumentException("object already modified");
 							}
+							AUPUserPresenceTemplateSerial.SetModifyTimeStamp(a_template, DateTime.UtcNow);
 
 							ATGuid result;
 							if(a_template.GuidTemplateContainer == ATGuid.EmptyGuid())
@@ -557,10 +558,9 @@ namespace CALBEREL.Atlas.UserPresence
 			catch(Exception e)
 			{
 				Log.Module.LOG_ERROR("CALBEREL.Atlas.UserPresence.AUPConfigManager.SaveTemplate", ResX.Ids_AUPTemplateActionFailedObj("SaveTemplate", DateTime.UtcNow.Subtract(_startTime).ToString(), e.ToString()));
+				throw;
 			}
 
-			// Returned even after a failure. For a new template whose create failed it may still
-			// be empty.
 			return a_template.Guid;
 		}
 

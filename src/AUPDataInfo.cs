@@ -108,9 +108,8 @@ namespace CALBEREL.Atlas.UserPresence
 			}
 			private set
 			{
-				// The check reads the old payload, not the new one, so replacing data whose
-				// identifier differs from this info's is refused.
-				if ( m_data != null && m_data.Identifier != m_identifier )
+				// A payload whose identifier differs from this info's is refused.
+				if ( value != null && value.Identifier != m_identifier )
 					throw new ArgumentOutOfRangeException();
 
 				m_data = value;

@@ -863,7 +863,7 @@ namespace CALBEREL.Atlas.UserPresence
 						AUPAppointmentStatus status = IntUserPresenceServices.Instance.GetAppointmentStatus(a_updatedAppointment.StatusGuid);
 						if (status != null && (status.Durations & AUPStatusDurations.Unlimited) == 0)
 						{
-							a_updatedAppointment.ValidityPeriod = AUPPeriod.NewPeriod(AUPStatusDurations.None);
+							a_updatedAppointment.ValidityPeriod = AUPPeriod.NewPeriod(status.Durations);
 						}
 					}
 

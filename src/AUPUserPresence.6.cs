@@ -286,8 +286,9 @@ namespace CALBEREL.Atlas.UserPresence
                 m_dataProcessor.ProcessData(new AUPDataInfo(AUPDataInfo.Action.Activate,
                     a_appGuid, a_creatorGuid, a_data));
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Module.LOG_ERROR("CALBEREL.Atlas.UserPresence.AUPUserPresence.ActivateAppointmentData", ex);
             }
             finally
             {
@@ -340,8 +341,15 @@ namespace CALBEREL.Atlas.UserPresence
                                     rollbackAction = AUPDataInfo.Action.RollbackNoAction;
                                 }
                             }
-                            m_dataProcessor.ProcessData(new AUPDataInfo(rollbackAction, a_appGuid, 
-                                ATGuid.EmptyGuid(), data));
+                            try
+                            {
+                                m_dataProcessor.ProcessData(new AUPDataInfo(rollbackAction, a_appGuid, 
+                                    ATGuid.EmptyGuid(), data));
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Module.LOG_ERROR("CALBEREL.Atlas.UserPresence.AUPUserPresence.RollbackAppointmentData", ex);
+                            }
                             break;
                     }
                 }
@@ -1147,7 +1155,10 @@ namespace CALBEREL.Atlas.UserPresence
             // patterns
             if (m_patterns != null)
             {
-                m_patterns.Clear();
+                lock (m_patternsLock)
+                {
+                    m_patterns.Clear();
+                }
             }
             // ask for database deletion
             DBServices.DeleteAllAppointmentPatternsFromDB(a_userGuid);

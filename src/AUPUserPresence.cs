@@ -569,7 +569,7 @@ namespace CALBEREL.Atlas.UserPresence
                         {
                             if ((statusFlags.Durations & AUPStatusDurations.NoDefaultDuration) == 0)
                             {
-                                addedAppointment.ValidityPeriod = AUPPeriod.NewPeriod(AUPStatusDurations.None);
+                                addedAppointment.ValidityPeriod = AUPPeriod.NewPeriod(statusFlags.Durations);
                             }
                         }
                     }

@@ -370,9 +370,6 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                     DBServices.DeleteTable(a_connection, "AUPPatternsOrder");
                     DBServices.DeleteTable(a_connection, "AUPDataState");
                 }
-                // The new version is recorded before the tables are created or altered. If a later
-                // step throws, the next start will not repeat the drop or the encryption pass.
-                ATDataServices.SetVersion("UserPresence.TablesVersionId", dbStructureVersion);
             }
 
             // sp_tables returns one row per user table; column index 2 holds the table name, which
@@ -532,11 +529,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             }
 
             // When the database yields no statuses, for example because the table is new, the XML
-            // list becomes the whole in-memory status list. This can be null if the XML file
-            // failed to load.
+            // list becomes the whole in-memory status list, empty if the XML file failed to load.
             if(m_statiDB.Count == 0)
             {
-                m_statiDB = statusList;
+                m_statiDB = Hashtable.Synchronized(statusList ?? new Hashtable());
             }
 
             if(!appointmentStatusListTable)
@@ -645,6 +641,13 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 {
                     throw new ATDataTableCreationException("AUPUserStatusList", e);
                 }
+            }
+
+            // The new version is recorded once every step succeeded, so a start that fails on
+            // the way repeats the upgrade, the encryption pass included.
+            if (databaseVersion < dbStructureVersion)
+            {
+                ATDataServices.SetVersion("UserPresence.TablesVersionId", dbStructureVersion);
             }
         }
         catch(Exception e)
@@ -1016,10 +1019,18 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
     }
 
     /// <summary>
-    /// Callbacks for the client apps.
+    /// Callbacks for the client apps: the handlers are registered as by RegisterEvent.
     /// </summary>
-    public event AUPOnAppointmentStatusChangedEventHandler    OnAppointmentStatusChanged;
-    public event AUPOnConfigChangedEventHandler               OnConfigChanged;
+    public event AUPOnAppointmentStatusChangedEventHandler    OnAppointmentStatusChanged
+    {
+        add { RegisterEvent(value); }
+        remove { UnregisterEvent(value); }
+    }
+    public event AUPOnConfigChangedEventHandler               OnConfigChanged
+    {
+        add { RegisterEvent(value); }
+        remove { UnregisterEvent(value); }
+    }
 
     #region IAUPUserPresenceServices callbacks
 
@@ -1029,9 +1040,11 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         {
             try
             {
-                // The status values are read without taking m_statiDB.SyncRoot, unlike
-                // AppointmentStatusGuids.
-                AUPAppointmentStatusCollection appointmentStatusCollection = new AUPAppointmentStatusCollection(m_statiDB.Values, false, false);
+                AUPAppointmentStatusCollection appointmentStatusCollection;
+                lock(m_statiDB.SyncRoot)
+                {
+                    appointmentStatusCollection = new AUPAppointmentStatusCollection(m_statiDB.Values, false, false);
+                }
                 appointmentStatusCollection.SortIndex(true);
                 return appointmentStatusCollection;
             }
@@ -2404,10 +2417,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             }
 
             // When keep-alive is missing from the file or the file cannot be read, it is enabled
-            // with a one-minute lifetime.
+            // with a one-minute lifetime; a missing or zero lifetime is one minute too.
             if(keepAliveFound)
             {
-                m_keepAliveInfo = new AUPKeepAliveInfo(enabled, lifeTime);
+                m_keepAliveInfo = new AUPKeepAliveInfo(enabled, lifeTime > TimeSpan.Zero ? lifeTime : TimeSpan.FromMinutes(1));
             }
             else // if not defined use default !!!
             {

@@ -20,11 +20,18 @@ namespace CALBEREL.Atlas.UserPresence
         #region Events
 
             /// <summary>
-            /// These events are declared but never raised or hooked to the wrapped object in this
-            /// class, so handlers attached here receive nothing from it.
+            /// Handlers attached here are attached to the wrapped object's events.
             /// </summary>
-            public event AUPOnAppointmentStatusChangedEventHandler OnAppointmentStatusChanged;
-            public event AUPOnConfigChangedEventHandler OnConfigChanged;
+            public event AUPOnAppointmentStatusChangedEventHandler OnAppointmentStatusChanged
+            {
+                add { m_services.OnAppointmentStatusChanged += value; }
+                remove { m_services.OnAppointmentStatusChanged -= value; }
+            }
+            public event AUPOnConfigChangedEventHandler OnConfigChanged
+            {
+                add { m_services.OnConfigChanged += value; }
+                remove { m_services.OnConfigChanged -= value; }
+            }
 
         #endregion
 

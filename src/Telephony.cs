@@ -324,7 +324,7 @@ namespace CALBEREL.Atlas.UserPresence
                 }
 
                 callCenter = new ATCallCenterClientInfoService(ATObjectFactory.Instance.ServerObjects, Log.Module);
-                if (callCenter.IsConnected)
+                if (!callCenter.IsConnected)
                 {
                     try
                     {
@@ -1776,9 +1776,9 @@ namespace CALBEREL.Atlas.UserPresence
                     // Moves this entry so it starts at least the minimum gap after the previous
                     // one in the batch, and returns the tick the next entry must follow. Example:
                     // previous 5000, gap 3000, own tick 6000 gives 8000. An own tick of 9000 is
-                    // kept, and 5000 is returned. Entries already running are never moved.
+                    // kept and returned. Entries already running are never moved.
                     if (m_ticksActivated != 0 || m_ticksActivate > a_tickLastActivated + m_ticksMinDiffBetweenActivate)
-                        return a_tickLastActivated;
+                        return m_ticksActivated != 0 ? a_tickLastActivated : m_ticksActivate;
                     m_ticksActivate = a_tickLastActivated + m_ticksMinDiffBetweenActivate;
                     return m_ticksActivate;
                 }

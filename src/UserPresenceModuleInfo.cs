@@ -151,6 +151,8 @@ namespace CALBEREL.Atlas.UserPresence
 
         protected override void StopInternal()
         {
+            m_configLanguageSettingsTimer?.Dispose();
+            m_configLanguageSettingsTimer = null;
             CalendarDbManager.Instance.RequestShutdown();
             IntUserPresenceServices.Instance.Deinit();
             CalendarSync.UserPresenceCalendarSynchronizer.Instance.WaitForStop();

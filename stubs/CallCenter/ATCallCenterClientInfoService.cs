@@ -1,5 +1,5 @@
-// Stand-in for the call centre's client info service (CALBEREL.Atlas.CallCenter): reads and sets agent states
-// that ATCallCenterServer keeps and, once connected, passes on its agent announcements.
+// Stand-in for the call centre's client info service (CALBEREL.Atlas.CallCenter): once connected, reads and sets
+// agent states that ATCallCenterServer keeps and passes on its agent announcements.
 using System;
 using CALBEREL.Atlas.Log;
 
@@ -18,15 +18,16 @@ namespace CALBEREL.Atlas.CallCenter
         {
         }
 
-        /// <summary>The call centre server is reached through this service until it is disposed.</summary>
-        public bool IsConnected => !m_disposed;
+        /// <summary>The call centre server is reached through this service from Connect until it is disposed.</summary>
+        public bool IsConnected => m_connected;
 
-        /// <summary>Starts passing on the server's agent announcements (OnAgentInfoEvent).</summary>
+        /// <summary>Connects to the server and starts passing on its agent announcements (OnAgentInfoEvent).</summary>
         public void Connect()
         {
             lock (m_lock)
             {
-                CheckConnected();
+                if (m_disposed)
+                    throw new ObjectDisposedException(nameof(ATCallCenterClientInfoService));
                 if (!m_connected)
                     ATCallCenterServer.AgentInfo += ServerAgentInfo;
                 m_connected = true;

@@ -38,6 +38,18 @@ namespace UserPresence.Tests
             host.Dispose();
             Thread.Sleep(1000);
             Assert.Equal(1, TestDatabase.Appointments(user, module.Services.StdAwayStatusGuid));
+
+            // a client that set a user away and attaches to another user takes no away entry along
+            ATGuid other = module.AddUser("Bert");
+            var otherCallback = new StatusCallback();
+            using var mover = ATConnectionHost.Connect<IAUPClientContract, IAUPClientCallbackContract>(SystemToken, otherCallback, "PC3");
+            mover.Interface.Attach(user, false, false);
+            mover.Interface.AddWellknownAppointment(module.Services.StdAwayStatusGuid, AUPPeriod.NewPeriodUnlimited, AUPAddAppointmentFlags.None, true);
+            mover.Interface.Attach(other, true, false);
+            StartedModule.AsSystem(() => module.Presence(other).AddAppointment(module.Appointment(other, module.Services.StdBookedStatusGuid, DateTime.UtcNow, DateTime.UtcNow.AddHours(1)), AUPAddAppointmentFlags.None));
+            Assert.True(StartedModule.WaitUntil(() => otherCallback.StatusChanges > 0));
+            Thread.Sleep(1000);
+            Assert.Equal(0, TestDatabase.Appointments(other, module.Services.StdAwayStatusGuid));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Connection;
@@ -36,6 +37,44 @@ namespace UserPresence.Tests
             Assert.Equal("Busy", module.Services.GetAppointmentStatus(module.Services.StdBookedStatusGuid).GetName("en"));
             Assert.True(module.Services.KeepAliveInfo.Enabled);
             Assert.Equal(TimeSpan.FromMinutes(1), module.Services.KeepAliveInfo.LifeTime);
+        }
+
+        [Fact]
+        public void KeepAliveEnabledWithoutALifeTimeLastsAMinute()
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "UserPresence.xml");
+            string settings = File.ReadAllText(file);
+            string withoutLifeTime = settings.Replace("<keepaliveinfo enabled=\"true\" livetime=\"1\" />", "<keepaliveinfo enabled=\"true\" />");
+            Assert.NotEqual(settings, withoutLifeTime);
+            try
+            {
+                File.WriteAllText(file, withoutLifeTime);
+                using var module = new StartedModule();
+                Assert.Equal(TimeSpan.FromMinutes(1), module.Services.KeepAliveInfo.LifeTime);
+            }
+            finally
+            {
+                File.WriteAllText(file, settings);
+            }
+        }
+
+        [Fact]
+        public void AnUpgradeThatFailsOnTheWayIsRepeatedAtTheNextStart()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            module.Presence(user);
+            module.Module.Stop();
+            // an installation of the older table version whose team text cannot be read yet
+            ATDataServices.SetVersion("UserPresence.TablesVersionId", 6);
+            TestDatabase.Scalar("UPDATE Appointments SET infoTextTeam = 'C1Office' WHERE ownerGuid = @p0", user);
+            Assert.ThrowsAny<Exception>(() => module.Module.Start());
+
+            TestDatabase.Scalar("UPDATE Appointments SET infoTextTeam = 'A1Office' WHERE ownerGuid = @p0", user);
+            module.Module.Start();
+
+            Assert.StartsWith("B1", (string)TestDatabase.Scalar("SELECT infoTextTeam FROM Appointments WHERE ownerGuid = @p0", user));
+            Assert.Equal(7, ATDataServices.GetVersion("UserPresence.TablesVersionId"));
         }
 
         private static string FirstProfile(StartedModule a_module) =>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -78,6 +79,33 @@ namespace UserPresence.Tests
 
             Assert.True(StartedModule.WaitUntil(() => StartedModule.AsSystem(() => presence.CurrentAppointment).StatusGuid == module.Services.StdSignedOffStatusGuid));
             Assert.Equal(1, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM Appointments WHERE appointmentGuid = @p0", meeting));
+        }
+
+        [Fact]
+        public void AnUnlimitedAppointmentKeepsNoEndWhereItsStatusOffersThatByDefault()
+        {
+            using var module = new StartedModule();
+            ATGuid user = module.AddUser();
+            IAUPUserPresence presence = module.Presence(user);
+            ATGuid onSite = ATGuid.NewGuid();
+            module.Services.SaveAppointmentStatus(new AUPAppointmentStatus(onSite, true, true, 9, AUPStatusFlags.None,
+                new Hashtable { ["default"] = "On site" }, AUPStatusDurations.Unlimited, 20, false));
+            AUPAppointment appointment = module.Appointment(user, module.Services.StdBookedStatusGuid, Now, Now.AddHours(1));
+            appointment.StatusGuid = onSite;
+            appointment.ValidityPeriod = AUPPeriod.NewPeriodUnlimited;
+
+            ATGuid guid = StartedModule.AsSystem(() => presence.AddAppointment(appointment, AUPAddAppointmentFlags.None));
+
+            Assert.Equal(AUPPeriod.NewPeriodUnlimited, StartedModule.AsSystem(() => presence.GetAppointment(guid)).ValidityPeriod);
+        }
+
+        [Fact]
+        public void DataOfAnotherIdentifierIsRefused()
+        {
+            var info = new AUPDataInfo("CallForwarding", true);
+
+            Assert.Throws<ArgumentOutOfRangeException>(() => info.SetData(AUPAppointmentData.CreateData("AgentState")));
+            info.SetData(AUPAppointmentData.CreateData("CallForwarding"));
         }
     }
 }

@@ -102,7 +102,7 @@ namespace UserPresence.Tests
             using var module = new StartedModule();
             ATGuid user = module.AddUser();
             IAUPUserPresence presence = module.Presence(user);
-            int unregistered = 0, remote = 0, kept = 0;
+            int unregistered = 0, remote = 0, kept = 0, subscribed = 0;
             AUPOnAppointmentStatusChangedEventHandler toUnregister = a_users => Interlocked.Increment(ref unregistered);
             AUPOnAppointmentStatusChangedEventHandler failing = a_users => { Interlocked.Increment(ref remote); throw new RemotingException(); };
             var events = (IntEvents)module.Services;
@@ -110,11 +110,13 @@ namespace UserPresence.Tests
             events.RegisterEvent(toUnregister);
             events.RegisterEvent(failing);
             events.RegisterEvent(new AUPOnAppointmentStatusChangedEventHandler(a_users => { if (a_users.Contains(user)) Interlocked.Increment(ref kept); }));
+            // a caller of the service object attaches to its event
+            module.Services.OnAppointmentStatusChanged += a_users => Interlocked.Increment(ref subscribed);
             void Change(int a_hours) => StartedModule.AsSystem(() => presence.AddAppointment(
                 module.Appointment(user, module.Services.StdBookedStatusGuid, DateTime.UtcNow.AddHours(a_hours), DateTime.UtcNow.AddHours(a_hours + 1)), AUPAddAppointmentFlags.None));
 
             Change(3);
-            Assert.True(StartedModule.WaitUntil(() => kept > 0));
+            Assert.True(StartedModule.WaitUntil(() => kept > 0 && subscribed > 0));
             Thread.Sleep(500);
             int before = kept, unregisteredBefore = unregistered;
             Assert.Equal(1, remote);

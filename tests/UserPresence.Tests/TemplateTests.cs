@@ -35,6 +35,11 @@ namespace UserPresence.Tests
             Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = @p0", guid));
             Assert.Equal(guid, StartedModule.AsSystem(() => manager.QueryTemplates(AUPTemplateQueryParam.Name, template.Name)).Cast<AUPUserPresenceTemplateSerial>().Single().Guid);
 
+            // a second editor's copy, read before the first editor saved, is refused
+            AUPUserPresenceTemplateSerial other = StartedModule.AsSystem(() => manager.GetTemplate(guid, false));
+            StartedModule.AsSystem(() => manager.SaveTemplate(read));
+            Assert.Throws<ArgumentException>(() => StartedModule.AsSystem(() => manager.SaveTemplate(other)));
+
             ATGuid copy = StartedModule.AsSystem(() => ((AUPConfigManager)manager).TemplateDuplicate(guid, ATGuid.Empty));
             Assert.NotEqual(guid, copy);
             Assert.Equal(template.AdminPatterns.Count, (int)TestDatabase.Scalar("SELECT COUNT(*) FROM AppointmentPatterns WHERE ownerGuid = @p0", copy));

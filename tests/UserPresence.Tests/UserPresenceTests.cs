@@ -199,6 +199,9 @@ namespace UserPresence.Tests
             using var client = ATConnectionHost.Connect<IAUPClientContract>(ATSecurityAccessToken.CreateUserToken(stranger));
             client.Interface.Attach(user, false, false);
             Assert.Equal(AUPAccessRights.None, client.Interface.GetUserCaps().AccessRights);
+            // deleting appointments does not allow deleting profiles
+            ATDirectoryClassSecured.GrantRight(user, stranger, "Appointment.RightDelete");
+            Assert.Equal(AUPAccessRights.MayDeleteAppointment, client.Interface.GetUserCaps().AccessRights);
         }
 
         [Fact]

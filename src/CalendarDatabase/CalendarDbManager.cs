@@ -809,7 +809,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                     startOfSyncRangeUtc = SqlDateTime.MinValue.Value;
                 }
 
-                // Select all appointments in the database that intersect with the sync range (i.e. sync boundaries)
+                // Select all appointments of this source in the database that intersect with the sync range (i.e. sync boundaries)
                 // and whose source key is not present in the source calendar.
                 sqlCommand.CommandText = "SELECT " +
                                             "[DataSourceKey]," +
@@ -817,10 +817,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                                             "[DataSourceEntryId] " +
                                             "FROM " +
                                             " [dbo].[CalendarAppointmentDefinition] " +
-                                            "WHERE [UserGuid] = @userGuid " +
+                                            "WHERE [UserGuid] = @userGuid AND [DataSourceType] = @dataSourceType " +
                                                 $"AND [ClipEndUtc] > @StartOfSyncRangeUtc AND [ClipStartUtc] < @EndOfSyncRangeUtc";
 
                 sqlCommand.Parameters.AddWithValue("@userGuid", a_ctx.UserGuid.Guid);
+                sqlCommand.Parameters.AddWithValue("@dataSourceType", (byte)a_ctx.SourceCalendar.SyncSource);
                 sqlCommand.Parameters.AddWithValue("@StartOfSyncRangeUtc", startOfSyncRangeUtc);
                 sqlCommand.Parameters.AddWithValue("@EndOfSyncRangeUtc", a_ctx.SyncRangeEnd_utc);
 

@@ -33,6 +33,16 @@ namespace UserPresence.Tests
             return list;
         }
 
+        /// <summary>A user synced by the server whose own calendar entries without a profile get the default profile.</summary>
+        private static ATGuid CalendarUser(StartedModule a_module) =>
+            a_module.AddUser("Anna", a_module.AddGroupWithTemplate(out _, a_template =>
+            {
+                a_template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
+                config.GroupWareSyncMethodeByServer = true;
+                config.GroupWareFlags |= AUPGroupWareFlags.withoutProfile;
+                a_template.SetUserConfig(config, mask);
+            }));
+
         private static int Definitions(ATGuid a_user) =>
             (int)TestDatabase.Scalar("SELECT COUNT(*) FROM CalendarAppointmentDefinition WHERE UserGuid = @p0", a_user.Guid);
 
@@ -49,13 +59,7 @@ namespace UserPresence.Tests
         public void AClientPushedListIsStoredObservedAndReplacedAndItsPresencePartIsMatchedAndRefusedItsSave()
         {
             using var module = new StartedModule();
-            ATGuid user = module.AddUser("Anna", module.AddGroupWithTemplate(out _, a_template =>
-            {
-                a_template.GetUserConfig(out AUPUserConfig config, out AUPUserConfigData mask);
-                config.GroupWareSyncMethodeByServer = true;
-                config.GroupWareFlags |= AUPGroupWareFlags.withoutProfile;
-                a_template.SetUserConfig(config, mask);
-            }));
+            ATGuid user = CalendarUser(module);
             var observer = new Observer();
             ((IObservableCalendarDb)module.Module.GetObject("AUPObservableCalendarDb")).CalendarSyncStart += (s, e) => e.RegisterObserver(observer);
             ATSecurityAccessToken token = ATSecurityAccessToken.CreateUserToken(user);
@@ -76,6 +80,14 @@ namespace UserPresence.Tests
             client.Interface.UpdateAppointments2(List(user, Item("a", s_now.AddHours(1), 30)));
             Assert.True(StartedModule.WaitUntil(() => Definitions(user) == 1 && observer.Calls.Contains("finished")));
             Assert.Contains("deleted", observer.Calls);
+
+            // a list of another source leaves this source's definitions in the same range
+            observer.Calls.Clear();
+            CalendarAppointmentListData outlook = List(user, Item("c", s_now.AddHours(3), 30));
+            outlook.SyncSource = CalendarSyncSource.Outlook;
+            client.Interface.UpdateAppointments2(outlook);
+            Assert.True(StartedModule.WaitUntil(() => observer.Calls.Contains("finished")));
+            Assert.Equal(2, Definitions(user));
         }
 
         [Fact]

@@ -223,10 +223,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                             newAppointment.Organizer = orgName;
                         }
 
-                        // check starts as true and the branches below only ever set it to true. As
-                        // a result the subject is always used as team status, and the pattern
-                        // default in the else branch is never reached.
-                        bool check = true;
+                        bool check = false;
                         //check conf 
                         if (olAppointment.IsPrivate && ow_confid || !olAppointment.IsPrivate)
                         {

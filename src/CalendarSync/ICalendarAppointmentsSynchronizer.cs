@@ -177,7 +177,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
             aupAppointment.Organizer = organizerName;
         }
 
-        bool bZerolink = true;
+        bool bZerolink = false;
           if (olAppointment.IsPrivate && bUserPresenceDisplayPrivateAppointmentReadAccess || !olAppointment.IsPrivate)
           {
             if (olAppointment.Own)
@@ -344,7 +344,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 aupAppointment.Organizer = organizerName;
               }
 
-              bool bZerolink = true;
+              bool bZerolink = false;
                 if (olAppointment.IsPrivate && bUserPresenceDisplayPrivateAppointmentReadAccess || !olAppointment.IsPrivate)
                 {
                   if (olAppointment.Own)

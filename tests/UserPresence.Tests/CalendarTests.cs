@@ -91,6 +91,35 @@ namespace UserPresence.Tests
         }
 
         [Fact]
+        public void APrivateEntryGetsItsPatternsTeamStatusTextAndNotItsSubjectWhenAddedAndWhenUpdated()
+        {
+            using var module = new StartedModule();
+            ATGuid user = CalendarUser(module);
+            IAUPUserPresence presence = module.Presence(user);
+            StartedModule.AsSystem(() =>
+            {
+                AUPAppointmentPattern meeting = presence.AppointmentPatterns.GetPatternByName("Meeting");
+                meeting.SetData(new AUPTeamStatusText { Enabled = true, Value = "In a meeting" });
+                presence.UpdateAppointmentPattern(meeting);
+            });
+            CalendarSourceAppointment item = Item("a", s_now.AddHours(1), 30);
+            item.Private = true;
+            // the worker's steps for a list with the item, in the system context
+            AUPAppointment Sync(AUPAppointmentCollection a_existing) => StartedModule.AsSystem(() =>
+                new CalendarAppointmentsSynchronizer(presence).Synchronize(new CalendarSourceAppointmentsLoader(presence).Load(new List<CalendarSourceAppointment> { item }),
+                    a_existing, AppointmentFlags.GetOriginName(CalendarSyncSource.Exchange), out _).AddOrUpdatedAppointments.Single());
+
+            AUPAppointment added = Sync(new AUPAppointmentCollection());
+            Assert.Equal("In a meeting", added.TeamStatusText.Value);
+
+            item.LastModificationTime = s_now.AddMinutes(5);
+            var existing = new AUPAppointmentCollection();
+            existing.Add(added);
+            Assert.Same(added, Sync(existing));
+            Assert.Equal("In a meeting", added.TeamStatusText.Value);
+        }
+
+        [Fact]
         public void AConnectedClientWorksOnlyOnItsOwnCalendar()
         {
             using var module = new StartedModule();

@@ -377,9 +377,9 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 for (int i = categoryList.GetLowerBound(0); i <= categoryList.GetUpperBound(0); i++)
                 {
                     string tempCategory = categoryList[i].Trim();
-                    // Empty entries are removed by Split, but an all-space entry trims to "" and
-                    // makes Substring throw; this is logged and the whole result becomes empty.
-                    if (tempCategory.Substring(0, 1) == "@")
+                    // Empty entries are removed by Split; an all-space entry trims to "" and is
+                    // skipped.
+                    if (tempCategory.Length > 0 && tempCategory.Substring(0, 1) == "@")
                     {
                         // Length - (Length - 1) equals 1, so this drops only the leading '@'.
                         sProfile = tempCategory.Substring(tempCategory.Length - (tempCategory.Length - 1));

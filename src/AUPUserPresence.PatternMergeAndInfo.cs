@@ -65,7 +65,7 @@ namespace CALBEREL.Atlas.UserPresence
               // and it keeps its own guid.
               if (intPattern.IsAdmin == true && intPattern.AdminPatternGuid == adminPattern.AppointmentPatternGuid)
               {
-                isModified |= AUPAppointmentPattern.MergeContent(adminPattern, (AUPAppointmentPattern)intPattern, a_resetFlags);
+                isModified |= AUPAppointmentPattern.MergeContent(adminPattern, intPattern, a_resetFlags);
                 guidList.Add(intPattern.AppointmentPatternGuid);
                 isFound = true;
               }
@@ -78,7 +78,7 @@ namespace CALBEREL.Atlas.UserPresence
                 {
                   intPattern.IsAdmin = true;
                   intPattern.AdminPatternGuid = adminPattern.AppointmentPatternGuid;
-                  AUPAppointmentPattern.MergeContent(adminPattern, (AUPAppointmentPattern)intPattern, a_resetFlags);
+                  AUPAppointmentPattern.MergeContent(adminPattern, intPattern, a_resetFlags);
                   guidList.Add(intPattern.AppointmentPatternGuid);
                 }
                 else
@@ -532,7 +532,7 @@ namespace CALBEREL.Atlas.UserPresence
           foreach (IntAppointment intAppointment in m_appointments.Values)
           {
             if (intAppointment.StatusGuid == signedOnGuid &&
-              intAppointment.ValidityPeriod.EndTime == (AUPPeriod.NewPeriodUnlimited as IAUPPeriod).EndTime)
+              intAppointment.ValidityPeriod.EndTime == AUPPeriod.NewPeriodUnlimited.EndTime)
             {
               modifyAppGuids.Add(intAppointment.AppointmentGuid);
             }

@@ -941,7 +941,7 @@ namespace CALBEREL.Atlas.UserPresence
                                                     m_actualAppointment.SetData(data);
                                                     Log.Module.LOG_DEBUG(
                                                     "AUPUserPresence.UpdateAppointment", new ATFormatString(
-                                                        "{0}\r\n{1}", ResX.Ids_UserNameText(m_userName), ((object)data).ToString()));
+                                                        "{0}\r\n{1}", ResX.Ids_UserNameText(m_userName), data.ToString()));
                                                     break;
                                                 }
                                             case "CallForwarding":

@@ -131,7 +131,7 @@ namespace CALBEREL.Atlas.UserPresence
                 // The loop counter doubles as an attempt marker: it equals ModifyDbRetryMaxCount
                 // only on the first pass, and each directory-modified conflict lowers it by one
                 // until zero rethrows the conflict to the caller.
-                int num = ModifyDbRetryMaxCount;
+                int retries = ModifyDbRetryMaxCount;
                 while (true)
                 {
                     try
@@ -149,7 +149,7 @@ namespace CALBEREL.Atlas.UserPresence
                             // the edits made here; on every retry the object is read again from
                             // the directory so the comparison runs against the version a
                             // concurrent writer saved.
-                            if (num == ModifyDbRetryMaxCount)
+                            if (retries == ModifyDbRetryMaxCount)
                             {
                                 Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.UserConfig_set", new ATFormatString("Resetting directory object changed flag for user {0}", new object[] { this.m_userName }));
                                 m_directoryObject.ResetDirtyFlag();
@@ -406,13 +406,13 @@ namespace CALBEREL.Atlas.UserPresence
                             // the re-read object may already hold the wanted values while the
                             // earlier pass's save never went through; on the first pass an
                             // unchanged configuration skips Modify and the change event.
-                            if (m_directoryObject.IsDirty || num != ModifyDbRetryMaxCount)
+                            if (m_directoryObject.IsDirty || retries != ModifyDbRetryMaxCount)
                             {
                                 Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.UserConfig_set", new ATFormatString("Modifying directory object for user {0}", new object[] { ResX.Ids_UserNameText(this.m_userName) }));
                                 // The argument is false only when the counter is 1, which is the
                                 // last pass the retry loop allows before a conflict is rethrown;
                                 // with the default count it is true on every earlier pass.
-                                m_directoryObject.Modify((num != 1));
+                                m_directoryObject.Modify((retries != 1));
                                 // Listeners are told about the change only after Modify returned,
                                 // so a conflict that ends in a retry never raises the event for a
                                 // save that did not happen.
@@ -421,11 +421,11 @@ namespace CALBEREL.Atlas.UserPresence
                             Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.UserConfig_set", new ATFormatString("UserConfig for {0} successfully set", new object[] { ResX.Ids_UserNameText(this.m_userName) }));
                         }
                     }
-                    catch (ATDirectoryModifiedException exception2)
+                    catch (ATDirectoryModifiedException exception)
                     {
-                        Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.UserConfig_set", new ATFormatString("{0}\r\n{1}\r\n{2}", new object[] { ResX.Ids_UserNameText(this.m_userName), num.ToString(), exception2.ToString() }));
-                        num--;
-                        if (num == 0)
+                        Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.UserConfig_set", new ATFormatString("{0}\r\n{1}\r\n{2}", new object[] { ResX.Ids_UserNameText(this.m_userName), retries.ToString(), exception.ToString() }));
+                        retries--;
+                        if (retries == 0)
                         {
                             // The last conflict is rethrown unchanged, so callers see the
                             // directory-modified exception rather than a generic failure once all
@@ -437,12 +437,12 @@ namespace CALBEREL.Atlas.UserPresence
                         Thread.Sleep(new Random().Next(0, 100));
                         continue;
                     }
-                    catch (Exception exception3)
+                    catch (Exception exception)
                     {
                         Log.Module.LOG_ERROR("CALBEREL.Atlas.UserPresence.AUPUserPresence.UserConfig_set", new ATFormatString("{0}\r\n{1}", new object[]
                         {
                             ResX.Ids_UserNameText(this.m_userName),
-                            exception3.ToString()
+                            exception.ToString()
                         }));
                         // A refused set leaves nothing behind: the groups assigned before the
                         // refusal are dropped by reading the directory object again.

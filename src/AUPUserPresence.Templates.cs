@@ -392,9 +392,9 @@ namespace CALBEREL.Atlas.UserPresence
 						Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", string.Format("Template for {0} successfully applied", ResX.Ids_UserNameText(m_userName)));
 					}
 				}
-				catch (ATDirectoryModifiedException ex2)
+				catch (ATDirectoryModifiedException ex)
 				{
-					Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", ResX.Ids_UserNameText(m_userName) + "\r\n" + retries.ToString() + "\r\n" + ex2.ToString());
+					Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.AUPUserPresence.HandleChangedTemplate", ResX.Ids_UserNameText(m_userName) + "\r\n" + retries.ToString() + "\r\n" + ex.ToString());
 
 					if (--retries == 0)
 					{

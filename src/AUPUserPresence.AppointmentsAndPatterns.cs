@@ -197,7 +197,7 @@ namespace CALBEREL.Atlas.UserPresence
                                 serialConferences.TryGetValue(conference.Guid, out List<ATTSetupConference> serialConferencesList))
                             {
                                 var alreadyExist = serialConferencesList.Any(
-                                    conference2 => conference2.StartTime == appointment.ValidityPeriod.StartTime);
+                                    listedConference => listedConference.StartTime == appointment.ValidityPeriod.StartTime);
                                 if (!alreadyExist)
                                 {
                                     var serialConference = new ATTSetupConference(conference.Guid)

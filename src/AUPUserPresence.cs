@@ -453,7 +453,7 @@ namespace CALBEREL.Atlas.UserPresence
                 {
                     // This records whether any keep-alive entry is marked auto-signed-on. If so,
                     // an unlimited signed-on entry added below also gets the keep-alive flag.
-                    if (m_keepAliveGuids.Values.Cast<KeepAlive>().Any(obj => obj.IsAutoSignedOn))
+                    if (m_keepAliveGuids.Values.Cast<KeepAlive>().Any(keepAlive => keepAlive.IsAutoSignedOn))
                         keepAliveAutoSignedOff = true;
                 }
 

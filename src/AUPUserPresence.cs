@@ -564,12 +564,12 @@ namespace CALBEREL.Atlas.UserPresence
                     // null, keeps the unlimited period.
                     if (addedAppointment.ValidityPeriod.Equals(AUPPeriod.NewPeriodUnlimited))
                     {
-                        AUPAppointmentStatus statusFlags = IntUserPresenceServices.Instance.GetAppointmentStatus(addedAppointment.StatusGuid);
-                        if (statusFlags != null)
+                        AUPAppointmentStatus status = IntUserPresenceServices.Instance.GetAppointmentStatus(addedAppointment.StatusGuid);
+                        if (status != null)
                         {
-                            if ((statusFlags.Durations & AUPStatusDurations.NoDefaultDuration) == 0)
+                            if ((status.Durations & AUPStatusDurations.NoDefaultDuration) == 0)
                             {
-                                addedAppointment.ValidityPeriod = AUPPeriod.NewPeriod(statusFlags.Durations);
+                                addedAppointment.ValidityPeriod = AUPPeriod.NewPeriod(status.Durations);
                             }
                         }
                     }

@@ -198,7 +198,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 m_keepAliveTimer = new System.Timers.Timer(60000);
                 m_keepAliveTimer.Elapsed += new ElapsedEventHandler(m_keepAliveTimer_Elapsed);
                 m_keepAliveTimer.AutoReset = true;
-                m_keepAliveTimer.Interval = (double)KeepAliveInfo.LifeTime.TotalMilliseconds;
+                m_keepAliveTimer.Interval = KeepAliveInfo.LifeTime.TotalMilliseconds;
                 m_keepAliveTimer.Start();
             }
 
@@ -207,7 +207,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             CheckAndCreateLicenseForAll();
 
             // Licences for all loaded users are rechecked every 300000 ms, i.e. every 5 minutes.
-            m_licenseTimer = new System.Timers.Timer((double)300000);
+            m_licenseTimer = new System.Timers.Timer(300000);
             m_licenseTimer.Elapsed += new ElapsedEventHandler(m_licenseTimer_Elapsed);
             m_licenseTimer.AutoReset = true;
             m_licenseTimer.Start();
@@ -2530,7 +2530,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
     public override void RegisterEvent(Delegate a_delegate)
     {
         // m_cs is a boxed integer used only as the lock object for the two delegate chains.
-        lock (m_cs as object)
+        lock (m_cs)
         {
             if (a_delegate is AUPOnAppointmentStatusChangedEventHandler)
             {
@@ -2569,7 +2569,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
     public override void UnregisterEvent(Delegate a_delegate)
     {
-        lock (m_cs as object)
+        lock (m_cs)
         {
             if (a_delegate is AUPOnAppointmentStatusChangedEventHandler && m_statusEvents != null)
                 m_statusEvents -= a_delegate as AUPOnAppointmentStatusChangedEventHandler;
@@ -2683,7 +2683,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         try
         {
             Delegate[] iList = null;
-            lock(m_cs as object)
+            lock(m_cs)
             {
                 iList = (Delegate[])m_statusEvents.GetInvocationList().Clone();
             }
@@ -2708,7 +2708,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         try
         {
             Delegate[] iList = null;
-            lock (m_cs as object)
+            lock (m_cs)
             {
                 iList = (Delegate[])m_configEvents.GetInvocationList().Clone();
             }

@@ -2075,7 +2075,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         byte iconId = 0;
         bool active = false;
         bool deletable = false;
-		AUPStatusDurations durations = (AUPStatusDurations)0;
+		AUPStatusDurations durations = AUPStatusDurations.None;
 		int orderIndex = -1;
 		Hashtable htNames = new Hashtable();
 		ATGuid showGuidTeam = ATGuid.EmptyGuid();

@@ -1585,7 +1585,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
             if (a_filterAppointmentStatus != null)
             {
-                bool treatAsALong = false;
+                bool notificationConditionFound = false;
 
                 // When permanent statuses are ignored, a signed-on or signed-off appointment
                 // matches the filter only if no other custom status is active at the call time.
@@ -1599,7 +1599,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                             if (a_filterAppointmentStatus.Contains(appointment.StatusGuid.ToString()))
                             {
                                 // notification condition found
-                                treatAsALong = true;
+                                notificationConditionFound = true;
                             }
                         }
                     }
@@ -1607,7 +1607,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 else
                 {
                     // there exists a status different from SignedOn or SignedOff?
-                    bool checkForCustomStatus = false;
+                    bool customStatusFound = false;
 
                     foreach (AUPAppointment appointment in appointments)
                     {
@@ -1617,7 +1617,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                 && appointment.StatusGuid != this.StdSignedOffStatusGuid)
                             {
                                 // custom status found
-                                checkForCustomStatus = true;
+                                customStatusFound = true;
                                 break;
                             }
                         }
@@ -1633,7 +1633,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                 if (appointment.StatusGuid == this.StdSignedOnStatusGuid
                                     || appointment.StatusGuid == this.StdSignedOffStatusGuid)
                                 {
-                                    if (checkForCustomStatus)
+                                    if (customStatusFound)
                                     {
                                         // another status is active -> ignorieren
                                         continue;
@@ -1641,14 +1641,14 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                     else
                                     {
                                         // notification condition found
-                                        treatAsALong = true;
+                                        notificationConditionFound = true;
                                         break;
                                     }
                                 }
                                 else
                                 {
                                     // notification condition found
-                                    treatAsALong = true;
+                                    notificationConditionFound = true;
                                     break;
                                 }
                             }
@@ -1656,7 +1656,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                     }
                 }
 
-                if (!treatAsALong)
+                if (!notificationConditionFound)
                 {
                     // no notification condition found
                     return false;

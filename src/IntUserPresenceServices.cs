@@ -1909,7 +1909,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 	{
 		// Returns the latest end time among the active appointments at a_curDT, ignoring signed-on
 		// and signed-off appointments. Returns MaxValue when none apply.
-		DateTime minDT = DateTime.MinValue;
+		DateTime maxDT = DateTime.MinValue;
 		foreach (AUPAppointment appointment in a_appointments)
 		{
 			try
@@ -1919,10 +1919,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 					if (appointment.StatusGuid == this.StdSignedOnStatusGuid || appointment.StatusGuid == this.StdSignedOffStatusGuid)
 						continue;
 
-				    // is its validity greater -> replace then minDT with that datetime
-				    if (minDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
+				    // is its validity greater -> replace then maxDT with that datetime
+				    if (maxDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
 				    {
-						minDT = appointment.ValidityPeriod.EndTime;
+						maxDT = appointment.ValidityPeriod.EndTime;
 				    }
 				}
 			}
@@ -1930,8 +1930,8 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 		}
 
 		// if value was not changes so set it to maxvalue (infinity datetime)
-		if(minDT == DateTime.MinValue) { minDT = DateTime.MaxValue; }
-		return minDT;
+		if(maxDT == DateTime.MinValue) { maxDT = DateTime.MaxValue; }
+		return maxDT;
 	}
 
     /// <summary> get the date time value of latest end time that regard an empty a_filterAppointmentStatus
@@ -1941,7 +1941,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
     /// <param name="a_filterAppointmentStatus"> 1 to n status guids which should be checked on a user </param>
 	private DateTime GetBackFirst(DateTime a_dtCallUTC, AUPAppointmentCollection a_appointments, ATStringCollection a_filterAppointmentStatus)
 	{
-		DateTime minDT = DateTime.MinValue;
+		DateTime maxDT = DateTime.MinValue;
 		foreach (AUPAppointment appointment in a_appointments)
 		{
 			try
@@ -1957,10 +1957,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 					else if (!a_filterAppointmentStatus.Contains(appointment.StatusGuid.ToString())) // else check if appointment.StatusGuid is in Filter
 							continue;
 
-					// is its validity greater -> replace then minDT with that datetime
-					if (minDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
+					// is its validity greater -> replace then maxDT with that datetime
+					if (maxDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
 					{
-						minDT = appointment.ValidityPeriod.EndTime;
+						maxDT = appointment.ValidityPeriod.EndTime;
 					}
 				}
 			}
@@ -1968,8 +1968,8 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 		}
 
 		// if value was not changes so set it to maxvalue (infinity datetime)
-		if (minDT == DateTime.MinValue) { minDT = DateTime.MaxValue; }
-		return minDT;
+		if (maxDT == DateTime.MinValue) { maxDT = DateTime.MaxValue; }
+		return maxDT;
 	}
 
 	/// <summary>
@@ -1978,7 +1978,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 	/// </summary>
 	private DateTime GetBackConcat(DateTime a_dtCallUTC, AUPAppointmentCollection a_appointments, ATStringCollection a_filterAppointmentStatus)
 	{
-		DateTime minDT = DateTime.MinValue;
+		DateTime maxDT = DateTime.MinValue;
 		foreach (AUPAppointment appointment in a_appointments)
 		{
 			try
@@ -1994,10 +1994,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 					else if (!a_filterAppointmentStatus.Contains(appointment.StatusGuid.ToString())) // else check if appointment.StatusGuid is in Filter
 						continue;
 
-					// is its validity greater -> replace then minDT with that datetime
-					if (minDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
+					// is its validity greater -> replace then maxDT with that datetime
+					if (maxDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
 					{
-						minDT = appointment.ValidityPeriod.EndTime;
+						maxDT = appointment.ValidityPeriod.EndTime;
 					}
 				}
 			}
@@ -2005,8 +2005,8 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 		}
 
 		// if value was not changes so set it to maxvalue (infinity datetime)
-		if (minDT == DateTime.MinValue) { minDT = DateTime.MaxValue; }
-		return minDT;
+		if (maxDT == DateTime.MinValue) { maxDT = DateTime.MaxValue; }
+		return maxDT;
 	}
 	/// <summary>
     /// Fill hashtable with status list

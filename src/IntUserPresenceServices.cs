@@ -589,11 +589,11 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 // Existing installations may hold the shorter column widths; both text columns are
                 // widened to 4000 characters before missing columns are added. A failed length
                 // lookup leaves the column unchanged.
-                if (TryGetColumnLength(a_connection, "Appointments", "infoTextTeam", out var len) && len < 4000)
+                if (TryGetColumnLength(a_connection, "Appointments", "infoTextTeam", out var infoTextTeamLength) && infoTextTeamLength < 4000)
                 {
                     ChangeColumnType(a_connection, "Appointments", "infoTextTeam", "NVARCHAR(4000)");
                 }
-                if (TryGetColumnLength(a_connection, "Appointments", "location", out var len2) && len2 < 4000)
+                if (TryGetColumnLength(a_connection, "Appointments", "location", out var locationLength) && locationLength < 4000)
                 {
                     ChangeColumnType(a_connection, "Appointments", "location", "NVARCHAR(4000)");
                 }
@@ -796,7 +796,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
     /// <summary>
     /// Returns true when the query ran. a_length stays 0 when the column is not found or has no
-    /// maximum length, so the caller's "len &lt; 4000" check is then also true. A missing row makes
+    /// maximum length, so the caller's "&lt; 4000" check is then also true. A missing row makes
     /// ExecuteScalar return null rather than DBNull, which this check does not catch, and the cast
     /// then throws.
     /// </summary>
@@ -1174,11 +1174,11 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
             // create userPresence object: parallel init may be activated
             // [AE457_1]
-            bool a_init_external = !m_initComplete && m_parallelLoad != 0;
+            bool initExternal = !m_initComplete && m_parallelLoad != 0;
 
             if (userPresence == null)
             {
-                userPresence = new AUPUserPresence(a_userGuid, a_isUserDeleted, a_init_external); // [AE457_1]
+                userPresence = new AUPUserPresence(a_userGuid, a_isUserDeleted, initExternal); // [AE457_1]
                 lock (m_userPresenceCol.SyncRoot)
                 {
                     m_userPresenceCol[a_userGuid] = userPresence;
@@ -1189,7 +1189,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             m_lockGetUserPresence.ExitWriteLock();
 
             // start the real init
-            if (a_init_external)
+            if (initExternal)
             {
                 userPresence.InitExternal();
             }
@@ -1343,9 +1343,9 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         ATAuthenticationServices.PushSystemToken();
         try
         {
-            bool a_isUserDeleted = true; // [ALE-4544],[[AE450_1]][AE457_1]
+            bool isUserDeleted = true; // [ALE-4544],[[AE450_1]][AE457_1]
 
-            AUPUserPresence presence = GetUserPresence(a_userGuid, a_isUserDeleted) as AUPUserPresence; // [ALE-4544],[[AE450_1]][AE457_1]
+            AUPUserPresence presence = GetUserPresence(a_userGuid, isUserDeleted) as AUPUserPresence; // [ALE-4544],[[AE450_1]][AE457_1]
             if (presence != null)
             {
                 lock (m_userPresenceCol.SyncRoot)

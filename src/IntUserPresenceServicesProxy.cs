@@ -147,10 +147,10 @@ namespace CALBEREL.Atlas.UserPresence
             /// </summary>
             public override void RegisterEvent(Delegate a_delegate)
             {
-                IntUserPresenceServices obj = m_services as IntUserPresenceServices;
-                if (obj != null)
+                IntUserPresenceServices intServices = m_services as IntUserPresenceServices;
+                if (intServices != null)
                 {
-                    obj.RegisterEvent(a_delegate);
+                    intServices.RegisterEvent(a_delegate);
                 }
             }
 
@@ -159,10 +159,10 @@ namespace CALBEREL.Atlas.UserPresence
             /// </summary>
             public override void UnregisterEvent(Delegate a_delegate)
             {
-                IntUserPresenceServices obj = m_services as IntUserPresenceServices;
-                if (obj != null)
+                IntUserPresenceServices intServices = m_services as IntUserPresenceServices;
+                if (intServices != null)
                 {
-                    obj.UnregisterEvent(a_delegate);
+                    intServices.UnregisterEvent(a_delegate);
                 }
             }
 
@@ -172,10 +172,10 @@ namespace CALBEREL.Atlas.UserPresence
             /// </summary>
             public override void KeepAlive()
             {
-                IntUserPresenceServices obj = m_services as IntUserPresenceServices;
-                if (obj != null)
+                IntUserPresenceServices intServices = m_services as IntUserPresenceServices;
+                if (intServices != null)
                 {
-                    obj.KeepAlive();
+                    intServices.KeepAlive();
                 }
             }
 

@@ -33,7 +33,7 @@ namespace CALBEREL.Atlas.UserPresence
 
         #endregion
 
-        #region Number 1 functions
+        #region Public API
 
             public ATGuid Guid
             {

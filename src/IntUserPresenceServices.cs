@@ -198,7 +198,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 m_keepAliveTimer = new System.Timers.Timer(60000);
                 m_keepAliveTimer.Elapsed += new ElapsedEventHandler(m_keepAliveTimer_Elapsed);
                 m_keepAliveTimer.AutoReset = true;
-                m_keepAliveTimer.Interval = (double)KeepAliveInfo.LifeTime.TotalMilliseconds;
+                m_keepAliveTimer.Interval = KeepAliveInfo.LifeTime.TotalMilliseconds;
                 m_keepAliveTimer.Start();
             }
 
@@ -207,7 +207,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             CheckAndCreateLicenseForAll();
 
             // Licences for all loaded users are rechecked every 300000 ms, i.e. every 5 minutes.
-            m_licenseTimer = new System.Timers.Timer((double)300000);
+            m_licenseTimer = new System.Timers.Timer(300000);
             m_licenseTimer.Elapsed += new ElapsedEventHandler(m_licenseTimer_Elapsed);
             m_licenseTimer.AutoReset = true;
             m_licenseTimer.Start();
@@ -589,11 +589,11 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 // Existing installations may hold the shorter column widths; both text columns are
                 // widened to 4000 characters before missing columns are added. A failed length
                 // lookup leaves the column unchanged.
-                if (TryGetColumnLength(a_connection, "Appointments", "infoTextTeam", out var len) && len < 4000)
+                if (TryGetColumnLength(a_connection, "Appointments", "infoTextTeam", out var infoTextTeamLength) && infoTextTeamLength < 4000)
                 {
                     ChangeColumnType(a_connection, "Appointments", "infoTextTeam", "NVARCHAR(4000)");
                 }
-                if (TryGetColumnLength(a_connection, "Appointments", "location", out var len2) && len2 < 4000)
+                if (TryGetColumnLength(a_connection, "Appointments", "location", out var locationLength) && locationLength < 4000)
                 {
                     ChangeColumnType(a_connection, "Appointments", "location", "NVARCHAR(4000)");
                 }
@@ -796,7 +796,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
     /// <summary>
     /// Returns true when the query ran. a_length stays 0 when the column is not found or has no
-    /// maximum length, so the caller's "len &lt; 4000" check is then also true. A missing row makes
+    /// maximum length, so the caller's "&lt; 4000" check is then also true. A missing row makes
     /// ExecuteScalar return null rather than DBNull, which this check does not catch, and the cast
     /// then throws.
     /// </summary>
@@ -1174,11 +1174,11 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
             // create userPresence object: parallel init may be activated
             // [AE457_1]
-            bool a_init_external = !m_initComplete && m_parallelLoad != 0;
+            bool initExternal = !m_initComplete && m_parallelLoad != 0;
 
             if (userPresence == null)
             {
-                userPresence = new AUPUserPresence(a_userGuid, a_isUserDeleted, a_init_external); // [AE457_1]
+                userPresence = new AUPUserPresence(a_userGuid, a_isUserDeleted, initExternal); // [AE457_1]
                 lock (m_userPresenceCol.SyncRoot)
                 {
                     m_userPresenceCol[a_userGuid] = userPresence;
@@ -1189,7 +1189,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
             m_lockGetUserPresence.ExitWriteLock();
 
             // start the real init
-            if (a_init_external)
+            if (initExternal)
             {
                 userPresence.InitExternal();
             }
@@ -1343,9 +1343,9 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         ATAuthenticationServices.PushSystemToken();
         try
         {
-            bool a_isUserDeleted = true; // [ALE-4544],[[AE450_1]][AE457_1]
+            bool isUserDeleted = true; // [ALE-4544],[[AE450_1]][AE457_1]
 
-            AUPUserPresence presence = GetUserPresence(a_userGuid, a_isUserDeleted) as AUPUserPresence; // [ALE-4544],[[AE450_1]][AE457_1]
+            AUPUserPresence presence = GetUserPresence(a_userGuid, isUserDeleted) as AUPUserPresence; // [ALE-4544],[[AE450_1]][AE457_1]
             if (presence != null)
             {
                 lock (m_userPresenceCol.SyncRoot)
@@ -1585,7 +1585,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
             if (a_filterAppointmentStatus != null)
             {
-                bool treatAsALong = false;
+                bool notificationConditionFound = false;
 
                 // When permanent statuses are ignored, a signed-on or signed-off appointment
                 // matches the filter only if no other custom status is active at the call time.
@@ -1599,7 +1599,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                             if (a_filterAppointmentStatus.Contains(appointment.StatusGuid.ToString()))
                             {
                                 // notification condition found
-                                treatAsALong = true;
+                                notificationConditionFound = true;
                             }
                         }
                     }
@@ -1607,7 +1607,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                 else
                 {
                     // there exists a status different from SignedOn or SignedOff?
-                    bool checkForCustomStatus = false;
+                    bool customStatusFound = false;
 
                     foreach (AUPAppointment appointment in appointments)
                     {
@@ -1617,7 +1617,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                 && appointment.StatusGuid != this.StdSignedOffStatusGuid)
                             {
                                 // custom status found
-                                checkForCustomStatus = true;
+                                customStatusFound = true;
                                 break;
                             }
                         }
@@ -1633,7 +1633,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                 if (appointment.StatusGuid == this.StdSignedOnStatusGuid
                                     || appointment.StatusGuid == this.StdSignedOffStatusGuid)
                                 {
-                                    if (checkForCustomStatus)
+                                    if (customStatusFound)
                                     {
                                         // another status is active -> ignorieren
                                         continue;
@@ -1641,14 +1641,14 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                                     else
                                     {
                                         // notification condition found
-                                        treatAsALong = true;
+                                        notificationConditionFound = true;
                                         break;
                                     }
                                 }
                                 else
                                 {
                                     // notification condition found
-                                    treatAsALong = true;
+                                    notificationConditionFound = true;
                                     break;
                                 }
                             }
@@ -1656,7 +1656,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
                     }
                 }
 
-                if (!treatAsALong)
+                if (!notificationConditionFound)
                 {
                     // no notification condition found
                     return false;
@@ -1909,7 +1909,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 	{
 		// Returns the latest end time among the active appointments at a_curDT, ignoring signed-on
 		// and signed-off appointments. Returns MaxValue when none apply.
-		DateTime minDT = DateTime.MinValue;
+		DateTime maxDT = DateTime.MinValue;
 		foreach (AUPAppointment appointment in a_appointments)
 		{
 			try
@@ -1919,10 +1919,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 					if (appointment.StatusGuid == this.StdSignedOnStatusGuid || appointment.StatusGuid == this.StdSignedOffStatusGuid)
 						continue;
 
-				    // is its validity greater -> replace then minDT with that datetime
-				    if (minDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
+				    // is its validity greater -> replace then maxDT with that datetime
+				    if (maxDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
 				    {
-						minDT = appointment.ValidityPeriod.EndTime;
+						maxDT = appointment.ValidityPeriod.EndTime;
 				    }
 				}
 			}
@@ -1930,8 +1930,8 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 		}
 
 		// if value was not changes so set it to maxvalue (infinity datetime)
-		if(minDT == DateTime.MinValue) { minDT = DateTime.MaxValue; }
-		return minDT;
+		if(maxDT == DateTime.MinValue) { maxDT = DateTime.MaxValue; }
+		return maxDT;
 	}
 
     /// <summary> get the date time value of latest end time that regard an empty a_filterAppointmentStatus
@@ -1941,7 +1941,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
     /// <param name="a_filterAppointmentStatus"> 1 to n status guids which should be checked on a user </param>
 	private DateTime GetBackFirst(DateTime a_dtCallUTC, AUPAppointmentCollection a_appointments, ATStringCollection a_filterAppointmentStatus)
 	{
-		DateTime minDT = DateTime.MinValue;
+		DateTime maxDT = DateTime.MinValue;
 		foreach (AUPAppointment appointment in a_appointments)
 		{
 			try
@@ -1957,10 +1957,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 					else if (!a_filterAppointmentStatus.Contains(appointment.StatusGuid.ToString())) // else check if appointment.StatusGuid is in Filter
 							continue;
 
-					// is its validity greater -> replace then minDT with that datetime
-					if (minDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
+					// is its validity greater -> replace then maxDT with that datetime
+					if (maxDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
 					{
-						minDT = appointment.ValidityPeriod.EndTime;
+						maxDT = appointment.ValidityPeriod.EndTime;
 					}
 				}
 			}
@@ -1968,8 +1968,8 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 		}
 
 		// if value was not changes so set it to maxvalue (infinity datetime)
-		if (minDT == DateTime.MinValue) { minDT = DateTime.MaxValue; }
-		return minDT;
+		if (maxDT == DateTime.MinValue) { maxDT = DateTime.MaxValue; }
+		return maxDT;
 	}
 
 	/// <summary>
@@ -1978,7 +1978,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 	/// </summary>
 	private DateTime GetBackConcat(DateTime a_dtCallUTC, AUPAppointmentCollection a_appointments, ATStringCollection a_filterAppointmentStatus)
 	{
-		DateTime minDT = DateTime.MinValue;
+		DateTime maxDT = DateTime.MinValue;
 		foreach (AUPAppointment appointment in a_appointments)
 		{
 			try
@@ -1994,10 +1994,10 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 					else if (!a_filterAppointmentStatus.Contains(appointment.StatusGuid.ToString())) // else check if appointment.StatusGuid is in Filter
 						continue;
 
-					// is its validity greater -> replace then minDT with that datetime
-					if (minDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
+					// is its validity greater -> replace then maxDT with that datetime
+					if (maxDT.CompareTo(appointment.ValidityPeriod.EndTime) < 0)
 					{
-						minDT = appointment.ValidityPeriod.EndTime;
+						maxDT = appointment.ValidityPeriod.EndTime;
 					}
 				}
 			}
@@ -2005,8 +2005,8 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 		}
 
 		// if value was not changes so set it to maxvalue (infinity datetime)
-		if (minDT == DateTime.MinValue) { minDT = DateTime.MaxValue; }
-		return minDT;
+		if (maxDT == DateTime.MinValue) { maxDT = DateTime.MaxValue; }
+		return maxDT;
 	}
 	/// <summary>
     /// Fill hashtable with status list
@@ -2075,7 +2075,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         byte iconId = 0;
         bool active = false;
         bool deletable = false;
-		AUPStatusDurations durations = (AUPStatusDurations)0;
+		AUPStatusDurations durations = AUPStatusDurations.None;
 		int orderIndex = -1;
 		Hashtable htNames = new Hashtable();
 		ATGuid showGuidTeam = ATGuid.EmptyGuid();
@@ -2530,7 +2530,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
     public override void RegisterEvent(Delegate a_delegate)
     {
         // m_cs is a boxed integer used only as the lock object for the two delegate chains.
-        lock (m_cs as object)
+        lock (m_cs)
         {
             if (a_delegate is AUPOnAppointmentStatusChangedEventHandler)
             {
@@ -2569,7 +2569,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
 
     public override void UnregisterEvent(Delegate a_delegate)
     {
-        lock (m_cs as object)
+        lock (m_cs)
         {
             if (a_delegate is AUPOnAppointmentStatusChangedEventHandler && m_statusEvents != null)
                 m_statusEvents -= a_delegate as AUPOnAppointmentStatusChangedEventHandler;
@@ -2683,7 +2683,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         try
         {
             Delegate[] iList = null;
-            lock(m_cs as object)
+            lock(m_cs)
             {
                 iList = (Delegate[])m_statusEvents.GetInvocationList().Clone();
             }
@@ -2708,7 +2708,7 @@ public sealed class IntUserPresenceServices : IntEvents, IAUPUserPresenceService
         try
         {
             Delegate[] iList = null;
-            lock (m_cs as object)
+            lock (m_cs)
             {
                 iList = (Delegate[])m_configEvents.GetInvocationList().Clone();
             }

@@ -366,7 +366,7 @@ namespace CALBEREL.Atlas.UserPresence
 						+ "OwnerGuid: " + m_userGuid );
 
 					AUPAppointmentData curData =
-						m_services.Snapshot( m_userGuid ) as AUPAppointmentData;
+						m_services.Snapshot( m_userGuid );
 
 					// Without a readable live state nothing is changed and the change stays
 					// queued.
@@ -497,7 +497,7 @@ namespace CALBEREL.Atlas.UserPresence
 						+ "OwnerGuid: " + m_userGuid );
 
 					AUPAppointmentData curData =
-						m_services.Snapshot( m_userGuid ) as AUPAppointmentData;
+						m_services.Snapshot( m_userGuid );
 
 					if ( curData == null )
 					{

@@ -2090,7 +2090,7 @@ namespace CALBEREL.Atlas.UserPresence
           // logged and the insert still runs.
           command = new SqlCommand("DELETE FROM AUPDataState WHERE ownerGuid = '" + a_userGuid.ToString() + "' AND dataIdentifier = @p_Identifier", connection);
           // A null identifier is matched as an empty string.
-          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = (object)a_identifer ?? string.Empty;
+          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = a_identifer ?? string.Empty;
           try
           {
             command.ExecuteNonQuery();
@@ -2130,7 +2130,7 @@ namespace CALBEREL.Atlas.UserPresence
               row["originType"] = AUPSrvDefines.DataOriginType.Current;
               // The current item always uses index 0. Queue and stack rows use their position in
               // the list.
-              row["collectionIndex"] = (int)0;
+              row["collectionIndex"] = 0;
               row["dataIdentifier"] = a_identifer;
               row["action"] = a_current.GetAction;
               row["appointmentGuid"] = a_current.AppointmentGuid;
@@ -2256,7 +2256,7 @@ namespace CALBEREL.Atlas.UserPresence
         using (db.StartDataAccess(true))
         {
           command = new SqlCommand("SELECT * FROM AUPDataState WHERE ownerGuid = '" + a_userGuid.ToString() + "' AND dataIdentifier = @p_Identifier", connection);
-          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = (object)a_identifer ?? string.Empty;
+          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = a_identifer ?? string.Empty;
           adapter = new SqlDataAdapter(command);
 
           DataSet dataSet = new DataSet();

@@ -679,8 +679,7 @@ namespace CALBEREL.Atlas.UserPresence
             {
               // Only the value part is encrypted; the two-character prefix stays plain, so readers
               // can split it before decrypting.
-              string text = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
-              row["infoTextTeam"] = text;
+              row["infoTextTeam"] = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
             }
 
             data = a_appointment.GetData("CallForwarding");
@@ -1033,8 +1032,7 @@ namespace CALBEREL.Atlas.UserPresence
             data = a_appointment.GetData("TeamStatusText");
             if (data != null)
             {
-              string text = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
-              row["infoTextTeam"] = text;
+              row["infoTextTeam"] = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
             }
 
             data = a_appointment.GetData("CallForwarding");
@@ -2422,8 +2420,7 @@ namespace CALBEREL.Atlas.UserPresence
       {
         // The table name is inserted into the statement as given. A null connection returns before
         // anything runs.
-        SqlCommand com = new SqlCommand("Drop Table " + a_tableName, a_connection);
-        com.ExecuteNonQuery();
+        new SqlCommand("Drop Table " + a_tableName, a_connection).ExecuteNonQuery();
       }
       catch (Exception ex)
       {

@@ -1485,9 +1485,9 @@ namespace CALBEREL.Atlas.UserPresence
 
           // Items that are not AUPAppointmentPattern are skipped and do not appear in the order
           // list.
-          foreach (object obj in a_patterns)
+          foreach (object item in a_patterns)
           {
-            AUPAppointmentPattern pattern = obj as AUPAppointmentPattern;
+            AUPAppointmentPattern pattern = item as AUPAppointmentPattern;
             if (pattern != null)
             {
               // The order list follows the enumeration order of the collection.
@@ -1500,8 +1500,8 @@ namespace CALBEREL.Atlas.UserPresence
               // pattern's CreationUser, then the system user GUID.
               if (pattern.CreationUser.HasValue)
                 dataRow["creationUserGuid"] = pattern.CreationUser;
-              else if (obj is IntAppointmentPattern)
-                dataRow["creationUserGuid"] = ((IntAppointmentPattern)obj).CreationUser;
+              else if (item is IntAppointmentPattern)
+                dataRow["creationUserGuid"] = ((IntAppointmentPattern)item).CreationUser;
               else
                 dataRow["creationUserGuid"] = ATServices.UserXSSystemGuid;
               dataRow["ownerGuid"] = pattern.OwnerGuid;

@@ -12,7 +12,7 @@ namespace CALBEREL.Atlas.UserPresence
     {
         public int Compare(object x, object y)
         {
-            int inDexDifference;
+            int difference;
             AUPAppointment ax = (AUPAppointment)x;
             AUPAppointment ay = (AUPAppointment)y;
 
@@ -23,19 +23,19 @@ namespace CALBEREL.Atlas.UserPresence
             if (ax.ValidityPeriod.EndTime == DateTime.MaxValue &&
                 ay.ValidityPeriod.EndTime == DateTime.MaxValue)
             {
-                inDexDifference = ax.ValidityPeriod.StartTime.CompareTo(ay.ValidityPeriod.StartTime);
+                difference = ax.ValidityPeriod.StartTime.CompareTo(ay.ValidityPeriod.StartTime);
 
-                if (inDexDifference != 0)
+                if (difference != 0)
                 {
                     // Negated so the later start sorts first.
-                    return -inDexDifference;
+                    return -difference;
                 }
 
-                inDexDifference = ax.Priority.CompareTo(ay.Priority);
+                difference = ax.Priority.CompareTo(ay.Priority);
 
-                if (inDexDifference != 0)
+                if (difference != 0)
                 {
-                    return inDexDifference;
+                    return difference;
                 }
 
                 return ax.ModificationDateUTC.CompareTo(ay.ModificationDateUTC);
@@ -49,25 +49,25 @@ namespace CALBEREL.Atlas.UserPresence
                 return -1;
             }
             
-            inDexDifference = ax.ValidityPeriod.StartTime.CompareTo(ay.ValidityPeriod.StartTime);
+            difference = ax.ValidityPeriod.StartTime.CompareTo(ay.ValidityPeriod.StartTime);
 
-            if (inDexDifference != 0)
+            if (difference != 0)
             {
-                return -inDexDifference;
+                return -difference;
             }
 
-            inDexDifference = ax.ValidityPeriod.EndTime.CompareTo(ay.ValidityPeriod.EndTime);
+            difference = ax.ValidityPeriod.EndTime.CompareTo(ay.ValidityPeriod.EndTime);
 
-            if (inDexDifference != 0)
+            if (difference != 0)
             {
-                return -inDexDifference;
+                return -difference;
             }
 
-            inDexDifference = ax.Priority.CompareTo(ay.Priority);
+            difference = ax.Priority.CompareTo(ay.Priority);
 
-            if (inDexDifference != 0)
+            if (difference != 0)
             {
-                return inDexDifference;
+                return difference;
             }
 
             return ax.ModificationDateUTC.CompareTo(ay.ModificationDateUTC);

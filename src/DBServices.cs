@@ -679,8 +679,7 @@ namespace CALBEREL.Atlas.UserPresence
             {
               // Only the value part is encrypted; the two-character prefix stays plain, so readers
               // can split it before decrypting.
-              string text = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
-              row["infoTextTeam"] = text;
+              row["infoTextTeam"] = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
             }
 
             data = a_appointment.GetData("CallForwarding");
@@ -1033,8 +1032,7 @@ namespace CALBEREL.Atlas.UserPresence
             data = a_appointment.GetData("TeamStatusText");
             if (data != null)
             {
-              string text = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
-              row["infoTextTeam"] = text;
+              row["infoTextTeam"] = m_chDataVersion.ToString() + Convert.ToByte(data.Enabled).ToString() + ATCryptographyBaseServices.SimpleEncrypt2String(data.Value, false);
             }
 
             data = a_appointment.GetData("CallForwarding");
@@ -1487,9 +1485,9 @@ namespace CALBEREL.Atlas.UserPresence
 
           // Items that are not AUPAppointmentPattern are skipped and do not appear in the order
           // list.
-          foreach (object obj in a_patterns)
+          foreach (object item in a_patterns)
           {
-            AUPAppointmentPattern pattern = obj as AUPAppointmentPattern;
+            AUPAppointmentPattern pattern = item as AUPAppointmentPattern;
             if (pattern != null)
             {
               // The order list follows the enumeration order of the collection.
@@ -1502,8 +1500,8 @@ namespace CALBEREL.Atlas.UserPresence
               // pattern's CreationUser, then the system user GUID.
               if (pattern.CreationUser.HasValue)
                 dataRow["creationUserGuid"] = pattern.CreationUser;
-              else if (obj is IntAppointmentPattern)
-                dataRow["creationUserGuid"] = ((IntAppointmentPattern)obj).CreationUser;
+              else if (item is IntAppointmentPattern)
+                dataRow["creationUserGuid"] = ((IntAppointmentPattern)item).CreationUser;
               else
                 dataRow["creationUserGuid"] = ATServices.UserXSSystemGuid;
               dataRow["ownerGuid"] = pattern.OwnerGuid;
@@ -2090,7 +2088,7 @@ namespace CALBEREL.Atlas.UserPresence
           // logged and the insert still runs.
           command = new SqlCommand("DELETE FROM AUPDataState WHERE ownerGuid = '" + a_userGuid.ToString() + "' AND dataIdentifier = @p_Identifier", connection);
           // A null identifier is matched as an empty string.
-          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = (object)a_identifer ?? string.Empty;
+          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = a_identifer ?? string.Empty;
           try
           {
             command.ExecuteNonQuery();
@@ -2130,7 +2128,7 @@ namespace CALBEREL.Atlas.UserPresence
               row["originType"] = AUPSrvDefines.DataOriginType.Current;
               // The current item always uses index 0. Queue and stack rows use their position in
               // the list.
-              row["collectionIndex"] = (int)0;
+              row["collectionIndex"] = 0;
               row["dataIdentifier"] = a_identifer;
               row["action"] = a_current.GetAction;
               row["appointmentGuid"] = a_current.AppointmentGuid;
@@ -2256,7 +2254,7 @@ namespace CALBEREL.Atlas.UserPresence
         using (db.StartDataAccess(true))
         {
           command = new SqlCommand("SELECT * FROM AUPDataState WHERE ownerGuid = '" + a_userGuid.ToString() + "' AND dataIdentifier = @p_Identifier", connection);
-          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = (object)a_identifer ?? string.Empty;
+          command.Parameters.Add(new SqlParameter("@p_Identifier", SqlDbType.NVarChar, 50)).Value = a_identifer ?? string.Empty;
           adapter = new SqlDataAdapter(command);
 
           DataSet dataSet = new DataSet();
@@ -2422,8 +2420,7 @@ namespace CALBEREL.Atlas.UserPresence
       {
         // The table name is inserted into the statement as given. A null connection returns before
         // anything runs.
-        SqlCommand com = new SqlCommand("Drop Table " + a_tableName, a_connection);
-        com.ExecuteNonQuery();
+        new SqlCommand("Drop Table " + a_tableName, a_connection).ExecuteNonQuery();
       }
       catch (Exception ex)
       {

@@ -387,15 +387,15 @@ namespace CALBEREL.Atlas.UserPresence
 		private string GetLanguage(ATGuid a_owner)
 		{
 			IATUserLanguageManager mgr = ATLoaderServices.GetObject("Atlas", "UserLanguageManager") as IATUserLanguageManager;
-			IATTemplateManager templateManager2 = GetTemplateManager();
-			ArrayList templateList2 = templateManager2.Query(ATTemplateQueryParam.Category, "Language");
-			foreach(ATTemplate template2 in templateList2)
+			IATTemplateManager templateManager = GetTemplateManager();
+			ArrayList templateList = templateManager.Query(ATTemplateQueryParam.Category, "Language");
+			foreach(ATTemplate template in templateList)
 			{
-				if(template2.OwnerGuid == a_owner)
+				if(template.OwnerGuid == a_owner)
 				{
 					// Returns the language of the first Language template owned by this user, or
 					// null.
-					return mgr?.GetLanguageTemplate(template2.Guid)?.Language;
+					return mgr?.GetLanguageTemplate(template.Guid)?.Language;
 				}
 			}
 			return null;

@@ -234,8 +234,8 @@ namespace CALBEREL.Atlas.UserPresence
 					ATGuidCollection changedUsers = new ATGuidCollection();
 					foreach(ATGuid userGuid in userGuidsWithLocalSync)
 					{
-						AUPUserPresence userPresenceSerial = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
-						if(userPresenceSerial != null)
+						AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
+						if(userPresence != null)
 						{
 							// Each user's current template is cloned so the cached copy is not
 							// changed by the per-user apply.
@@ -249,7 +249,7 @@ namespace CALBEREL.Atlas.UserPresence
 								}
 							}
 
-							if(userPresenceSerial.HandleChangedTemplate(currentTemplateGuid, template, false, false))
+							if(userPresence.HandleChangedTemplate(currentTemplateGuid, template, false, false))
 							{
 								changedUsers.Add(userGuid);
 							}
@@ -759,8 +759,8 @@ namespace CALBEREL.Atlas.UserPresence
 			{
 				try
 				{
-					AUPUserPresence userPresenceSerial = IntUserPresenceServices.Instance.GetUserPresence(a_userGuid) as AUPUserPresence;
-					if(userPresenceSerial != null)
+					AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(a_userGuid) as AUPUserPresence;
+					if(userPresence != null)
 					{
 						//user template
 						ATGuid currentTemplateGuid = GetCurrentTemplateGuid(a_userGuid);
@@ -782,7 +782,7 @@ namespace CALBEREL.Atlas.UserPresence
 						Log.Module.LOG_DEBUGHIGH("AUPConfigManager.ResetUserPresenceConfigToDefault", new ATFormatString("Resetting user presence config for {0}\r\nTotal user count: {1}", a_userGuid, a_userGuids.Count));
 						// force=true applies the template even if the user's template guid is
 						// unchanged.
-						userPresenceSerial.HandleChangedTemplate(currentTemplateGuid, template, true, false);
+						userPresence.HandleChangedTemplate(currentTemplateGuid, template, true, false);
 					}
 
 					//Change log - one entry for each user, because it must be known, which user had a config reset
@@ -1749,10 +1749,10 @@ namespace CALBEREL.Atlas.UserPresence
 
 				foreach(ATGuid userGuid in a_users)
 				{
-					AUPUserPresence userPresenceSerial = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
-					if(userPresenceSerial != null)
+					AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
+					if(userPresence != null)
 					{
-						if(userPresenceSerial.HandleChangedTemplate(a_guidTemplate, a_template, a_forceChange, false))
+						if(userPresence.HandleChangedTemplate(a_guidTemplate, a_template, a_forceChange, false))
 						{
 							changedUsers.Add(userGuid);
 						}

@@ -40,16 +40,16 @@ namespace CALBEREL.Atlas.UserPresence
 			try
 			{
 				//Event registration
-				IATBranchManager baseTargetBranchManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATBranchManager;
-				if(baseTargetBranchManager != null)
+				IATBranchManager branchManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATBranchManager;
+				if(branchManager != null)
 				{
-					baseTargetBranchManager.OnTemplateChanged += HandleOnTemplateChanged;
+					branchManager.OnTemplateChanged += HandleOnTemplateChanged;
 				}
 
-				IATUserManager baseTargetUserManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATUserManager;
-				if(baseTargetUserManager != null)
+				IATUserManager userManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATUserManager;
+				if(userManager != null)
 				{
-					baseTargetUserManager.OnUserTemplateChanged += HandleOnUserTemplateChanged;
+					userManager.OnUserTemplateChanged += HandleOnUserTemplateChanged;
 				}
 
 				IGraphAppPool graphAppPool = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameGraphAppPool) as IGraphAppPool;

@@ -755,15 +755,15 @@ namespace CALBEREL.Atlas.UserPresence
 			var serverLanguage = GetServerLanguage();
 			var ci = System.Globalization.CultureInfo.CreateSpecificCulture(serverLanguage);
 
-			foreach(var a_userGuid in a_userGuids)
+			foreach(var userGuid in a_userGuids)
 			{
 				try
 				{
-					AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(a_userGuid) as AUPUserPresence;
+					AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
 					if(userPresence != null)
 					{
 						//user template
-						ATGuid currentTemplateGuid = GetCurrentTemplateGuid(a_userGuid);
+						ATGuid currentTemplateGuid = GetCurrentTemplateGuid(userGuid);
 
 						AUPUserPresenceTemplateSerial template = null;
 						lock(m_templates)
@@ -779,28 +779,28 @@ namespace CALBEREL.Atlas.UserPresence
 							}
 						}
 
-						Log.Module.LOG_DEBUGHIGH("AUPConfigManager.ResetUserPresenceConfigToDefault", new ATFormatString("Resetting user presence config for {0}\r\nTotal user count: {1}", a_userGuid, a_userGuids.Count));
+						Log.Module.LOG_DEBUGHIGH("AUPConfigManager.ResetUserPresenceConfigToDefault", new ATFormatString("Resetting user presence config for {0}\r\nTotal user count: {1}", userGuid, a_userGuids.Count));
 						// force=true applies the template even if the user's template guid is
 						// unchanged.
 						userPresence.HandleChangedTemplate(currentTemplateGuid, template, true, false);
 					}
 
 					//Change log - one entry for each user, because it must be known, which user had a config reset
-					AddToChangeLog_UserPresenceConfigReset(a_userGuid, adminFullname, bRoleSuperadmin, ci, null);
+					AddToChangeLog_UserPresenceConfigReset(userGuid, adminFullname, bRoleSuperadmin, ci, null);
 
 					//notify all clients of the change
-					IntUserPresenceServices.Instance.FireOnConfigChanged(new ATGuidCollection { a_userGuid });
+					IntUserPresenceServices.Instance.FireOnConfigChanged(new ATGuidCollection { userGuid });
 				}
 				catch(Exception ex)
 				{
 					// The failure still gets its own change-log entry, with the exception message.
-					AddToChangeLog_UserPresenceConfigReset(a_userGuid, adminFullname, bRoleSuperadmin, ci, ex);
+					AddToChangeLog_UserPresenceConfigReset(userGuid, adminFullname, bRoleSuperadmin, ci, ex);
 					Log.Module.LOG_WARNING("AUPConfigManager.ResetUserPresenceConfigToDefault", ex);
 				}
 				finally
 				{
 					// Progress is reported per user whether that user succeeded or failed.
-					a_userGuidsDone?.Invoke(new List<ATGuid> { a_userGuid });
+					a_userGuidsDone?.Invoke(new List<ATGuid> { userGuid });
 				}
 			}
 		}

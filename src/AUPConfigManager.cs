@@ -1056,7 +1056,7 @@ namespace CALBEREL.Atlas.UserPresence
 			}
 
 			var cfg = new AUPUserConfig();
-			var cfgMask = (AUPUserConfigData)0;
+			var cfgMask = AUPUserConfigData.None;
 			temp = GetUnitValue(a_template, "UserConfigDataMask");
 			if(!string.IsNullOrEmpty(temp))
 			{

@@ -28,9 +28,9 @@ namespace CALBEREL.Atlas.UserPresence
         private static readonly System.Threading.ManualResetEvent m_workerHasData = new System.Threading.ManualResetEvent(false);
         
         private static readonly int m_retryActivate = 2;
-        private static readonly long m_ticksDelayActivate = (long)IntUserPresenceServices.Instance.DelayActivate;
-        private static readonly long m_ticksMinDiffBetweenActivate = (long)IntUserPresenceServices.Instance.MinDiffBetweenActivate;
-        private static readonly long m_ticksTimeoutData = (long)IntUserPresenceServices.Instance.TimeoutData;
+        private static readonly long m_ticksDelayActivate = IntUserPresenceServices.Instance.DelayActivate;
+        private static readonly long m_ticksMinDiffBetweenActivate = IntUserPresenceServices.Instance.MinDiffBetweenActivate;
+        private static readonly long m_ticksTimeoutData = IntUserPresenceServices.Instance.TimeoutData;
 
         private static readonly bool m_enableBatchActivate = IntUserPresenceServices.Instance.EnableBatchActivate;
 
@@ -1631,7 +1631,7 @@ namespace CALBEREL.Atlas.UserPresence
         /// Both containers keep one order per owner. The worker and the Activate* methods rely on
         /// FindLastDataInfo returning the newest entry.
         /// </summary>
-        private static readonly IDataInfoContainer m_listData = IntUserPresenceServices.Instance.TelephonyOptimized ? new DataInfoContainerOptimized() : (IDataInfoContainer)new DataInfoContainerArrayList();
+        private static readonly IDataInfoContainer m_listData = IntUserPresenceServices.Instance.TelephonyOptimized ? new DataInfoContainerOptimized() : new DataInfoContainerArrayList();
 
         /// <summary>
         /// One queued change for one owner and one data kind. m_ticksActivated is 0 while waiting,

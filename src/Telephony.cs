@@ -1088,7 +1088,7 @@ namespace CALBEREL.Atlas.UserPresence
                     }
                 }
 
-                var agentState = AgentProvider.Any;
+                var answeringProvider = AgentProvider.Any;
 
                 if (!m_userActiveAgentProvider.TryGetValue(a_ownerGuid, out var orgAgentProvider))
                 {
@@ -1115,7 +1115,7 @@ namespace CALBEREL.Atlas.UserPresence
                             {
                                 currentAgentState = enumAgentStates.AGENT_STATE_LOGGED_ON;
                             }
-                            agentState = AgentProvider.CallCenter;
+                            answeringProvider = AgentProvider.CallCenter;
                         }
                     }
                     catch (Exception ex)
@@ -1126,7 +1126,7 @@ namespace CALBEREL.Atlas.UserPresence
 
                 // CTI is asked only when the call center did not answer and the recorded provider
                 // allows CTI.
-                if (agentState == AgentProvider.Any && (orgAgentProvider == AgentProvider.Any || orgAgentProvider == AgentProvider.CTI))
+                if (answeringProvider == AgentProvider.Any && (orgAgentProvider == AgentProvider.Any || orgAgentProvider == AgentProvider.CTI))
                 {
                     var telephony = TelephonyRemote;
                     bool bImpersonateSet = Services.AutoImpersonateForFreeAccess(a_ownerGuid);
@@ -1138,7 +1138,7 @@ namespace CALBEREL.Atlas.UserPresence
                             if (currentAgentState != enumAgentStates.AGENT_STATE_UNKNOWN)
                             {
                                 currentAgentState = telephony.GetAgentStateEx(a_ownerGuid, "FindFirstAgentLine", "", ref bEnv, ref currentAgentID, ref currentAgentPIN) & ((enumAgentStates)255);
-                                agentState = AgentProvider.CTI;
+                                answeringProvider = AgentProvider.CTI;
                             }
                         }
                         catch (ATTCallException ex)
@@ -1161,11 +1161,11 @@ namespace CALBEREL.Atlas.UserPresence
                     }
                 }
 
-                if (agentState != AgentProvider.Any)
+                if (answeringProvider != AgentProvider.Any)
                 {
                     // A backend that reports logged off clears the recorded provider. If no
                     // backend answers, a specific provider is reset to Any.
-                    if (orgAgentProvider == AgentProvider.Any || orgAgentProvider == agentState)
+                    if (orgAgentProvider == AgentProvider.Any || orgAgentProvider == answeringProvider)
                     {
                         if (currentAgentState == enumAgentStates.AGENT_STATE_UNKNOWN || currentAgentState == enumAgentStates.AGENT_STATE_LOGGED_OFF)
                         {
@@ -1181,7 +1181,7 @@ namespace CALBEREL.Atlas.UserPresence
                 string comment = null;
                 // When no backend answers but a provider is still recorded, a login is reported so
                 // that a temporary outage does not look like a logoff.
-                if (agentState == AgentProvider.Any && currentAgentState == enumAgentStates.AGENT_STATE_UNKNOWN)
+                if (answeringProvider == AgentProvider.Any && currentAgentState == enumAgentStates.AGENT_STATE_UNKNOWN)
                 {
                     // last known state if possible
                     if (m_userActiveAgentProvider.TryGetValue(a_ownerGuid, out orgAgentProvider))
@@ -1191,21 +1191,21 @@ namespace CALBEREL.Atlas.UserPresence
                     }
                 }
 
-                AUPAgentState fwdDataCur = new AUPAgentState();
-                fwdDataCur.Enabled = true;
+                AUPAgentState agentStateCur = new AUPAgentState();
+                agentStateCur.Enabled = true;
                 if (currentAgentState == enumAgentStates.AGENT_STATE_UNKNOWN || currentAgentState == enumAgentStates.AGENT_STATE_LOGGED_OFF)
                 {
-                    fwdDataCur.AgentState = "logoff";
+                    agentStateCur.AgentState = "logoff";
                 }
                 else
                 {
-                    fwdDataCur.AgentState = "login";
-                    fwdDataCur.AgentID = currentAgentID;
-                    fwdDataCur.AgentPIN = currentAgentPIN;
+                    agentStateCur.AgentState = "login";
+                    agentStateCur.AgentID = currentAgentID;
+                    agentStateCur.AgentPIN = currentAgentPIN;
                 }
 
-                Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.Telephony.SnapshotAgentState", TraceArguments(comment, a_ownerGuid, fwdDataCur, null));
-                return fwdDataCur;
+                Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.UserPresence.Telephony.SnapshotAgentState", TraceArguments(comment, a_ownerGuid, agentStateCur, null));
+                return agentStateCur;
             }
             catch (System.Exception ex)
             {

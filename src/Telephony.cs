@@ -667,7 +667,7 @@ namespace CALBEREL.Atlas.UserPresence
                 AUPCallForwarding fwdDataCur = new AUPCallForwarding();
                 fwdDataCur.ForwardingType = "off";
                 fwdDataCur.Enabled = true;
-                ATTForwardData fwd = null; ;
+                ATTForwardData fwd = null;
                 if (fwdDataList != null)
                 {
                     // An active forward has priority over busy, whichever order the list is in.

@@ -388,8 +388,7 @@ namespace CALBEREL.Atlas.UserPresence
 
         public AUPAppointment GetCurrentAppointment()
         {
-            AUPAppointment appointment = Service.CurrentAppointment;
-            return appointment;
+            return Service.CurrentAppointment;
         }
 
         public AUPAppointmentCollection GetAppointments()
@@ -614,8 +613,7 @@ namespace CALBEREL.Atlas.UserPresence
 
         public string ExchangePresenceInfo(string a_key, string a_defaultValue, string a_newValue, bool a_forceModify)
         {
-            var presenceInfo = Service.ExchangePresenceInfo(a_key, a_defaultValue, a_newValue, a_forceModify);
-            return presenceInfo;
+            return Service.ExchangePresenceInfo(a_key, a_defaultValue, a_newValue, a_forceModify);
         }
 
         public void UpdateAppointments2(CalendarAppointmentListData a_calendarAppointmentListData)

@@ -422,7 +422,7 @@ namespace CALBEREL.Atlas.UserPresence
                     // AddWellknownAppointment stores the very clone it passes here. Only then is
                     // its keep-alive remembered with it, so that DeleteAppointment can later
                     // release that keep-alive on its own.
-                    if ((object)m_away?.Item1 == (object)a_appointment)
+                    if (m_away?.Item1 == a_appointment)
                         m_away = (a_appointment, keepAlive);
 
                     KeepAlive.StaticAdd(keepAlive);
@@ -489,7 +489,7 @@ namespace CALBEREL.Atlas.UserPresence
             {
                 // A refused away is forgotten, so that FireOnStatusChanged does not add it again
                 // later with another caller's token.
-                if ((object)m_away?.Item1 == (object)appointment)
+                if (m_away?.Item1 == appointment)
                     m_away = null;
                 throw;
             }

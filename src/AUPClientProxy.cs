@@ -518,13 +518,13 @@ namespace CALBEREL.Atlas.UserPresence
             // so a concurrent FireOnStatusChanged sees no away entry and does not add it again.
             if (a_appointmentGuid == ClientId)
             {
-                var ret = m_away;
+                var away = m_away;
                 m_away = null;
 
-                if (ret != null)
+                if (away != null)
                 {
-                    if (ret.Value.Item2.IsEmptyGuid == false && KeepAlives.TryRemove(ret.Value.Item2, out object _))
-                        KeepAlive.StaticRemove(ret.Value.Item2);
+                    if (away.Value.Item2.IsEmptyGuid == false && KeepAlives.TryRemove(away.Value.Item2, out object _))
+                        KeepAlive.StaticRemove(away.Value.Item2);
 
                     AUPAppointment newCurrentAppointment = Service.CurrentAppointment;
 

@@ -277,7 +277,7 @@ namespace CALBEREL.Atlas.UserPresence
                 if (k == "AgentState")
                 {
                     // The "providerInfo:callCenter" entry is not a real cap. It is taken out of
-                    // the list and reported as the agent provider instead, which stays Invalid
+                    // the list and reported as the agent provider instead, which stays None
                     // when it is absent.
                     if (dataCaps.Remove("providerInfo:callCenter"))
                         agentProvider = AUPAgentProvider.CallCenter;

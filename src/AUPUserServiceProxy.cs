@@ -76,7 +76,7 @@ namespace CALBEREL.Atlas.UserPresence
 		public AUPUserCaps GetUserCaps(ATGuid a_user)
 		{
 			var service = GetService(a_user);
-			AUPAccessRights accessRights = 0;
+			AUPAccessRights accessRights = AUPAccessRights.None;
 			if (service.UserGuid == ClientControl.User.UserGuid)
 				accessRights |= AUPAccessRights.UserIsMe;
 			if (service.MayReadAppointment)

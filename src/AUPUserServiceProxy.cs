@@ -108,15 +108,15 @@ namespace CALBEREL.Atlas.UserPresence
 
 			Dictionary<string, List<string>> appointmentDataCaps = new Dictionary<string, List<string>>();
 			var agentProvider = AUPAgentProvider.None;
-			foreach (var dataCap in new[] { "CompanyStatusText", "TeamStatusText", "CallForwarding", "AgentState" })
+			foreach (var identifier in new[] { "CompanyStatusText", "TeamStatusText", "CallForwarding", "AgentState" })
 			{
-				var caps = new List<string>(service.GetAppointmentDataCaps(dataCap).Cast<string>());
-				if (dataCap == "AgentState")
+				var caps = new List<string>(service.GetAppointmentDataCaps(identifier).Cast<string>());
+				if (identifier == "AgentState")
 				{
 					if (caps.Remove("providerInfo:callCenter"))
 						agentProvider = AUPAgentProvider.CallCenter;
 				}
-				appointmentDataCaps.Add(dataCap, caps);
+				appointmentDataCaps.Add(identifier, caps);
 			}
 
 			return new AUPUserCaps(service.AppointmentStatusList, service.Policy, accessRights, appointmentDataCaps, agentProvider);

@@ -277,7 +277,7 @@ namespace CALBEREL.Atlas.UserPresence
                 if (k == "AgentState")
                 {
                     // The "providerInfo:callCenter" entry is not a real cap. It is taken out of
-                    // the list and reported as the agent provider instead, which stays Invalid
+                    // the list and reported as the agent provider instead, which stays None
                     // when it is absent.
                     if (dataCaps.Remove("providerInfo:callCenter"))
                         agentProvider = AUPAgentProvider.CallCenter;
@@ -388,8 +388,7 @@ namespace CALBEREL.Atlas.UserPresence
 
         public AUPAppointment GetCurrentAppointment()
         {
-            AUPAppointment appointment = Service.CurrentAppointment;
-            return appointment;
+            return Service.CurrentAppointment;
         }
 
         public AUPAppointmentCollection GetAppointments()
@@ -423,7 +422,7 @@ namespace CALBEREL.Atlas.UserPresence
                     // AddWellknownAppointment stores the very clone it passes here. Only then is
                     // its keep-alive remembered with it, so that DeleteAppointment can later
                     // release that keep-alive on its own.
-                    if ((object)m_away?.Item1 == (object)a_appointment)
+                    if (m_away?.Item1 == a_appointment)
                         m_away = (a_appointment, keepAlive);
 
                     KeepAlive.StaticAdd(keepAlive);
@@ -490,7 +489,7 @@ namespace CALBEREL.Atlas.UserPresence
             {
                 // A refused away is forgotten, so that FireOnStatusChanged does not add it again
                 // later with another caller's token.
-                if ((object)m_away?.Item1 == (object)appointment)
+                if (m_away?.Item1 == appointment)
                     m_away = null;
                 throw;
             }
@@ -519,13 +518,13 @@ namespace CALBEREL.Atlas.UserPresence
             // so a concurrent FireOnStatusChanged sees no away entry and does not add it again.
             if (a_appointmentGuid == ClientId)
             {
-                var ret = m_away;
+                var away = m_away;
                 m_away = null;
 
-                if (ret != null)
+                if (away != null)
                 {
-                    if (ret.Value.Item2.IsEmptyGuid == false && KeepAlives.TryRemove(ret.Value.Item2, out object _))
-                        KeepAlive.StaticRemove(ret.Value.Item2);
+                    if (away.Value.Item2.IsEmptyGuid == false && KeepAlives.TryRemove(away.Value.Item2, out object _))
+                        KeepAlive.StaticRemove(away.Value.Item2);
 
                     AUPAppointment newCurrentAppointment = Service.CurrentAppointment;
 
@@ -614,8 +613,7 @@ namespace CALBEREL.Atlas.UserPresence
 
         public string ExchangePresenceInfo(string a_key, string a_defaultValue, string a_newValue, bool a_forceModify)
         {
-            var presenceInfo = Service.ExchangePresenceInfo(a_key, a_defaultValue, a_newValue, a_forceModify);
-            return presenceInfo;
+            return Service.ExchangePresenceInfo(a_key, a_defaultValue, a_newValue, a_forceModify);
         }
 
         public void UpdateAppointments2(CalendarAppointmentListData a_calendarAppointmentListData)

@@ -40,16 +40,16 @@ namespace CALBEREL.Atlas.UserPresence
 			try
 			{
 				//Event registration
-				IATBranchManager baseTargetBranchManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATBranchManager;
-				if(baseTargetBranchManager != null)
+				IATBranchManager branchManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATBranchManager;
+				if(branchManager != null)
 				{
-					baseTargetBranchManager.OnTemplateChanged += HandleOnTemplateChanged;
+					branchManager.OnTemplateChanged += HandleOnTemplateChanged;
 				}
 
-				IATUserManager baseTargetUserManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATUserManager;
-				if(baseTargetUserManager != null)
+				IATUserManager userManager = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager) as IATUserManager;
+				if(userManager != null)
 				{
-					baseTargetUserManager.OnUserTemplateChanged += HandleOnUserTemplateChanged;
+					userManager.OnUserTemplateChanged += HandleOnUserTemplateChanged;
 				}
 
 				IGraphAppPool graphAppPool = ATLoaderServices.GetObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameGraphAppPool) as IGraphAppPool;
@@ -234,8 +234,8 @@ namespace CALBEREL.Atlas.UserPresence
 					ATGuidCollection changedUsers = new ATGuidCollection();
 					foreach(ATGuid userGuid in userGuidsWithLocalSync)
 					{
-						AUPUserPresence userPresenceSerial = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
-						if(userPresenceSerial != null)
+						AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
+						if(userPresence != null)
 						{
 							// Each user's current template is cloned so the cached copy is not
 							// changed by the per-user apply.
@@ -249,7 +249,7 @@ namespace CALBEREL.Atlas.UserPresence
 								}
 							}
 
-							if(userPresenceSerial.HandleChangedTemplate(currentTemplateGuid, template, false, false))
+							if(userPresence.HandleChangedTemplate(currentTemplateGuid, template, false, false))
 							{
 								changedUsers.Add(userGuid);
 							}
@@ -387,15 +387,15 @@ namespace CALBEREL.Atlas.UserPresence
 		private string GetLanguage(ATGuid a_owner)
 		{
 			IATUserLanguageManager mgr = ATLoaderServices.GetObject("Atlas", "UserLanguageManager") as IATUserLanguageManager;
-			IATTemplateManager templateManager2 = GetTemplateManager();
-			ArrayList templateList2 = templateManager2.Query(ATTemplateQueryParam.Category, "Language");
-			foreach(ATTemplate template2 in templateList2)
+			IATTemplateManager templateManager = GetTemplateManager();
+			ArrayList templateList = templateManager.Query(ATTemplateQueryParam.Category, "Language");
+			foreach(ATTemplate template in templateList)
 			{
-				if(template2.OwnerGuid == a_owner)
+				if(template.OwnerGuid == a_owner)
 				{
 					// Returns the language of the first Language template owned by this user, or
 					// null.
-					return mgr?.GetLanguageTemplate(template2.Guid)?.Language;
+					return mgr?.GetLanguageTemplate(template.Guid)?.Language;
 				}
 			}
 			return null;
@@ -755,15 +755,15 @@ namespace CALBEREL.Atlas.UserPresence
 			var serverLanguage = GetServerLanguage();
 			var ci = System.Globalization.CultureInfo.CreateSpecificCulture(serverLanguage);
 
-			foreach(var a_userGuid in a_userGuids)
+			foreach(var userGuid in a_userGuids)
 			{
 				try
 				{
-					AUPUserPresence userPresenceSerial = IntUserPresenceServices.Instance.GetUserPresence(a_userGuid) as AUPUserPresence;
-					if(userPresenceSerial != null)
+					AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
+					if(userPresence != null)
 					{
 						//user template
-						ATGuid currentTemplateGuid = GetCurrentTemplateGuid(a_userGuid);
+						ATGuid currentTemplateGuid = GetCurrentTemplateGuid(userGuid);
 
 						AUPUserPresenceTemplateSerial template = null;
 						lock(m_templates)
@@ -779,28 +779,28 @@ namespace CALBEREL.Atlas.UserPresence
 							}
 						}
 
-						Log.Module.LOG_DEBUGHIGH("AUPConfigManager.ResetUserPresenceConfigToDefault", new ATFormatString("Resetting user presence config for {0}\r\nTotal user count: {1}", a_userGuid, a_userGuids.Count));
+						Log.Module.LOG_DEBUGHIGH("AUPConfigManager.ResetUserPresenceConfigToDefault", new ATFormatString("Resetting user presence config for {0}\r\nTotal user count: {1}", userGuid, a_userGuids.Count));
 						// force=true applies the template even if the user's template guid is
 						// unchanged.
-						userPresenceSerial.HandleChangedTemplate(currentTemplateGuid, template, true, false);
+						userPresence.HandleChangedTemplate(currentTemplateGuid, template, true, false);
 					}
 
 					//Change log - one entry for each user, because it must be known, which user had a config reset
-					AddToChangeLog_UserPresenceConfigReset(a_userGuid, adminFullname, bRoleSuperadmin, ci, null);
+					AddToChangeLog_UserPresenceConfigReset(userGuid, adminFullname, bRoleSuperadmin, ci, null);
 
 					//notify all clients of the change
-					IntUserPresenceServices.Instance.FireOnConfigChanged(new ATGuidCollection { a_userGuid });
+					IntUserPresenceServices.Instance.FireOnConfigChanged(new ATGuidCollection { userGuid });
 				}
 				catch(Exception ex)
 				{
 					// The failure still gets its own change-log entry, with the exception message.
-					AddToChangeLog_UserPresenceConfigReset(a_userGuid, adminFullname, bRoleSuperadmin, ci, ex);
+					AddToChangeLog_UserPresenceConfigReset(userGuid, adminFullname, bRoleSuperadmin, ci, ex);
 					Log.Module.LOG_WARNING("AUPConfigManager.ResetUserPresenceConfigToDefault", ex);
 				}
 				finally
 				{
 					// Progress is reported per user whether that user succeeded or failed.
-					a_userGuidsDone?.Invoke(new List<ATGuid> { a_userGuid });
+					a_userGuidsDone?.Invoke(new List<ATGuid> { userGuid });
 				}
 			}
 		}
@@ -1056,7 +1056,7 @@ namespace CALBEREL.Atlas.UserPresence
 			}
 
 			var cfg = new AUPUserConfig();
-			var cfgMask = (AUPUserConfigData)0;
+			var cfgMask = AUPUserConfigData.None;
 			temp = GetUnitValue(a_template, "UserConfigDataMask");
 			if(!string.IsNullOrEmpty(temp))
 			{
@@ -1749,10 +1749,10 @@ namespace CALBEREL.Atlas.UserPresence
 
 				foreach(ATGuid userGuid in a_users)
 				{
-					AUPUserPresence userPresenceSerial = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
-					if(userPresenceSerial != null)
+					AUPUserPresence userPresence = IntUserPresenceServices.Instance.GetUserPresence(userGuid) as AUPUserPresence;
+					if(userPresence != null)
 					{
-						if(userPresenceSerial.HandleChangedTemplate(a_guidTemplate, a_template, a_forceChange, false))
+						if(userPresence.HandleChangedTemplate(a_guidTemplate, a_template, a_forceChange, false))
 						{
 							changedUsers.Add(userGuid);
 						}

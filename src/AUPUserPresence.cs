@@ -438,7 +438,7 @@ namespace CALBEREL.Atlas.UserPresence
                     DeleteCurrentAwayWhenInactive(a_workstation);
                 }
                 // A null appointment always returns EmptyGuid, whether or not away was removed.
-                return result; ;
+                return result;
             }
 
             // Access and licence checks run before the try block. Their exceptions reach the

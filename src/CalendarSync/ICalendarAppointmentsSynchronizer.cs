@@ -134,7 +134,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
       AUPAppointment aupAppointment = a_aupApp;
       AUPGroupWareFlags groupwareFlags = m_userPresence.UserConfig.GroupWareFlags;
       bool bUserPresenceDisplayPrivateAppointmentReadAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS;
-      bool bUserPresenceDisplayPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
+      bool bUserPresenceDisplayNotPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
       bool bUserPresenceDisplayPrivateAppointmentsWriteAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS;
 
       AUPAppointmentData patternData = null;
@@ -177,28 +177,28 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
             aupAppointment.Organizer = organizerName;
         }
 
-        bool bZerolink = false;
+        bool bSubjectAsTeamStatus = false;
           if (olAppointment.IsPrivate && bUserPresenceDisplayPrivateAppointmentReadAccess || !olAppointment.IsPrivate)
           {
             if (olAppointment.Own)
             {
               if (!bUserPresenceDisplayPrivateAppointmentsWriteAccess)
               {
-                  bZerolink = true;
+                  bSubjectAsTeamStatus = true;
               }
             }
             else
             {
-              if (!bUserPresenceDisplayPrivateAppointmentsForAllUsers)
+              if (!bUserPresenceDisplayNotPrivateAppointmentsForAllUsers)
               {
-                  bZerolink = true;
+                  bSubjectAsTeamStatus = true;
               }
             }
           }
 
         bool bTeamstatusTextenabled = false;
         string teamStatusText = "";
-        if (bZerolink)
+        if (bSubjectAsTeamStatus)
         {
           string subject = getSubject(olAppointment);
           if (subject != "")
@@ -275,7 +275,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
       AUPGroupWareFlags groupwareFlags = m_userPresence.UserConfig.GroupWareFlags;
       bool bUserPresenceDisplayPrivateAppointmentReadAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS;
-      bool bUserPresenceDisplayPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
+      bool bUserPresenceDisplayNotPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
       bool bUserPresenceDisplayPrivateAppointmentsWriteAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS;
 
       AUPAppointmentData patternData = null;
@@ -344,28 +344,28 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 aupAppointment.Organizer = organizerName;
               }
 
-              bool bZerolink = false;
+              bool bSubjectAsTeamStatus = false;
                 if (olAppointment.IsPrivate && bUserPresenceDisplayPrivateAppointmentReadAccess || !olAppointment.IsPrivate)
                 {
                   if (olAppointment.Own)
                   {
                     if (!bUserPresenceDisplayPrivateAppointmentsWriteAccess)
                     {
-                      bZerolink = true;
+                      bSubjectAsTeamStatus = true;
                     }
                   }
                   else
                   {
-                    if (!bUserPresenceDisplayPrivateAppointmentsForAllUsers)
+                    if (!bUserPresenceDisplayNotPrivateAppointmentsForAllUsers)
                     {
-                      bZerolink = true;
+                      bSubjectAsTeamStatus = true;
                     }
                   }
                 }
 
               bool bTeamstatusTextenabled = false;
               string teamStatusText = "";
-              if (bZerolink)
+              if (bSubjectAsTeamStatus)
                 {
                   string subject = getSubject(olAppointment);
                   if (subject != "")

@@ -223,26 +223,26 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                             newAppointment.Organizer = orgName;
                         }
 
-                        bool check = false;
+                        bool subjectAsTeamStatus = false;
                         //check conf 
                         if (olAppointment.IsPrivate && ow_confid || !olAppointment.IsPrivate)
                         {
                             if (olAppointment.Own)
                             {
                                 if (!ow_own)
-                                    check = true;
+                                    subjectAsTeamStatus = true;
                             }
                             else
                             {
                                 if (!ow_foreign)
-                                    check = true;
+                                    subjectAsTeamStatus = true;
                             }
                         }
 
 
                         bool teamStatusEnabled = false;
                         string teamStatusValue = "";
-                        if (check)
+                        if (subjectAsTeamStatus)
                         {
                             // An empty subject leaves team status disabled with an empty value.
                             string subject = ICalendarAppointmentsSynchronizer.getSubject(olAppointment);

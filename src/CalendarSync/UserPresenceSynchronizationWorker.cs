@@ -188,22 +188,22 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 {
                     return logAppointmentsAndConferences(a_data);
                 });
-                Dictionary<string, CalendarXPhoneAppointment> sourceDirectory;
+                Dictionary<string, CalendarXPhoneAppointment> sourceAppointments;
                 // Matching loads the presence with an empty user info string in the system context,
                 // because no client request is present here, and saves it in the user's context;
-                // the flag for changed patterns is read but never used.
+                // the flag for invalid patterns is read but never used.
                 UpdateAppointmentsData updateAppointmentsData = UserPresenceServiceConnector.ExecuteInSystemContext(() =>
                 {
                     var userPresence = UserPresenceServiceConnector.LoadUserPresence(a_data.UserGuid, String.Empty);
                     var sourceAppointmentsLoader = new CalendarSourceAppointmentsLoader(userPresence);
-                    sourceDirectory = sourceAppointmentsLoader.Load(a_data.Appointments);
+                    sourceAppointments = sourceAppointmentsLoader.Load(a_data.Appointments);
 
-                    var targetDirectory = userPresence.Appointments;
+                    var targetAppointments = userPresence.Appointments;
 
                     ICalendarAppointmentsSynchronizer synchronizer = new CalendarAppointmentsSynchronizer(userPresence);
-                    bool hasAppointmentPatternsChanged;
+                    bool isInvalidPatternError;
                     UpdateAppointmentsData data = synchronizer.Synchronize(
-                        sourceDirectory, targetDirectory, a_data.SourceOrigin, out hasAppointmentPatternsChanged);
+                        sourceAppointments, targetAppointments, a_data.SourceOrigin, out isInvalidPatternError);
                     synchronizer.LogAppointments(a_data.UserGuid.ToString(), data);
                     return data;
                 });

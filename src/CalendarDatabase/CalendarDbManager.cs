@@ -1310,7 +1310,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                     using (StreamWriter sw = new StreamWriter("Calendar Sync Data.txt"))
                     {
                         StringBuilder sb = new StringBuilder();
-                        CalendarSyncHelperFunctions.printObject(sb, a_syncData, null, null, 0, energyLimit: 5);
+                        CalendarSyncHelperFunctions.printObject(sb, a_syncData, null, null, 0, a_maxDepth: 5);
 
                         sw.WriteLine(sb);
                     }
@@ -1334,7 +1334,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                             foreach (var item in result.OrderBy(a => a.StartTime))
                             {
                                 StringBuilder sb = new StringBuilder();
-                                CalendarSyncHelperFunctions.printObject(sb, item, null, null, 0, energyLimit: 5);
+                                CalendarSyncHelperFunctions.printObject(sb, item, null, null, 0, a_maxDepth: 5);
 
                                 sw.WriteLine(sb);
                             }

@@ -27,8 +27,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
             logOutlookAppointments(a_xpAppointments, 11);
             logAUPAppointments(a_aupAppointments, 11);
 
-            UpdateAppointmentsData data = updateAUPAppointments(a_xpAppointments, a_aupAppointments, a_originName, out a_isInvalidPatternError);
-            return data;
+            return updateAUPAppointments(a_xpAppointments, a_aupAppointments, a_originName, out a_isInvalidPatternError);
 
         }
 

@@ -30,9 +30,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
             // a_isInvalidPatternError is set to true when at least one unmatched calendar
             // appointment has neither a pattern nor a conference link.
-            UpdateAppointmentsData result = Merge(a_xphoneAppointments, a_originName, out a_isInvalidPatternError);
-
-            return result;
+            return Merge(a_xphoneAppointments, a_originName, out a_isInvalidPatternError);
         }
 
         private UpdateAppointmentsData Merge(Dictionary<string, CalendarXPhoneAppointment> a_xphoneAppointments, string a_originName, out bool a_invalidPatternError)

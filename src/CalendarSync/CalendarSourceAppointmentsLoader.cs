@@ -200,7 +200,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         /// </summary>
         protected bool AddAppointment(Dictionary<string, CalendarXPhoneAppointment> a_appointments, CalendarSourceAppointment a_sourceAppointment, string a_profileGuid, bool a_ownAppointment)
         {
-            var addAppointmentResult = this.AddAppointment(a_appointments, a_sourceAppointment, a_profileGuid, a_ownAppointment,
+            return this.AddAppointment(a_appointments, a_sourceAppointment, a_profileGuid, a_ownAppointment,
                 originalEntryId =>
                     {
                         try
@@ -213,8 +213,6 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                         }
                         return originalEntryId;
                     });
-            
-            return addAppointmentResult;
         }
         
         /// <summary>
@@ -223,13 +221,12 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         /// </summary>
         protected bool addAppointment(Dictionary<string, CalendarXPhoneAppointment> a_appointments, CalendarSourceAppointment a_sourceAppointment, bool a_ownAppointment)
         {
-            var addAppointmentResult = this.addAppointment(a_appointments, a_sourceAppointment, a_ownAppointment,
+            return this.addAppointment(a_appointments, a_sourceAppointment, a_ownAppointment,
                 originalEntryId =>
                 {
                     try
                     {
-                        var newEntryId = this.modifyEntryIdAddNormalizedStartTime(a_sourceAppointment, originalEntryId);
-                        return newEntryId;
+                        return this.modifyEntryIdAddNormalizedStartTime(a_sourceAppointment, originalEntryId);
                     }
                     catch (Exception ex)
                     {
@@ -237,8 +234,6 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                     }
                     return originalEntryId;
                 });
-            
-            return addAppointmentResult;
         }        
 
         /// <summary>

@@ -119,16 +119,13 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         /// </summary>
         public static bool IsFlagSet(eCalendarAuxiliaryFlags a_Flag, int a_Value)
         {
-            int flag = (int)a_Flag;
-            int result = a_Value & flag;
-            if (result != 0) return true;
+            if ((a_Value & (int)a_Flag) != 0) return true;
             return false;
         }
 
         public bool IsAuxiliaryFlagSet(eCalendarAuxiliaryFlags a_Flag)
         { 
-            int val = this.AuxiliaryFlags;
-            return IsFlagSet(a_Flag, val);
+            return IsFlagSet(a_Flag, this.AuxiliaryFlags);
         }
 
         /// <summary>
@@ -137,8 +134,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         /// </summary>
         public void AddAuxiliaryFlag(eCalendarAuxiliaryFlags a_flag)
         {
-            int flag = (int)a_flag;
-            this.AuxiliaryFlags |= flag;
+            this.AuxiliaryFlags |= (int)a_flag;
         }
 
 

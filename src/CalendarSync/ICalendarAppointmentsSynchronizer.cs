@@ -154,8 +154,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         aupAppointment.OriginName = a_originName;
         aupAppointment.OriginItemID = olAppointment.EntryId;
         aupAppointment.OriginModificationTimeUTC = olAppointment.LastModificationTime;
-        AUPPeriod aupPeriod = new AUPPeriod(olAppointment.StartTime, olAppointment.EndTime);
-        aupAppointment.ValidityPeriod = aupPeriod;
+        aupAppointment.ValidityPeriod = new AUPPeriod(olAppointment.StartTime, olAppointment.EndTime);
 
           // Confidentiality follows the calendar entry's private flag each time it is
           // synchronized.
@@ -788,28 +787,26 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
     {
       // Drops seconds and sub-second ticks, and the result has DateTimeKind.Unspecified whatever
       // the source Kind was. Example: 14:37:52.480 becomes 14:37:00.000.
-      DateTime retVal = new DateTime(
+      return new DateTime(
         dtSource.Year,
         dtSource.Month,
         dtSource.Day,
         dtSource.Hour,
         dtSource.Minute,
         0);  // All seconds to zero.
-      return retVal;
     }
 
     public static DateTime NormalizeToSeconds(DateTime dtSource)
     {
       // Keeps whole seconds only, and the result also has DateTimeKind.Unspecified. Example:
       // 14:37:52.480 becomes 14:37:52.000.
-      DateTime retVal = new DateTime(
+      return new DateTime(
         dtSource.Year,
         dtSource.Month,
         dtSource.Day,
         dtSource.Hour,
         dtSource.Minute,
         dtSource.Second);
-      return retVal;
     }
 
     public void LogAppointments(string a_user, UpdateAppointmentsData a_updateData)

@@ -8,15 +8,13 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         {
             // Drops seconds and sub-second ticks; the Kind becomes Unspecified whatever the source
             // Kind was.
-            DateTime dtNormalized = new DateTime(dtSource.Year, dtSource.Month, dtSource.Day, dtSource.Hour, dtSource.Minute, 0);
-            return dtNormalized;
+            return new DateTime(dtSource.Year, dtSource.Month, dtSource.Day, dtSource.Hour, dtSource.Minute, 0);
         }
 
         public static DateTime NormalizeToSeconds(DateTime dtSource)
         {
             // Drops milliseconds and ticks below a second; the Kind also becomes Unspecified.
-            DateTime dtNormalized = new DateTime(dtSource.Year, dtSource.Month, dtSource.Day, dtSource.Hour, dtSource.Minute, dtSource.Second);
-            return dtNormalized;
+            return new DateTime(dtSource.Year, dtSource.Month, dtSource.Day, dtSource.Hour, dtSource.Minute, dtSource.Second);
         }
         public static string ModifyEntryIdAddNormalizedTimeStamp(DateTime a_dtStartTime, string a_sEntryid)
         {

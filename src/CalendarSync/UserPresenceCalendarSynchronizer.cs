@@ -178,8 +178,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         private bool createAndInitProcessConnection()
         {
             CalendarSyncDispatcher.RegisterNewAppointmentsEvent(new ProcessNewAppointmentsDelegate(_connection_OnNewAppointments));
-            bool result = CalendarSyncDispatcherAccess.GetInstance().Startup();
-            return result;
+            return CalendarSyncDispatcherAccess.GetInstance().Startup();
         }
 
 
@@ -332,7 +331,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
             {
                 // Runs in the system context because no client request is present here; an
                 // exception from loading the presence reaches the caller unchanged.
-                var result = UserPresenceServiceConnector.ExecuteInSystemContext<UserPresenceSettings>(() =>
+                return UserPresenceServiceConnector.ExecuteInSystemContext<UserPresenceSettings>(() =>
                 {
 
                     UserPresenceSettings upSettings = new UserPresenceSettings();
@@ -350,7 +349,6 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
                     return upSettings;
                 });
-                return result;
             }
             catch
             {

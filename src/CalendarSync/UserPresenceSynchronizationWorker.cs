@@ -246,8 +246,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 }
             }         
 
-            string   logMsg = String.Format("{0} Outlook appointment data entries received for {1}, conferences {2}{3}{4}", nCnt, userGuid, conferenceCnt, Environment.NewLine, sb.ToString());
-            return logMsg;
+            return String.Format("{0} Outlook appointment data entries received for {1}, conferences {2}{3}{4}", nCnt, userGuid, conferenceCnt, Environment.NewLine, sb.ToString());
         }
         private static string getLogClass(string a_function)
         {

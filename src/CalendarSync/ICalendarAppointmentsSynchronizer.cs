@@ -134,7 +134,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
       AUPAppointment aupAppointment = a_aupApp;
       AUPGroupWareFlags groupwareFlags = m_userPresence.UserConfig.GroupWareFlags;
       bool bUserPresenceDisplayPrivateAppointmentReadAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS;
-      bool bUserPresenceDisplayPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
+      bool bUserPresenceDisplayNotPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
       bool bUserPresenceDisplayPrivateAppointmentsWriteAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS;
 
       AUPAppointmentData patternData = null;
@@ -154,8 +154,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
         aupAppointment.OriginName = a_originName;
         aupAppointment.OriginItemID = olAppointment.EntryId;
         aupAppointment.OriginModificationTimeUTC = olAppointment.LastModificationTime;
-        AUPPeriod aupPeriod = new AUPPeriod(olAppointment.StartTime, olAppointment.EndTime);
-        aupAppointment.ValidityPeriod = aupPeriod;
+        aupAppointment.ValidityPeriod = new AUPPeriod(olAppointment.StartTime, olAppointment.EndTime);
 
           // Confidentiality follows the calendar entry's private flag each time it is
           // synchronized.
@@ -177,28 +176,28 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
             aupAppointment.Organizer = organizerName;
         }
 
-        bool bZerolink = false;
+        bool bSubjectAsTeamStatus = false;
           if (olAppointment.IsPrivate && bUserPresenceDisplayPrivateAppointmentReadAccess || !olAppointment.IsPrivate)
           {
             if (olAppointment.Own)
             {
               if (!bUserPresenceDisplayPrivateAppointmentsWriteAccess)
               {
-                  bZerolink = true;
+                  bSubjectAsTeamStatus = true;
               }
             }
             else
             {
-              if (!bUserPresenceDisplayPrivateAppointmentsForAllUsers)
+              if (!bUserPresenceDisplayNotPrivateAppointmentsForAllUsers)
               {
-                  bZerolink = true;
+                  bSubjectAsTeamStatus = true;
               }
             }
           }
 
         bool bTeamstatusTextenabled = false;
         string teamStatusText = "";
-        if (bZerolink)
+        if (bSubjectAsTeamStatus)
         {
           string subject = getSubject(olAppointment);
           if (subject != "")
@@ -275,7 +274,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
 
       AUPGroupWareFlags groupwareFlags = m_userPresence.UserConfig.GroupWareFlags;
       bool bUserPresenceDisplayPrivateAppointmentReadAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_READ_ACCESS;
-      bool bUserPresenceDisplayPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
+      bool bUserPresenceDisplayNotPrivateAppointmentsForAllUsers = ((groupwareFlags) & AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_NOT_PRIVATE_APPOINTMENTS_FOR_ALL_USERS;
       bool bUserPresenceDisplayPrivateAppointmentsWriteAccess = (groupwareFlags & AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS) == AUPGroupWareFlags.USERPRESENCE_DISPLAY_PRIVATEAPPOINTMENT_WRITE_ACCESS;
 
       AUPAppointmentData patternData = null;
@@ -344,28 +343,28 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
                 aupAppointment.Organizer = organizerName;
               }
 
-              bool bZerolink = false;
+              bool bSubjectAsTeamStatus = false;
                 if (olAppointment.IsPrivate && bUserPresenceDisplayPrivateAppointmentReadAccess || !olAppointment.IsPrivate)
                 {
                   if (olAppointment.Own)
                   {
                     if (!bUserPresenceDisplayPrivateAppointmentsWriteAccess)
                     {
-                      bZerolink = true;
+                      bSubjectAsTeamStatus = true;
                     }
                   }
                   else
                   {
-                    if (!bUserPresenceDisplayPrivateAppointmentsForAllUsers)
+                    if (!bUserPresenceDisplayNotPrivateAppointmentsForAllUsers)
                     {
-                      bZerolink = true;
+                      bSubjectAsTeamStatus = true;
                     }
                   }
                 }
 
               bool bTeamstatusTextenabled = false;
               string teamStatusText = "";
-              if (bZerolink)
+              if (bSubjectAsTeamStatus)
                 {
                   string subject = getSubject(olAppointment);
                   if (subject != "")
@@ -788,28 +787,26 @@ namespace CALBEREL.Atlas.UserPresence.CalendarSync
     {
       // Drops seconds and sub-second ticks, and the result has DateTimeKind.Unspecified whatever
       // the source Kind was. Example: 14:37:52.480 becomes 14:37:00.000.
-      DateTime retVal = new DateTime(
+      return new DateTime(
         dtSource.Year,
         dtSource.Month,
         dtSource.Day,
         dtSource.Hour,
         dtSource.Minute,
         0);  // All seconds to zero.
-      return retVal;
     }
 
     public static DateTime NormalizeToSeconds(DateTime dtSource)
     {
       // Keeps whole seconds only, and the result also has DateTimeKind.Unspecified. Example:
       // 14:37:52.480 becomes 14:37:52.000.
-      DateTime retVal = new DateTime(
+      return new DateTime(
         dtSource.Year,
         dtSource.Month,
         dtSource.Day,
         dtSource.Hour,
         dtSource.Minute,
         dtSource.Second);
-      return retVal;
     }
 
     public void LogAppointments(string a_user, UpdateAppointmentsData a_updateData)

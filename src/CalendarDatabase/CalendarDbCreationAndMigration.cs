@@ -11,7 +11,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
         {
             // Only an exact match with 3 counts; both older and newer stored versions return
             // false.
-            return ATDataServices.GetVersion("UserPresence.CalendarDbVersion") == 3;
+            return ATDataServices.GetVersion("UserPresence.CalendarDbVersion") == CalendarDbDefinitions.CURRENT_VERSION;
         }
 
         public static void CheckDatabaseVersionAndCreateOrMigrateTables()
@@ -33,7 +33,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         // version stays at 0.
                         ExecuteSqlScript(sqlScript);
 
-                        currentDbVersion = 1;
+                        currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_01.VERSION;
                         // The version is stored after each step, so a failure in a later script
                         // leaves the last completed version recorded and the next run resumes from
                         // there.
@@ -52,7 +52,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         var sqlScript = CalendarDbDefinitions.DbVersionDefinition_02.GetDbMigrateUpScript();
                         ExecuteSqlScript(sqlScript);
 
-                        currentDbVersion = 2;
+                        currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_02.VERSION;
                         ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB migrated. Version is now {currentDbVersion}");
@@ -66,7 +66,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         var sqlScript = CalendarDbDefinitions.DbVersionDefinition_03.GetDbMigrateUpScript();
                         ExecuteSqlScript(sqlScript);
 
-                        currentDbVersion = 3;
+                        currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_03.VERSION;
                         ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB migrated. Version is now {currentDbVersion}");
@@ -76,7 +76,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                     break;
                 // A version above 3 is left untouched and only logged; no script runs against it.
                 default:
-                    Log.CalendarDb.WARNING(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB Version is {currentDbVersion} higher than supported ({3})");
+                    Log.CalendarDb.WARNING(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB Version is {currentDbVersion} higher than supported ({CalendarDbDefinitions.CURRENT_VERSION})");
                     break;
             }
         }

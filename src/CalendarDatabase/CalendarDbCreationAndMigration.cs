@@ -11,12 +11,12 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
         {
             // Only an exact match with 3 counts; both older and newer stored versions return
             // false.
-            return ATDataServices.GetVersion("UserPresence.CalendarDbVersion") == CalendarDbDefinitions.CURRENT_VERSION;
+            return ATDataServices.GetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER) == CalendarDbDefinitions.CURRENT_VERSION;
         }
 
         public static void CheckDatabaseVersionAndCreateOrMigrateTables()
         {
-            int currentDbVersion = ATDataServices.GetVersion("UserPresence.CalendarDbVersion");
+            int currentDbVersion = ATDataServices.GetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER);
 
             Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Current Calendar DB Version is {currentDbVersion}");
 
@@ -37,7 +37,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         // The version is stored after each step, so a failure in a later script
                         // leaves the last completed version recorded and the next run resumes from
                         // there.
-                        ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
+                        ATDataServices.SetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER, currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB created. Version is now {currentDbVersion}");
                         // Falling through runs every later migration in order, so a fresh database
@@ -53,7 +53,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         ExecuteSqlScript(sqlScript);
 
                         currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_02.VERSION;
-                        ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
+                        ATDataServices.SetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER, currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB migrated. Version is now {currentDbVersion}");
                         goto case 2;
@@ -67,7 +67,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         ExecuteSqlScript(sqlScript);
 
                         currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_03.VERSION;
-                        ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
+                        ATDataServices.SetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER, currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB migrated. Version is now {currentDbVersion}");
                         break;

@@ -377,11 +377,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         // The event delegate is copied to a local so a handler removed
                         // concurrently cannot cause a null invocation. Handlers register observers
                         // on the args before NotifyStart runs.
-                        EventHandler<SyncStartedEventArgs> observerArgs = CalendarSyncStart;
-                        if (observerArgs != null)
+                        EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
+                        if (syncStartHandler != null)
                         {
                             syncStartedEventArgs = new SyncEventInt(a_syncSourceId, a_CalendarAppointmentListData);
-                            observerArgs(this, syncStartedEventArgs);
+                            syncStartHandler(this, syncStartedEventArgs);
                             syncStartedEventArgs.NotifyStart();
                         }
 
@@ -1020,11 +1020,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         {
                             syncCtx.RetainHistoricLimit_utc = DateTime.UtcNow - TimeSpan.FromDays(RETAIN_OLD_APPOINTMENTS_FOR_DAYS);
 
-                            EventHandler<SyncStartedEventArgs> observerArgs = CalendarSyncStart;
-                            if (observerArgs != null)
+                            EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
+                            if (syncStartHandler != null)
                             {
                                 syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, a_syncData);
-                                observerArgs(this, syncStartedEventArgs);
+                                syncStartHandler(this, syncStartedEventArgs);
                                 syncStartedEventArgs.NotifyStart();
                             }
 
@@ -1144,11 +1144,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                     {
                         try
                         {
-                            EventHandler<SyncStartedEventArgs> observerArgs = CalendarSyncStart;
-                            if (observerArgs != null)
+                            EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
+                            if (syncStartHandler != null)
                             {
                                 syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, a_syncData);
-                                observerArgs(this, syncStartedEventArgs);
+                                syncStartHandler(this, syncStartedEventArgs);
                                 syncStartedEventArgs.NotifyStart();
                             }
 

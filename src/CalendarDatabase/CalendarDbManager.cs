@@ -975,7 +975,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                                                                                 CalendarSourceAppointment a_appointment)
 #pragma warning restore CC0091 // Use static method
         {
-            CalendarAppointmentListData a_syncData = new CalendarAppointmentListData
+            CalendarAppointmentListData syncData = new CalendarAppointmentListData
             {
                 SyncSource = a_source,
                 SyncMethod = CalendarSyncMethod.Final,
@@ -1023,7 +1023,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                             EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
                             if (syncStartHandler != null)
                             {
-                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, a_syncData);
+                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, syncData);
                                 syncStartHandler(this, syncStartedEventArgs);
                                 syncStartedEventArgs.NotifyStart();
                             }
@@ -1103,7 +1103,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
         internal CalendarSyncResult_t DeleteAppointmentDefinitionByKey(ATGuid a_user, CalendarSyncSource a_source, string a_appointmentKey)
 #pragma warning restore CC0091 // Use static method
         {
-            CalendarAppointmentListData a_syncData = new CalendarAppointmentListData
+            CalendarAppointmentListData syncData = new CalendarAppointmentListData
             {
                 SyncSource = a_source,
                 SyncMethod = CalendarSyncMethod.Final,
@@ -1147,7 +1147,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                             EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
                             if (syncStartHandler != null)
                             {
-                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, a_syncData);
+                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, syncData);
                                 syncStartHandler(this, syncStartedEventArgs);
                                 syncStartedEventArgs.NotifyStart();
                             }

@@ -1094,8 +1094,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
             {
                 string hash = hashAlg.ComputeStringHash(a_appointment.EntryId);
 
-                var result = DeleteAppointmentDefinitionByKey(a_user, a_source, hash);
-                return result;
+                return DeleteAppointmentDefinitionByKey(a_user, a_source, hash);
             }
         }
 

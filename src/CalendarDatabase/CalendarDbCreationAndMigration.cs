@@ -11,12 +11,12 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
         {
             // Only an exact match with 3 counts; both older and newer stored versions return
             // false.
-            return ATDataServices.GetVersion("UserPresence.CalendarDbVersion") == 3;
+            return ATDataServices.GetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER) == CalendarDbDefinitions.CURRENT_VERSION;
         }
 
         public static void CheckDatabaseVersionAndCreateOrMigrateTables()
         {
-            int currentDbVersion = ATDataServices.GetVersion("UserPresence.CalendarDbVersion");
+            int currentDbVersion = ATDataServices.GetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER);
 
             Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Current Calendar DB Version is {currentDbVersion}");
 
@@ -33,11 +33,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         // version stays at 0.
                         ExecuteSqlScript(sqlScript);
 
-                        currentDbVersion = 1;
+                        currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_01.VERSION;
                         // The version is stored after each step, so a failure in a later script
                         // leaves the last completed version recorded and the next run resumes from
                         // there.
-                        ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
+                        ATDataServices.SetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER, currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB created. Version is now {currentDbVersion}");
                         // Falling through runs every later migration in order, so a fresh database
@@ -52,8 +52,8 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         var sqlScript = CalendarDbDefinitions.DbVersionDefinition_02.GetDbMigrateUpScript();
                         ExecuteSqlScript(sqlScript);
 
-                        currentDbVersion = 2;
-                        ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
+                        currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_02.VERSION;
+                        ATDataServices.SetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER, currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB migrated. Version is now {currentDbVersion}");
                         goto case 2;
@@ -66,8 +66,8 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         var sqlScript = CalendarDbDefinitions.DbVersionDefinition_03.GetDbMigrateUpScript();
                         ExecuteSqlScript(sqlScript);
 
-                        currentDbVersion = 3;
-                        ATDataServices.SetVersion("UserPresence.CalendarDbVersion", currentDbVersion);
+                        currentDbVersion = CalendarDbDefinitions.DbVersionDefinition_03.VERSION;
+                        ATDataServices.SetVersion(CalendarDbDefinitions.VERSION_IDENTIFIER, currentDbVersion);
 
                         Log.CalendarDb.INFO(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB migrated. Version is now {currentDbVersion}");
                         break;
@@ -76,7 +76,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                     break;
                 // A version above 3 is left untouched and only logged; no script runs against it.
                 default:
-                    Log.CalendarDb.WARNING(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB Version is {currentDbVersion} higher than supported ({3})");
+                    Log.CalendarDb.WARNING(() => $"{nameof(CalendarDbCreationAndMigration)}: Calendar DB Version is {currentDbVersion} higher than supported ({CalendarDbDefinitions.CURRENT_VERSION})");
                     break;
             }
         }

@@ -377,11 +377,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         // The event delegate is copied to a local so a handler removed
                         // concurrently cannot cause a null invocation. Handlers register observers
                         // on the args before NotifyStart runs.
-                        EventHandler<SyncStartedEventArgs> observerArgs = CalendarSyncStart;
-                        if (observerArgs != null)
+                        EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
+                        if (syncStartHandler != null)
                         {
                             syncStartedEventArgs = new SyncEventInt(a_syncSourceId, a_CalendarAppointmentListData);
-                            observerArgs(this, syncStartedEventArgs);
+                            syncStartHandler(this, syncStartedEventArgs);
                             syncStartedEventArgs.NotifyStart();
                         }
 
@@ -975,7 +975,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                                                                                 CalendarSourceAppointment a_appointment)
 #pragma warning restore CC0091 // Use static method
         {
-            CalendarAppointmentListData a_syncData = new CalendarAppointmentListData
+            CalendarAppointmentListData syncData = new CalendarAppointmentListData
             {
                 SyncSource = a_source,
                 SyncMethod = CalendarSyncMethod.Final,
@@ -1020,11 +1020,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                         {
                             syncCtx.RetainHistoricLimit_utc = DateTime.UtcNow - TimeSpan.FromDays(RETAIN_OLD_APPOINTMENTS_FOR_DAYS);
 
-                            EventHandler<SyncStartedEventArgs> observerArgs = CalendarSyncStart;
-                            if (observerArgs != null)
+                            EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
+                            if (syncStartHandler != null)
                             {
-                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, a_syncData);
-                                observerArgs(this, syncStartedEventArgs);
+                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, syncData);
+                                syncStartHandler(this, syncStartedEventArgs);
                                 syncStartedEventArgs.NotifyStart();
                             }
 
@@ -1094,8 +1094,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
             {
                 string hash = hashAlg.ComputeStringHash(a_appointment.EntryId);
 
-                var result = DeleteAppointmentDefinitionByKey(a_user, a_source, hash);
-                return result;
+                return DeleteAppointmentDefinitionByKey(a_user, a_source, hash);
             }
         }
 
@@ -1103,7 +1102,7 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
         internal CalendarSyncResult_t DeleteAppointmentDefinitionByKey(ATGuid a_user, CalendarSyncSource a_source, string a_appointmentKey)
 #pragma warning restore CC0091 // Use static method
         {
-            CalendarAppointmentListData a_syncData = new CalendarAppointmentListData
+            CalendarAppointmentListData syncData = new CalendarAppointmentListData
             {
                 SyncSource = a_source,
                 SyncMethod = CalendarSyncMethod.Final,
@@ -1144,11 +1143,11 @@ namespace CALBEREL.Atlas.UserPresence.CalendarDatabase
                     {
                         try
                         {
-                            EventHandler<SyncStartedEventArgs> observerArgs = CalendarSyncStart;
-                            if (observerArgs != null)
+                            EventHandler<SyncStartedEventArgs> syncStartHandler = CalendarSyncStart;
+                            if (syncStartHandler != null)
                             {
-                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, a_syncData);
-                                observerArgs(this, syncStartedEventArgs);
+                                syncStartedEventArgs = new SyncEventInt(syncCtx.SourceCalendar, syncData);
+                                syncStartHandler(this, syncStartedEventArgs);
                                 syncStartedEventArgs.NotifyStart();
                             }
 
